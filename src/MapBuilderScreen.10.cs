@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using GraveyardOrbit;
 using GraveyardOrbit.UI;
 using Newtonsoft.Json;

@@ -106,13 +106,6 @@ namespace GraveBuilder
         };
 
         private enum LibraryTab { Structures, Parts, Image, Export }
-        private struct SpecialTileEntry
-        {
-            public int Alt;
-            public string Key;
-            public string Label;
-            public bool Material;
-        }
         private static LibraryTab _libraryTab = LibraryTab.Structures;
 
         // One undo step: the changed cells before/after, plus the radius change.

@@ -19,8 +19,8 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         {
             _selectRow.Clear();
             var selectPair = PairRow(
-                AttachTooltip(ActionBtn(_selectMode ? GraveyardOrbit.Loc.T("gravebuilder.tools.select_on", "SELECT: ON") : GraveyardOrbit.Loc.T("gravebuilder.tools.select_off", "SELECT: OFF"), ToggleSelect, active: true, tint: _selectMode ? Accent : Neutral, on: _selectMode), GraveyardOrbit.Loc.T("gravebuilder.tools.select_tooltip", "When on, left-drag adds cells to the selection and right-drag removes them (brush size applies). Painting is paused while it's on.")),
-                AttachTooltip(ActionBtn(_selection.Count > 0 ? GraveyardOrbit.Loc.F("gravebuilder.tools.clear_selection_count", "CLEAR SELECTION ({n})", ("n", _selection.Count)) : GraveyardOrbit.Loc.T("gravebuilder.tools.clear_selection", "CLEAR SELECTION"), ClearSelection, active: _selection.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.clear_selection_tooltip", "Deselects every cell. The map itself isn't changed.")));
+                AttachTooltip(ActionBtn(_selectMode ? GraveyardOrbit.Loc.T("gravebuilder.tools.select_on", "SELECT: ON") : GraveyardOrbit.Loc.T("gravebuilder.tools.select_off", "SELECT: OFF"), ToggleSelect, enabled: true, family: _selectMode ? Accent : Neutral, pulse: _selectMode), GraveyardOrbit.Loc.T("gravebuilder.tools.select_tooltip", "When on, left-drag adds cells to the selection and right-drag removes them (brush size applies). Painting is paused while it's on.")),
+                AttachTooltip(ActionBtn(_selection.Count > 0 ? GraveyardOrbit.Loc.F("gravebuilder.tools.clear_selection_count", "CLEAR SELECTION ({n})", ("n", _selection.Count)) : GraveyardOrbit.Loc.T("gravebuilder.tools.clear_selection", "CLEAR SELECTION"), ClearSelection, enabled: _selection.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.clear_selection_tooltip", "Deselects every cell. The map itself isn't changed.")));
             selectPair.style.flexGrow = 1f;
             _selectRow.Add(selectPair);
         }
@@ -28,7 +28,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (_loopRow != null)
         {
             _loopRow.Clear();
-            _loopRow.Add(AttachTooltip(ActionBtn(_autoFillLoops ? GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_on", "AUTO-FILL LOOPS: ON") : GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_off", "AUTO-FILL LOOPS: OFF"), ToggleAutoFillLoops, active: true, tint: _autoFillLoops ? Accent : Neutral, on: _autoFillLoops), GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_tooltip", "When on, each time you finish a SELECT left-drag, any cells the selection completely surrounds are selected too, so drawing a closed outline selects its inside. Right-drags (removing) never auto-fill.")));
+            _loopRow.Add(AttachTooltip(ActionBtn(_autoFillLoops ? GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_on", "AUTO-FILL LOOPS: ON") : GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_off", "AUTO-FILL LOOPS: OFF"), ToggleAutoFillLoops, enabled: true, family: _autoFillLoops ? Accent : Neutral, pulse: _autoFillLoops), GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_tooltip", "When on, each time you finish a SELECT left-drag, any cells the selection completely surrounds are selected too, so drawing a closed outline selects its inside. Right-drags (removing) never auto-fill.")));
         }
 
         if (_clipRow != null)
@@ -49,8 +49,8 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
 
             bool have = _selection.Count > 0;
             _clipRow.Add(PairRow(
-                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.copy", "COPY"), Copy, active: have), GraveyardOrbit.Loc.F("gravebuilder.tools.copy_tooltip", "Copies every selected cell to the clipboard, empty ones included (those erase when pasted). The map isn't changed. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("copy") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))),
-                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.cut", "CUT"), Cut, active: have), GraveyardOrbit.Loc.F("gravebuilder.tools.cut_tooltip", "Copies every selected cell to the clipboard, empty ones included, then erases them from the map (one undo step). Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("cut") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound"))))));
+                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.copy", "COPY"), Copy, enabled: have), GraveyardOrbit.Loc.F("gravebuilder.tools.copy_tooltip", "Copies every selected cell to the clipboard, empty ones included (those erase when pasted). The map isn't changed. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("copy") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))),
+                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.cut", "CUT"), Cut, enabled: have), GraveyardOrbit.Loc.F("gravebuilder.tools.cut_tooltip", "Copies every selected cell to the clipboard, empty ones included, then erases them from the map (one undo step). Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("cut") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound"))))));
             _clipRow.Add(PairRow(
                 AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.rotate", "ROTATE 60°"), RotateClipboard, _clipboard.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.rotate_tooltip", "Rotates the clipboard 60° about its own centre. Click again for 120°, 180°, and so on. PASTE stamps it in the new orientation; the map isn't changed until you do.")),
                 AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.flip", "FLIP"), FlipClipboard, _clipboard.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.flip_tooltip", "Flips the clipboard left-right about its own centre. PASTE stamps it in the new orientation; the map isn't changed until you do."))));
@@ -58,7 +58,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
             string pasteLabel = pasting ? GraveyardOrbit.Loc.T("gravebuilder.tools.cancel_paste", "CANCEL PASTE") : _clipboard.Count > 0 ? GraveyardOrbit.Loc.F("gravebuilder.tools.paste_count", "PASTE ({n} CELLS)", ("n", _clipboard.Count)) : GraveyardOrbit.Loc.T("gravebuilder.tools.paste", "PASTE");
             // While pasting, the button stays enabled even if the clipboard is empty, so placement
             // can always be cancelled.
-            _clipRow.Add(AttachTooltip(ActionBtn(pasteLabel, TogglePaste, (pasting || _clipboard.Count > 0), tint: pasting ? Accent : (Color?)null, on: pasting), GraveyardOrbit.Loc.F("gravebuilder.tools.paste_tooltip", "Each left click on the map stamps the clipboard centred on the cursor (empty cells erase) and stays ready for another. Right-click or CANCEL PASTE stops. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("paste") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))));
+            _clipRow.Add(AttachTooltip(ActionBtn(pasteLabel, TogglePaste, (pasting || _clipboard.Count > 0), family: pasting ? Accent : (Color?)null, pulse: pasting), GraveyardOrbit.Loc.F("gravebuilder.tools.paste_tooltip", "Each left click on the map stamps the clipboard centred on the cursor (empty cells erase) and stays ready for another. Right-click or CANCEL PASTE stops. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("paste") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))));
         }
 
         RefreshPartSaveButton();
@@ -118,7 +118,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (_map == null || _canvas == null) return;
         CommitAction();
         int n = CopySelection();
-        if (n == 0) { SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.copy_nothing", "Nothing selected to copy. Turn SELECT on and drag over the cells first."), warn: true); return; }
+        if (n == 0) { SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.copy_nothing", "Nothing selected to copy. Turn SELECT on and drag over the cells first."), error: true); return; }
         int empties = _clipboard.Count(c => c.Cell == null);
         RefreshClipboardButtons();
         SetStatus(GraveyardOrbit.Loc.F("gravebuilder.status.copied", "Copied {n} cells{empty_note}. Press PASTE to stamp them.", ("n", n), ("empty_note", empties > 0 ? GraveyardOrbit.Loc.F("gravebuilder.status.copied_empty_note", " ({empty} empty, which erase when pasted)", ("empty", empties)) : "")));
@@ -130,7 +130,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         // Committing first keeps any still-open action out of the cut's single undo step.
         CommitAction();
         int n = CopySelection();
-        if (n == 0) { SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.cut_nothing", "Nothing selected to cut. Turn SELECT on and drag over the cells first."), warn: true); return; }
+        if (n == 0) { SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.cut_nothing", "Nothing selected to cut. Turn SELECT on and drag over the cells first."), error: true); return; }
         BeginAction(GraveyardOrbit.Loc.T("gravebuilder.history.cut", "Cut"));
         // This walks the selection with the same extent filter that CopySelection used, so exactly
         // the copied cells get erased.
@@ -158,7 +158,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (PasteModeActive) { CancelPaste(); return; }
         if (_clipboard.Count == 0)
         {
-            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.paste_clipboard_empty", "The clipboard is empty. Select some cells and press COPY or CUT first."), warn: true);
+            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.paste_clipboard_empty", "The clipboard is empty. Select some cells and press COPY or CUT first."), error: true);
             return;
         }
         _pasteMode = true;
@@ -172,7 +172,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     {
         if (_clipboard.Count == 0)
         {
-            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), warn: true);
+            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), error: true);
             return;
         }
         for (int i = 0; i < _clipboard.Count; i++)
@@ -196,7 +196,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     {
         if (_clipboard.Count == 0)
         {
-            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), warn: true);
+            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), error: true);
             return;
         }
         for (int i = 0; i < _clipboard.Count; i++)

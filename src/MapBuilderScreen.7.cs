@@ -215,7 +215,7 @@ namespace GraveBuilder
         private void SetStat(string id, string value)
         {
             if (_statValues.TryGetValue(id, out var label) && label is not null)
-                RetextTracked(label, value);
+                RetextTracked(label, value, 1f);
         }
 
         private void SetStatus(string message, bool error = false, bool log = true)

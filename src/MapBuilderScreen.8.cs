@@ -181,7 +181,7 @@ namespace GraveBuilder
             }
 
             var anyLocal = _loadEntries.Any(e => e.Local);
-            _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_yours", "YOUR EXPORTS"), yours: true));
+            _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_yours", "YOUR EXPORTS"), first: true));
             if (!anyLocal)
                 _loadListHost.Add(BodyText_(Loc.T("gravebuilder.structures.list_yours_empty", "Nothing exported yet. Use the EXPORT tab.")));
 
@@ -195,7 +195,7 @@ namespace GraveBuilder
                 // put game rows under YOURS.
                 if (!e.Local && !wroteGameHeader)
                 {
-                    _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_game", "GAME STRUCTURES"), yours: false));
+                    _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_game", "GAME STRUCTURES"), first: false));
                     wroteGameHeader = true;
                 }
                 var row = LoadRow(i, e);
@@ -206,7 +206,7 @@ namespace GraveBuilder
             // show.
             if (!wroteGameHeader)
             {
-                _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_game", "GAME STRUCTURES"), yours: false));
+                _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_game", "GAME STRUCTURES"), first: false));
                 _loadListHost.Add(BodyText_(Loc.T("gravebuilder.structures.list_game_empty", "No game structures found.")));
             }
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using GraveyardOrbit;
 using GraveyardOrbit.UI;
 using Newtonsoft.Json;

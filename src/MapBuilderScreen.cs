@@ -4,8 +4,6 @@ using GraveyardOrbit;
 using GraveyardOrbit.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static GraveBuilder.BandGen;
-using static GraveBuilder.HexMath;
 
 namespace GraveBuilder
 {
@@ -288,6 +286,7 @@ namespace GraveBuilder
             public string Key;
             public string Label;
             public bool Material;
+            public bool Hostile => !Material;
         }
 
         private static List<SpecialTileEntry> ResolveSpecialTiles()
