@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GraveBuilder")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7e7facba41d8448fde98c70f0a23e7d5306a0086")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+33b12a726653695eb59491f455699393d8d1fb63")]
 [assembly: System.Reflection.AssemblyProductAttribute("GraveBuilder")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GraveBuilder")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
