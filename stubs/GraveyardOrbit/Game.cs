@@ -64,7 +64,7 @@ namespace GraveyardOrbit
             Assets.TryGetValue(path, out var make) ? make() as T : null;
     }
 
-    /// The screen wipe: the swap runs at its midpoint, on the next frame.
+    /// The screen wipe: the swap runs at its midpoint, at the end of the frame it was asked in.
     public class FlowManager : MonoBehaviour
     {
         public static FlowManager I { get; private set; }
@@ -75,7 +75,7 @@ namespace GraveyardOrbit
 
         public void WipeSwap(Action swap) => _pending.Add(swap);
 
-        private void Update()
+        private void LateUpdate()
         {
             var due = _pending.ToArray();
             _pending.Clear();

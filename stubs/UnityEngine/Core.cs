@@ -259,13 +259,19 @@ namespace UnityEngine
             m?.Invoke(this, null);
         }
 
-        /// Runs Update on every live behaviour (the host's frame).
+        /// Runs Update, then LateUpdate, on every live behaviour (the host's frame).
         public static void UpdateAll()
         {
             foreach (var b in Live.ToArray())
                 if (b && b.enabled)
                 {
                     try { b.Message("Update"); }
+                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                }
+            foreach (var b in Live.ToArray())
+                if (b && b.enabled)
+                {
+                    try { b.Message("LateUpdate"); }
                     catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
                 }
         }

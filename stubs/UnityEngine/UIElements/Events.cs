@@ -127,6 +127,8 @@ namespace UnityEngine.UIElements
             _callbacks.RemoveAll(e => e.Type == typeof(TEventType) && e.Callback.Equals(callback) && e.Trickle == (useTrickleDown == TrickleDown.TrickleDown));
         }
 
+        /// Whether a callback for this event type (or a base of it) is registered here.
+        public bool HasCallback(Type eventType) => _callbacks.Exists(e => e.Type.IsAssignableFrom(eventType));
         public bool HasTrickleDownHandlers() => _callbacks.Exists(e => e.Trickle);
         public bool HasBubbleUpHandlers() => _callbacks.Exists(e => !e.Trickle);
 

@@ -56,7 +56,8 @@ namespace UnityEngine.UIElements
         public int childCount => contentContainer._children.Count;
         public VisualElement this[int index] => contentContainer._children[index];
         public IEnumerable<VisualElement> Children() => contentContainer._children.ToArray();
-        internal IReadOnlyList<VisualElement> HierarchyChildren => _children;
+        /// Every child in the hierarchy, a ScrollView's inner parts included (the host's listing).
+        public IEnumerable<VisualElement> HierarchyChildrenForHost() => _children.ToArray();
         public VisualElement ElementAt(int index) => this[index];
 
         /// True for the element itself or any of its descendants.
