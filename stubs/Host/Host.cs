@@ -112,11 +112,13 @@ namespace GameHost
         }
 
         /// One game frame: Update and LateUpdate, due UI items, drawing, deferred Destroy calls.
-        public void Frame()
+        /// A frame after a typed command stands for the user's pause (a quarter second of UI
+        /// time); `frames K` runs frames of 1/60 s.
+        public void Frame(float seconds = 0.25f)
         {
             In.SetFrame(_held);
             MonoBehaviour.UpdateAll();
-            Panel.RunFrame();
+            Panel.RunFrame(seconds);
             UnityEngine.Object.EndOfFrame();
             _held.Clear();
         }
@@ -142,7 +144,7 @@ namespace GameHost
                     case "release": Pointer<PointerUpEvent>(Element(args, 1), Pos(args, 2), ButtonArg(args, 4)); break;
                     case "drag": Drag(Element(args, 1), Pos(args, 2), Pos(args, 4), ButtonArg(args, 6)); break;
                     case "wheel": Wheel(Element(args, 1), Pos(args, 2), float.Parse(args[4], CultureInfo.InvariantCulture)); break;
-                    case "frames": for (int i = 1; i < int.Parse(args[1]); i++) Frame(); break;
+                    case "frames": for (int i = 1; i < int.Parse(args[1]); i++) Frame(1f / 60f); break;
                     default: return $"unknown command '{args[0]}' (show, click, dclick, type, slide, key, press, move, release, drag, wheel, frames, quit)\n";
                 }
             }

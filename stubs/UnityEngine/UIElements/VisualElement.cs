@@ -201,11 +201,11 @@ namespace UnityEngine.UIElements
             foreach (var c in visualTree.Children().ToArray()) c.RemoveFromHierarchy();
         }
 
-        /// The UI part of a host frame: due scheduled items, geometry of newly attached
-        /// elements, then generateVisualContent of every element marked dirty.
-        public static void RunFrame()
+        /// The UI part of a host frame that lasted dt seconds: due scheduled items, geometry of
+        /// newly attached elements, then generateVisualContent of every element marked dirty.
+        public static void RunFrame(float dt)
         {
-            Scheduler.RunDue();
+            Scheduler.RunDue(dt);
             foreach (var p in Open.ToArray())
             {
                 var pending = p.pendingGeometry.ToArray();
@@ -278,20 +278,22 @@ namespace UnityEngine.UIElements
     internal sealed class Scheduler : IVisualElementScheduler
     {
         private static readonly List<Item> Items = new List<Item>();
+        /// The UI clock in seconds: advanced by the frames the host runs.
+        private static float _now;
         private readonly VisualElement _owner;
         public Scheduler(VisualElement owner) { _owner = owner; }
 
         public IVisualElementScheduledItem Execute(Action updateEvent)
         {
-            var item = new Item { element = _owner, Action = updateEvent, Due = Time.realtimeSinceStartup, isActive = true };
+            var item = new Item { element = _owner, Action = updateEvent, Due = _now, isActive = true };
             Items.Add(item);
             return item;
         }
 
         /// Runs every item that is due and whose element is on a panel; one-shot items then end.
-        public static void RunDue()
+        public static void RunDue(float dt)
         {
-            float now = Time.realtimeSinceStartup;
+            float now = _now += dt;
             foreach (var it in Items.ToArray())
             {
                 if (!it.isActive || it.element.panel == null || now < it.Due) continue;
@@ -310,7 +312,7 @@ namespace UnityEngine.UIElements
             public VisualElement element { get; set; }
             public bool isActive { get; set; }
             public IVisualElementScheduledItem Every(long intervalMs) { Interval = intervalMs; return this; }
-            public IVisualElementScheduledItem StartingIn(long delayMs) { Due = Time.realtimeSinceStartup + delayMs / 1000f; return this; }
+            public IVisualElementScheduledItem StartingIn(long delayMs) { Due = _now + delayMs / 1000f; return this; }
             public void Pause() { isActive = false; }
             public void Resume() { if (!Items.Contains(this)) Items.Add(this); isActive = true; }
         }
