@@ -30,7 +30,7 @@ namespace GraveFramework
             var cat = StructureCatalog.I;
             var fresh = new List<StructureDef>();
             var gameIds = new HashSet<string>(cat.StockContracts.Concat(new[] { cat.ladder, cat.campaign, cat.chapters, cat.oneShipChapters, cat.demoCampaign, cat.demoTeasers, cat.testLevels }
-                .Where(b => b != null).SelectMany(b => b)).Where(d => d != null).Select(d => d.id));
+                .Where(b => b != null).SelectMany(b => b)).Where(d => d != null && !StructuresInjectPatch.Injected.Contains(d)).Select(d => d.id));
             foreach (string path in Manifests())
             {
                 try

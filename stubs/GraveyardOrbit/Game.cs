@@ -110,8 +110,8 @@ namespace GraveyardOrbit
         public static StructureCatalog I => _i ??= new StructureCatalog();
 
         public StructureDef[] ladder, campaign, chapters, oneShipChapters, demoCampaign, demoTeasers, testLevels;
-        /// The contracts bank (the framework appends its structures here).
-        public StructureDef[] Contracts;
+        /// The contracts bank, one of the banks above (the framework appends its structures here).
+        public StructureDef[] Contracts { get => ladder; set => ladder = value; }
         /// The contracts the game ships with.
         public readonly StructureDef[] StockContracts;
 
@@ -123,7 +123,6 @@ namespace GraveyardOrbit
                 new BandDef { layer = 5 }, new BandDef { layer = 4, swarm = 3, lightning = 1 }, new BandDef { layer = 2, special2 = 4, meta1 = 1 });
             vault.sealedLayers = true;
             var drift = Make("drift", "Drift", 2, r => 3, "explosive", new BandDef { layer = 3, voidTiles = 1 });
-            ladder = new[] { ring, bloom };
             campaign = new[] { bloom, vault };
             chapters = null;
             oneShipChapters = new StructureDef[] { null, drift };
@@ -131,7 +130,7 @@ namespace GraveyardOrbit
             demoTeasers = new[] { ring };
             testLevels = null;
             StockContracts = new[] { ring, vault, drift };
-            Contracts = StockContracts.ToArray();
+            ladder = StockContracts.ToArray();
         }
 
         /// A hex of the given radius whose layer depends on the ring; a centre tile when given.
