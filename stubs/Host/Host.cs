@@ -323,7 +323,10 @@ namespace GameHost
             Hover(ve, pos);
             if (typeof(T) == typeof(PointerDownEvent)) _pressedButtons |= 1 << button;
             if (typeof(T) == typeof(PointerUpEvent)) _pressedButtons &= ~(1 << button);
-            target.SendEvent(new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos, modifiers = Mods() });
+            var evt = new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos, modifiers = Mods() };
+            // A captured pointer's events go to the capturing element alone (no trickle-down or bubble).
+            if (captured != null) { evt.target = captured; captured.HandleEvent(evt); }
+            else target.SendEvent(evt);
         }
 
         private EventModifiers Mods() => EventModifiers.None;
