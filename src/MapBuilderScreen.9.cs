@@ -135,8 +135,15 @@ namespace GraveBuilder
             values_.style.marginTop = 4f;
             panel.Add(values_);
             var health = BandGroup(values_, Loc.T("gravebuilder.export.stage_health_header", "TILE HEALTH"), BandFields[2].Tooltip);
-            // Only tile health is a text field here; field 0 is set through the swatches above.
+            // Every field but 0 is a text field here; field 0 is set through the swatches above.
             health.Add(CompactField(values, 2, null, 190f));
+            var shards = BandGroup(values_, Loc.T("gravebuilder.export.stage_shards_header", "SHARDS"), null);
+            for (int f = 3; f <= 6; f++) shards.Add(CompactField(values, f, MarkerColour(BandFields[f].Key)));
+            var hostiles = BandGroup(values_, Loc.T("gravebuilder.export.stage_hostiles_header", "HOSTILES"), null);
+            for (int f = 7; f <= 10; f++) hostiles.Add(CompactField(values, f, MarkerColour(BandFields[f].Key)));
+            var cosmetic = BandGroup(values_, Loc.T("gravebuilder.export.stage_cosmetic_header", "COSMETIC"), null);
+            cosmetic.Add(CompactField(values, 1, null, 190f));
+            cosmetic.Add(CompactField(values, 11, null, 190f));
 
             return panel;
         }

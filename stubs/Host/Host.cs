@@ -190,6 +190,7 @@ namespace GameHost
         private void List(VisualElement ve, int depth, string word, StringBuilder sb)
         {
             if ((ve.style.display.value == DisplayStyle.None && ve.style.display.keyword == StyleKeyword.Undefined) || ve is Scroller) return;
+            if (ve.style.visibility.value == Visibility.Hidden) return;   // hidden (space kept): not seen
             string desc = Describe(ve);
             bool input = TakesInput(ve);
             // A row of plain labels (a stat and its value) reads as one line.
