@@ -14,14 +14,8 @@ using Xunit;
 namespace GraveBuilder.Tests
 {
     /// J23: the library's IMAGE tab, on PNGs the tests write.
-    public class ImageTests : IDisposable
+    public class ImageTests
     {
-        // Issue 4 (another branch) mends WipeSwap's never-cleared _swapPending, which drops every
-        // open or close within 3 s of the last; until it lands the flag is cleared before and after
-        // each test here, so neither these tests nor the next class's are refused.
-        public ImageTests() => Dispose();
-        public void Dispose() => Traverse.Create<MapBuilderScreen>().Field("_swapPending").SetValue(false);
-
         private static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gravebuilder-image-tests")).FullName;
 
         /// A minimal RGBA PNG encoder (one IDAT, filter 0 on every row).
