@@ -50,7 +50,7 @@ namespace GraveBuilder
             }
             _swapPending = true;
             _swapPendingSince = Time.realtimeSinceStartup;
-            try { FlowManager.I.WipeSwap(() => swap()); }
+            try { FlowManager.I.WipeSwap(() => { _swapPending = false; swap(); }); }
             catch (System.Exception e)
             {
                 Plugin.Log.LogWarning("MapBuilder: wipe transition unavailable (" + e.Message + "); swapping instantly.");
