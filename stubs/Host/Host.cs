@@ -120,7 +120,9 @@ namespace GameHost
             MonoBehaviour.UpdateAll();
             Panel.RunFrame(seconds);
             UnityEngine.Object.EndOfFrame();
+            // Keys are held for this frame only: released before the next command.
             _held.Clear();
+            In.SetFrame(_held);
         }
 
         /// Runs one command line and a frame; returns what the command printed.
