@@ -50,13 +50,13 @@ namespace GraveBuilder
             }
             _swapPending = true;
             _swapPendingSince = Time.realtimeSinceStartup;
-            try { FlowManager.I.WipeSwap(() => swap()); }
+            try { FlowManager.I.WipeSwap(() => { _swapPending = false; swap(); }); }
             catch (System.Exception e)
             {
                 Plugin.Log.LogWarning("MapBuilder: wipe transition unavailable (" + e.Message + "); swapping instantly.");
                 // This runs only while the swap is still marked pending, so the fallback does not
                 // run a swap that is no longer pending.
-                if (_swapPending) { swap(); }
+                if (_swapPending) { _swapPending = false; swap(); }
             }
         }
 

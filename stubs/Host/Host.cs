@@ -121,6 +121,7 @@ namespace GameHost
             Panel.RunFrame(seconds);
             UnityEngine.Object.EndOfFrame();
             _held.Clear();
+            In.SetFrame(_held); // the typed keys are let go, so the next command's keys are new presses
         }
 
         /// Runs one command line and a frame; returns what the command printed.
@@ -322,6 +323,7 @@ namespace GameHost
             if (captured == null && !ve.enabledInHierarchy) throw new HostError("that element is disabled");
             Hover(ve, pos);
             if (typeof(T) == typeof(PointerDownEvent)) _pressedButtons |= 1 << button;
+            if (typeof(T) == typeof(PointerDownEvent) && captured == null && ve.focusable) ve.Focus(); // a press focuses what it hits, so keys go there
             if (typeof(T) == typeof(PointerUpEvent)) _pressedButtons &= ~(1 << button);
             target.SendEvent(new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos, modifiers = Mods() });
         }
