@@ -8,8 +8,10 @@ using Xunit;
 
 namespace GraveBuilder.Tests
 {
-    public class ShortcutsTests
+    public class ShortcutsTests : System.IDisposable
     {
+        public void Dispose() => Game.Fresh(); // no shortcuts.json left for the next start
+
         static readonly string Marker = new Color32(255, 196, 112, 255).ToString(); // the "key cleared" edge
 
         /// What a key cell shows: its visible labels ("CTRL + K", "PRESS A KEY", or "" for the dash).

@@ -5,8 +5,10 @@ using Xunit;
 
 namespace GraveBuilder.Tests
 {
-    public class ToggleTests
+    public class ToggleTests : System.IDisposable
     {
+        public void Dispose() => Game.Fresh(); // no shortcuts.json left for the next start
+
         static bool BuilderOnScreen => Panel.Topmost().Any(p => p.document && p.document.gameObject.name == "MapBuilderScreen");
 
         [Fact]
