@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using GraveyardOrbit.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -67,33 +66,32 @@ namespace GraveBuilder.Tests
             Assert.Equal("CTRL + X", Shown(cells[4]));
         }
 
-        static int Cells() => int.Parse(Regex.Match(Game.Show("CELLS"), "\"CELLS\" \"(\\d+)\"").Groups[1].Value);
-
         [Fact]
         public void BuilderUsesTheReboundUndoKeyButNotInATextFieldOrTheLibrary()
         {
+            ToggleTests.PlainBrush();
             var h = Game.OpenBuilder();
             if (h.Number(v => v is Button b && b.text == "NEW (FILLED)") == 0) h.Run("click MAP");
             h.Run("click \"NEW (FILLED)\"");
             ShortcutBindings.Set("undo", KeyCode.K);
-            int full = Cells();
+            int full = ToggleTests.Cells();
             int canvas = Game.N<HexCanvas>();
             h.Run($"drag {canvas} 900 500 1000 500 right");
-            int erased = Cells();
+            int erased = ToggleTests.Cells();
             Assert.True(erased < full);
 
             h.Run("key ctrl+z"); // Z is no longer bound
-            Assert.Equal(erased, Cells());
+            Assert.Equal(erased, ToggleTests.Cells());
             Game.Run($"click {Game.N<TextField>()}", "key ctrl+k");
-            Assert.Equal(erased, Cells());
+            Assert.Equal(erased, ToggleTests.Cells());
             Game.Run("click \"STRUCTURES & PARTS\"", "key ctrl+k");
             h.Run("click \"BACK TO MAP\"");
-            Assert.Equal(erased, Cells());
+            Assert.Equal(erased, ToggleTests.Cells());
 
             h.Run("key ctrl+k");
-            Assert.Equal(full, Cells());
+            Assert.Equal(full, ToggleTests.Cells());
             h.Run("key ctrl+shift+k"); // Ctrl+Shift + the undo key redoes
-            Assert.Equal(erased, Cells());
+            Assert.Equal(erased, ToggleTests.Cells());
         }
 
         [Theory]
