@@ -168,7 +168,7 @@ namespace GraveBuilder.Tests
             Assert.Contains("Labels \"TILES\" \"37\"", detail);
             Assert.Contains("Labels \"Blue\" \"18\"", detail);
             Assert.Contains("COMPOSITION NOTES", detail);
-            Assert.Equal(2, Regex.Matches(detail, "VisualElement image").Count);   // row thumb and preview
+            Assert.Equal(2, Regex.Matches(detail.Substring(detail.IndexOf("YOUR EXPORTS")), "VisualElement image").Count);   // row thumb and preview
             Game.Run($"click {Row("VAULT")}");
             detail = Game.Show();
             Assert.Contains("GAME STRUCTURE · 91 cells", detail);

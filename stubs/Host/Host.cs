@@ -325,6 +325,7 @@ namespace GameHost
             if (captured == null && !ve.enabledInHierarchy) throw new HostError("that element is disabled");
             Hover(ve, pos);
             if (typeof(T) == typeof(PointerDownEvent)) _pressedButtons |= 1 << button;
+            if (typeof(T) == typeof(PointerDownEvent) && captured == null && ve.focusable) ve.Focus(); // a press focuses what it hits, so keys go there
             if (typeof(T) == typeof(PointerUpEvent)) _pressedButtons &= ~(1 << button);
             var evt = new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos, modifiers = Mods() };
             // A captured pointer's events go to the capturing element alone (no trickle-down or bubble).
