@@ -109,11 +109,5 @@ namespace GraveBuilder
             try { File.WriteAllText(FilePath, JsonConvert.SerializeObject(saved, Formatting.Indented)); }
             catch (Exception e) { Plugin.Log?.LogWarning($"MapBuilder: couldn't save {FilePath}: {e.Message}"); }
         }
-
-        /// Drops the loaded bindings so the next use reads the file again (as a restart does).
-        internal static void Reload()
-        {
-            _keys = null;
-        }
     }
 }

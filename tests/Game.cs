@@ -50,7 +50,7 @@ namespace GraveBuilder.Tests
                 File.Delete(Path.Combine(PluginDir, f));
             foreach (var d in new[] { Path.Combine(PluginDir, "content"), Path.Combine(PluginDir, "parts") })
                 if (Directory.Exists(d)) Directory.Delete(d, true);
-            ShortcutBindings.Reload();
+            Game.ReloadBindings();
             GraveFramework.Plugin.ReloadAll();
             Log.Clear();
             return h;
@@ -77,5 +77,8 @@ namespace GraveBuilder.Tests
         public static int Button(string text) => N<Button>(b => b.text == text);
 
         public static string Show(string word = null) => Host.Show(word);
+
+        /// Drops the loaded shortcut bindings, so the next use reads shortcuts.json again (as a restart does).
+        public static void ReloadBindings() => HarmonyLib.Traverse.Create(typeof(ShortcutBindings)).Field("_keys").SetValue(null);
     }
 }

@@ -125,18 +125,18 @@ namespace GraveBuilder.Tests
             Assert.Equal(KeyCode.None, ShortcutBindings.Get("paste"));
             Assert.Equal("copy", ShortcutBindings.BoundTo(KeyCode.V));
             Assert.Null(ShortcutBindings.ComboText("paste"));
-            ShortcutBindings.Reload(); // as a restart
+            Game.ReloadBindings(); // as a restart
             Assert.Equal(KeyCode.V, ShortcutBindings.Get("copy"));
             Assert.Equal(KeyCode.None, ShortcutBindings.Get("paste"));
 
             File.WriteAllText(file, "{\"undo\":\"K\",\"redo\":\"NoSuchKey\"}");
-            ShortcutBindings.Reload();
+            Game.ReloadBindings();
             Assert.Equal(KeyCode.K, ShortcutBindings.Get("undo"));
             Assert.Equal(KeyCode.Y, ShortcutBindings.Get("redo"));
             Assert.Equal(KeyCode.V, ShortcutBindings.Get("paste"));
 
             File.WriteAllText(file, "{ not json");
-            ShortcutBindings.Reload();
+            Game.ReloadBindings();
             Assert.Equal(ShortcutBindings.Actions.Select(a => a.Default), ShortcutBindings.Actions.Select(a => ShortcutBindings.Get(a.Id)));
             Assert.Contains(Game.Log, l => l.Contains("couldn't read") && l.Contains("using the default shortcuts"));
         }
