@@ -80,10 +80,8 @@ namespace GraveFramework
             }
             var bands = (o["bands"] as JArray)?.OfType<JObject>().Select(b => new BandDef
             {
-                layer = (int?)b["layer"] ?? 1, outerFrac = (float?)b["outer_frac"] ?? 1f, hpSealed = (int?)b["hp_sealed"] ?? 75,
                 special1 = (int?)b["special_1"] ?? 0, special2 = (int?)b["special_2"] ?? 0, special3 = (int?)b["special_3"] ?? 0, meta1 = (int?)b["meta_1"] ?? 0,
                 explosive = (int?)b["explosive"] ?? 0, lightning = (int?)b["lightning"] ?? 0, voidTiles = (int?)b["void"] ?? 0, swarm = (int?)b["swarm"] ?? 0,
-                unsealedLook = (int?)b["unsealed_look"] ?? 0,
             }).ToArray();
             return new StructureDef
             {

@@ -85,12 +85,8 @@ namespace GraveyardOrbit
 
     public class BandDef
     {
-        public int layer = 1;
-        public float outerFrac = 1f;
-        public int hpSealed = 75;
         public int special1, special2, special3, meta1;
         public int explosive, lightning, voidTiles, swarm;
-        public int unsealedLook;
     }
 
     public class StructureDef : ScriptableObject
@@ -117,12 +113,12 @@ namespace GraveyardOrbit
 
         private StructureCatalog()
         {
-            var ring = Make("ring_small", "Small Ring", 4, r => r >= 2 ? 1 + r % 3 : 0, null, new BandDef { layer = 1 });
-            var bloom = Make("bloom", "Bloom", 3, r => 1 + r, null, new BandDef { layer = 2 }, new BandDef { layer = 3, explosive = 2, special1 = 1 });
+            var ring = Make("ring_small", "Small Ring", 4, r => r >= 2 ? 1 + r % 3 : 0, null, new BandDef());
+            var bloom = Make("bloom", "Bloom", 3, r => 1 + r, null, new BandDef(), new BandDef { explosive = 2, special1 = 1 });
             var vault = Make("vault", "Vault", 5, r => r == 5 ? 5 : r >= 3 ? 4 : 2, "special_2",
-                new BandDef { layer = 5 }, new BandDef { layer = 4, swarm = 3, lightning = 1 }, new BandDef { layer = 2, special2 = 4, meta1 = 1 });
+                new BandDef(), new BandDef { swarm = 3, lightning = 1 }, new BandDef { special2 = 4, meta1 = 1 });
             vault.sealedLayers = true;
-            var drift = Make("drift", "Drift", 2, r => 3, "explosive", new BandDef { layer = 3, voidTiles = 1 });
+            var drift = Make("drift", "Drift", 2, r => 3, "explosive", new BandDef { voidTiles = 1 });
             campaign = new[] { bloom, vault };
             chapters = null;
             oneShipChapters = new StructureDef[] { null, drift };

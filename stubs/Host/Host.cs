@@ -278,7 +278,7 @@ namespace GameHost
             var top = Panel.Topmost().FirstOrDefault();
             if (top == null) return;
             var target = top.focusController.focusedElement as CallbackEventHandler ?? top.visualTree;
-            target.SendEvent(new KeyDownEvent { keyCode = key, modifiers = mods, character = name.Length == 1 ? name[0] : '\0' });
+            target.SendEvent(new KeyDownEvent { keyCode = key, modifiers = mods });
         }
 
         // ---- mouse --------------------------------------------------------------------------
@@ -327,13 +327,11 @@ namespace GameHost
             if (typeof(T) == typeof(PointerDownEvent)) _pressedButtons |= 1 << button;
             if (typeof(T) == typeof(PointerDownEvent) && captured == null && ve.focusable) ve.Focus(); // a press focuses what it hits, so keys go there
             if (typeof(T) == typeof(PointerUpEvent)) _pressedButtons &= ~(1 << button);
-            var evt = new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos, modifiers = Mods() };
+            var evt = new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos };
             // A captured pointer's events go to the capturing element alone (no trickle-down or bubble).
             if (captured != null) { evt.target = captured; captured.HandleEvent(evt); }
             else target.SendEvent(evt);
         }
-
-        private EventModifiers Mods() => EventModifiers.None;
 
         private void Click(VisualElement ve, int count)
         {
@@ -354,7 +352,7 @@ namespace GameHost
         private void Wheel(VisualElement ve, Vector2 pos, float delta)
         {
             Hover(ve, pos);
-            ve.SendEvent(new WheelEvent { delta = new Vector3(0f, delta, 0f), mousePosition = pos, localMousePosition = pos });
+            ve.SendEvent(new WheelEvent { delta = new Vector3(0f, delta, 0f), mousePosition = pos });
         }
 
         // ---- fields -------------------------------------------------------------------------

@@ -35,9 +35,8 @@ namespace UnityEngine
             _pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         /// Bilinear sample at normalized (u, v), v = 0 at the bottom row, clamped at the edges.
         public Color GetPixelBilinear(float u, float v)
@@ -100,11 +99,8 @@ namespace UnityEngine.TextCore.Text
     public class FontAsset : ScriptableObject { }
 }
 
+// src names this namespace in a using and nothing in it; a type keeps the namespace in being.
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name; }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene { name = "Main" };
-    }
+    public struct Scene { }
 }

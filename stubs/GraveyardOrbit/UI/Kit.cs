@@ -68,7 +68,7 @@ namespace GraveyardOrbit.UI
         public static void Callout(VisualElement host, string message, Tone tone) =>
             host.Add(Text(message, Face.Body, 16f, tone == Tone.Error ? Crimson : Ink, 0f, true));
 
-        public static Button Primary(string text, Action onClick, bool enabled, float size, bool pulse, Color family, float padX = 20f)
+        public static Button Primary(string text, Action onClick, bool enabled, float size, bool pulse, Color family, float padX)
         {
             var b = new Button(onClick) { text = text };
             b.style.fontSize = size;

@@ -8,12 +8,10 @@ namespace UnityEngine.UIElements
     {
         private string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
-        public bool enableRichText { get; set; } = true;
     }
 
     public class Label : TextElement
     {
-        public Label() { }
         public Label(string text) { this.text = text; }
     }
 
@@ -30,11 +28,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 
     public static class INotifyValueChangedExtensions
     {
@@ -49,7 +43,6 @@ namespace UnityEngine.UIElements
     public abstract class BaseField<T> : VisualElement, INotifyValueChanged<T>
     {
         private T _value;
-        public string label { get; set; }
         public virtual T value
         {
             get => _value;
@@ -57,9 +50,8 @@ namespace UnityEngine.UIElements
             {
                 T clamped = Coerce(value);
                 if (Equals(clamped, _value)) return;
-                T old = _value;
                 SetValueWithoutNotify(clamped);
-                SendEvent(ChangeEvent<T>.GetPooled(old, _value));
+                SendEvent(new ChangeEvent<T> { newValue = _value });
             }
         }
         public virtual void SetValueWithoutNotify(T newValue) { _value = Coerce(newValue); }
@@ -78,10 +70,8 @@ namespace UnityEngine.UIElements
         public static readonly string inputUssClassName = "unity-text-field__input";
         private readonly TextElement _shown = new TextElement();
 
-        public TextField() : this(null) { }
-        public TextField(string label)
+        public TextField()
         {
-            this.label = label;
             focusable = true;
             AddToClassList(ussClassName);
             var input = new VisualElement { name = "unity-text-input" };
@@ -91,11 +81,6 @@ namespace UnityEngine.UIElements
             SetValueWithoutNotify("");
         }
 
-        public string text { get => value; set => this.value = value; }
-        public bool isDelayed { get; set; }
-        public int maxLength { get; set; } = -1;
-        public bool isReadOnly { get; set; }
-        public bool multiline { get; set; }
         public ITextSelection textSelection => this;
         public Color cursorColor { get; set; }
         public Color selectionColor { get; set; }
@@ -105,7 +90,7 @@ namespace UnityEngine.UIElements
             base.SetValueWithoutNotify(newValue ?? "");
             _shown.text = value;
         }
-        protected override string Coerce(string v) => maxLength >= 0 && v != null && v.Length > maxLength ? v.Substring(0, maxLength) : v ?? "";
+        protected override string Coerce(string v) => v ?? "";
     }
 
     public enum SliderDirection { Horizontal, Vertical }
@@ -117,12 +102,10 @@ namespace UnityEngine.UIElements
         public static readonly string trackerUssClassName = ussClassName + "__tracker";
         public static readonly string draggerUssClassName = ussClassName + "__dragger";
 
-        protected BaseSlider(TValueType start, TValueType end, SliderDirection direction, float pageSize)
+        protected BaseSlider(TValueType start, TValueType end)
         {
             lowValue = start;
             highValue = end;
-            this.direction = direction;
-            this.pageSize = pageSize;
             AddToClassList(ussClassName);
             var input = new VisualElement { name = "unity-drag-container" };
             input.AddToClassList(dragContainerUssClassName);
@@ -138,9 +121,6 @@ namespace UnityEngine.UIElements
 
         public TValueType lowValue { get; set; }
         public TValueType highValue { get; set; }
-        public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
-        public bool showInputField { get; set; }
 
         protected override TValueType Coerce(TValueType v)
         {
@@ -152,45 +132,31 @@ namespace UnityEngine.UIElements
 
     public class SliderInt : BaseSlider<int>
     {
-        public SliderInt() : this(0, 10) { }
-        public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f) : base(start, end, direction, pageSize) { }
+        public SliderInt(int start, int end, SliderDirection direction, float pageSize) : base(start, end) { }
     }
 
     public class Slider : BaseSlider<float>
     {
-        public Slider() : this(0f, 10f) { }
-        public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f) : base(start, end, direction, pageSize) { }
+        public Slider(float start, float end) : base(start, end) { }
     }
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
 
-    public class Scroller : VisualElement
-    {
-        public Slider slider { get; } = new Slider(0f, 100f, SliderDirection.Vertical);
-        public Scroller() { HierarchyAdd(slider); }
-    }
+    public class Scroller : VisualElement { }
 
     public class ScrollView : VisualElement
     {
         private readonly VisualElement _content;
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode mode)
         {
-            this.mode = mode;
             contentViewport = new VisualElement { name = "unity-content-viewport" };
             _content = new VisualElement { name = "unity-content-container" };
             contentViewport.Add(_content);
             HierarchyAdd(contentViewport);
             HierarchyAdd(verticalScroller);
         }
-        public ScrollViewMode mode { get; set; }
         public VisualElement contentViewport { get; }
         public Scroller verticalScroller { get; } = new Scroller { name = "unity-vertical-scroller" };
-        public Vector2 scrollOffset { get; set; }
-        public float mouseWheelScrollSize { get; set; } = 18f;
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public override VisualElement contentContainer => _content;
     }
 }

@@ -14,22 +14,14 @@ namespace UnityEngine.UIElements
     public abstract class EventBase : IDisposable
     {
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
         public virtual bool bubbles => true;
         public virtual bool tricklesDown => true;
         public void StopPropagation() { isPropagationStopped = true; }
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() { }
         public void Dispose() { }
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
@@ -38,13 +30,7 @@ namespace UnityEngine.UIElements
         public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
         public int clickCount { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool actionKey => ctrlKey;
     }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
@@ -54,50 +40,30 @@ namespace UnityEngine.UIElements
     public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public override bool bubbles => false; public override bool tricklesDown => false; }
     public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public override bool bubbles => false; public override bool tricklesDown => false; }
 
-    public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
-    {
-        public int pointerId { get; set; }
-        public override bool bubbles => false;
-    }
+    public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent> { public override bool bubbles => false; }
 
     public sealed class WheelEvent : EventBase<WheelEvent>
     {
         public Vector3 delta { get; set; }
         public Vector2 mousePosition { get; set; }
-        public Vector2 localMousePosition { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
     }
 
     public sealed class KeyDownEvent : EventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool actionKey => ctrlKey;
     }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; set; }
         public T newValue { get; set; }
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
     }
 
-    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { public Focusable relatedTarget { get; set; } }
-    public sealed class FocusInEvent : EventBase<FocusInEvent> { public Focusable relatedTarget { get; set; } }
+    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { }
 
-    public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
-    {
-        public Rect oldRect { get; set; }
-        public Rect newRect { get; set; }
-        public override bool bubbles => false;
-        public override bool tricklesDown => false;
-    }
+    public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent> { public override bool bubbles => false; public override bool tricklesDown => false; }
 
     public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent> { public override bool bubbles => false; public override bool tricklesDown => false; }
     public sealed class AttachToPanelEvent : EventBase<AttachToPanelEvent> { public override bool bubbles => false; public override bool tricklesDown => false; }
@@ -105,9 +71,6 @@ namespace UnityEngine.UIElements
     public interface IEventHandler
     {
         void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract class CallbackEventHandler : IEventHandler
@@ -122,24 +85,19 @@ namespace UnityEngine.UIElements
             _callbacks.Add(new Entry { Type = typeof(TEventType), Callback = callback, Trickle = useTrickleDown == TrickleDown.TrickleDown });
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
+        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown) where TEventType : EventBase<TEventType>, new()
         {
             _callbacks.RemoveAll(e => e.Type == typeof(TEventType) && e.Callback.Equals(callback) && e.Trickle == (useTrickleDown == TrickleDown.TrickleDown));
         }
 
         /// Whether a callback for this event type (or a base of it) is registered here.
         public bool HasCallback(Type eventType) => _callbacks.Exists(e => e.Type.IsAssignableFrom(eventType));
-        public bool HasTrickleDownHandlers() => _callbacks.Exists(e => e.Trickle);
-        public bool HasBubbleUpHandlers() => _callbacks.Exists(e => !e.Trickle);
 
         /// Runs this handler's callbacks for the event in the given phase; exceptions are logged and swallowed.
         internal void Invoke(EventBase evt, PropagationPhase phase)
         {
-            evt.currentTarget = this;
-            evt.propagationPhase = phase;
             foreach (var e in _callbacks.ToArray())
             {
-                if (evt.isImmediatePropagationStopped) break;
                 if (!e.Type.IsInstanceOfType(evt)) continue;
                 if (phase == PropagationPhase.TrickleDown && !e.Trickle) continue;
                 if (phase == PropagationPhase.BubbleUp && e.Trickle) continue;
@@ -166,15 +124,12 @@ namespace UnityEngine.UIElements
             if (!e.isPropagationStopped) Invoke(e, PropagationPhase.AtTarget);
             if (e.bubbles)
                 for (int i = 0; i < path.Count && !e.isPropagationStopped; i++) path[i].Invoke(e, PropagationPhase.BubbleUp);
-            e.currentTarget = null;
-            e.propagationPhase = PropagationPhase.None;
         }
     }
 
     public abstract class Focusable : CallbackEventHandler
     {
-        public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
+        public bool focusable { get; set; }
         public virtual FocusController focusController => (this as VisualElement)?.panel?.focusController;
         public virtual void Focus() => focusController?.SetFocus(this);
         public void Blur() { if (focusController?.focusedElement == this) focusController.SetFocus(null); }
@@ -189,8 +144,7 @@ namespace UnityEngine.UIElements
             if (f == focusedElement) return;
             var old = focusedElement;
             focusedElement = f;
-            old?.SendEvent(new FocusOutEvent { relatedTarget = f });
-            f?.SendEvent(new FocusInEvent { relatedTarget = old });
+            old?.SendEvent(new FocusOutEvent());
         }
     }
 
@@ -206,21 +160,21 @@ namespace UnityEngine.UIElements
             var old = GetCapturingElement(pointerId);
             if (old == handler) return;
             Captures[pointerId] = handler;
-            old?.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
+            old?.SendEvent(new PointerCaptureOutEvent());
         }
 
         public static void ReleasePointer(this IEventHandler handler, int pointerId)
         {
             if (GetCapturingElement(pointerId) != handler) return;
             Captures.Remove(pointerId);
-            handler.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
+            handler.SendEvent(new PointerCaptureOutEvent());
         }
 
         /// Drops every capture held by an element no longer on a panel.
         internal static void ReleaseDetached(VisualElement ve)
         {
             foreach (var kv in new List<KeyValuePair<int, IEventHandler>>(Captures))
-                if (kv.Value is VisualElement v && (v == ve || ve.Contains(v))) { Captures.Remove(kv.Key); v.SendEvent(new PointerCaptureOutEvent { pointerId = kv.Key }); }
+                if (kv.Value is VisualElement v && (v == ve || ve.Contains(v))) { Captures.Remove(kv.Key); v.SendEvent(new PointerCaptureOutEvent()); }
         }
     }
 }

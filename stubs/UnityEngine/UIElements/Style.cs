@@ -27,16 +27,6 @@ namespace UnityEngine.UIElements
         public LengthUnit unit;
         public Length(float value, LengthUnit unit = LengthUnit.Pixel) { this.value = value; this.unit = unit; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new Length(value);
-        public override string ToString() => unit == LengthUnit.Percent ? value + "%" : value + "px";
-    }
-
-    public struct StyleValue<T>
-    {
-        public T value;
-        public StyleKeyword keyword;
-        public StyleValue(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleValue(StyleKeyword k) { value = default; keyword = k; }
     }
 
     public struct StyleLength
@@ -51,29 +41,23 @@ namespace UnityEngine.UIElements
 
     public struct StyleFloat
     {
-        public float value; public StyleKeyword keyword;
-        public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFloat(StyleKeyword k) { value = 0f; keyword = k; }
+        public float value;
+        public StyleFloat(float v) { value = v; }
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
     }
 
     public struct StyleColor
     {
-        public Color value; public StyleKeyword keyword;
-        public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleColor(StyleKeyword k) { value = default; keyword = k; }
+        public Color value;
+        public StyleColor(Color v) { value = v; }
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
-        public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
     }
 
     public struct StyleEnum<T> where T : struct
     {
         public T value; public StyleKeyword keyword;
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
     }
 
     public struct Background
@@ -84,12 +68,8 @@ namespace UnityEngine.UIElements
 
     public struct StyleBackground
     {
-        public Background value; public StyleKeyword keyword;
-        public StyleBackground(Texture2D t) { value = Background.FromTexture2D(t); keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackground(Texture2D t) => new StyleBackground(t);
-        public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
+        public Background value;
+        public StyleBackground(Texture2D t) { value = Background.FromTexture2D(t); }
     }
 
     public struct BackgroundSize { public BackgroundSizeType sizeType; public BackgroundSize(BackgroundSizeType t) { sizeType = t; } }
@@ -104,7 +84,6 @@ namespace UnityEngine.UIElements
     {
         public FontDefinition value;
         public StyleFontDefinition(FontAsset f) { value = FontDefinition.FromSDFFont(f); }
-        public StyleFontDefinition(FontDefinition f) { value = f; }
     }
 
     /// An element's inline style: every value is stored as given.
@@ -118,20 +97,19 @@ namespace UnityEngine.UIElements
         public StyleLength fontSize, letterSpacing;
         public StyleFloat flexGrow, flexShrink, opacity;
         public StyleFloat borderTopWidth, borderBottomWidth, borderLeftWidth, borderRightWidth;
-        public StyleColor color, backgroundColor, unityBackgroundImageTintColor;
+        public StyleColor color, backgroundColor;
         public StyleColor borderTopColor, borderBottomColor, borderLeftColor, borderRightColor;
         public StyleEnum<DisplayStyle> display;
         public StyleEnum<Visibility> visibility;
         public StyleEnum<Position> position;
         public StyleEnum<FlexDirection> flexDirection;
         public StyleEnum<Wrap> flexWrap;
-        public StyleEnum<Align> alignItems, alignSelf, alignContent;
+        public StyleEnum<Align> alignItems, alignSelf;
         public StyleEnum<Justify> justifyContent;
         public StyleEnum<Overflow> overflow;
         public StyleEnum<WhiteSpace> whiteSpace;
         public StyleEnum<TextOverflow> textOverflow;
         public StyleEnum<TextAnchor> unityTextAlign;
-        public StyleEnum<FontStyle> unityFontStyleAndWeight;
         public StyleBackground backgroundImage;
         public StyleBackgroundSize backgroundSize;
         public StyleBackgroundRepeat backgroundRepeat;
@@ -143,5 +121,4 @@ namespace UnityEngine.UIElements
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 }

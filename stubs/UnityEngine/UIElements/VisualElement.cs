@@ -23,8 +23,6 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public IStyle style { get; } = new IStyle();
         public PickingMode pickingMode { get; set; }
-        public string tooltip { get; set; }
-        public object userData { get; set; }
         public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (hierarchyParent == null || hierarchyParent.enabledInHierarchy);
         public void SetEnabled(bool value) { enabledSelf = value; }
@@ -40,17 +38,10 @@ namespace UnityEngine.UIElements
         public Rect layout => Screen;
         public Rect contentRect => new Rect(0, 0, Screen.width, Screen.height);
         public Rect worldBound => Screen;
-        public Rect localBound => Screen;
 
         // Hierarchy: Add and friends go to the content container, as Unity does for ScrollView.
         public void Add(VisualElement child) => contentContainer.HierarchyInsert(contentContainer._children.Count, child);
         public void Insert(int index, VisualElement child) => contentContainer.HierarchyInsert(index, child);
-        public void Remove(VisualElement child)
-        {
-            if (child?.hierarchyParent != contentContainer) throw new ArgumentException("This VisualElement is not my child");
-            child.RemoveFromHierarchy();
-        }
-        public void RemoveAt(int index) => contentContainer._children[index].RemoveFromHierarchy();
         public void Clear() { foreach (var c in contentContainer._children.ToArray()) c.RemoveFromHierarchy(); }
         public int IndexOf(VisualElement child) => contentContainer._children.IndexOf(child);
         public int childCount => contentContainer._children.Count;
@@ -58,7 +49,6 @@ namespace UnityEngine.UIElements
         public IEnumerable<VisualElement> Children() => contentContainer._children.ToArray();
         /// Every child in the hierarchy, a ScrollView's inner parts included (the host's listing).
         public IEnumerable<VisualElement> HierarchyChildrenForHost() => _children.ToArray();
-        public VisualElement ElementAt(int index) => this[index];
 
         /// True for the element itself or any of its descendants.
         public bool Contains(VisualElement child)
@@ -94,13 +84,6 @@ namespace UnityEngine.UIElements
             hierarchyParent._children.Add(this);
         }
 
-        public void SendToBack()
-        {
-            if (hierarchyParent == null) return;
-            hierarchyParent._children.Remove(this);
-            hierarchyParent._children.Insert(0, this);
-        }
-
         internal void Attach(Panel p)
         {
             attachedPanel = p;
@@ -123,20 +106,12 @@ namespace UnityEngine.UIElements
         // Classes
         public void AddToClassList(string c) { if (!_classes.Contains(c)) _classes.Add(c); }
         public void RemoveFromClassList(string c) => _classes.Remove(c);
-        public bool ClassListContains(string c) => _classes.Contains(c);
         public void EnableInClassList(string c, bool enable) { if (enable) AddToClassList(c); else RemoveFromClassList(c); }
-        public void ClearClassList() => _classes.Clear();
         public IEnumerable<string> GetClasses() => _classes.ToArray();
 
         // Coordinates: no layout, so every change of space is the identity.
         public Vector2 WorldToLocal(Vector2 p) => p;
-        public Vector2 LocalToWorld(Vector2 p) => p;
-        public Rect WorldToLocal(Rect r) => r;
-        public Rect LocalToWorld(Rect r) => r;
-        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 p) => p;
         public Rect ChangeCoordinatesTo(VisualElement dest, Rect r) => r;
-
-        public override bool focusable { get; set; }
 
         // Queries
         internal IEnumerable<VisualElement> SelfAndDescendants()
@@ -153,10 +128,9 @@ namespace UnityEngine.UIElements
     {
         public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
             e.SelfAndDescendants().OfType<T>().FirstOrDefault(v => v.Matches(name, className));
-        public static VisualElement Q(this VisualElement e, string name = null, string className = null) => e.Q<VisualElement>(name, className);
-        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
-            new UQueryBuilder<T>(e.SelfAndDescendants().OfType<T>().Where(v => v.Matches(name, className)).ToList());
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className);
+        public static VisualElement Q(this VisualElement e, string name, string className = null) => e.Q<VisualElement>(name, className);
+        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null) where T : VisualElement =>
+            new UQueryBuilder<T>(e.SelfAndDescendants().OfType<T>().Where(v => v.Matches(name, null)).ToList());
     }
 
     public struct UQueryBuilder<T> where T : VisualElement
@@ -164,8 +138,6 @@ namespace UnityEngine.UIElements
         private readonly List<T> _found;
         internal UQueryBuilder(List<T> found) { _found = found; }
         public List<T> ToList() => new List<T>(_found);
-        public void ForEach(Action<T> a) { foreach (var t in _found) a(t); }
-        public T First() => _found.FirstOrDefault();
     }
 
     // ---- Panels and documents -------------------------------------------------------------
@@ -211,7 +183,7 @@ namespace UnityEngine.UIElements
                 var pending = p.pendingGeometry.ToArray();
                 p.pendingGeometry.Clear();
                 foreach (var ve in pending)
-                    if (ve.attachedPanel == p) ve.SendEvent(new GeometryChangedEvent { oldRect = default, newRect = VisualElement.Screen });
+                    if (ve.attachedPanel == p) ve.SendEvent(new GeometryChangedEvent());
             }
             foreach (var p in Open.ToArray())
                 foreach (var ve in p.visualTree.SelfAndDescendants().ToArray())
@@ -219,7 +191,7 @@ namespace UnityEngine.UIElements
                     {
                         ve.dirtyRepaint = false;
                         if (ve.generateVisualContent == null) continue;
-                        var ctx = new MeshGenerationContext(ve);
+                        var ctx = new MeshGenerationContext();
                         try { ve.generateVisualContent(ctx); }
                         catch (Exception e) { Debug.LogException(e); }
                         ve.lastVertexCount = ctx.vertexCount;
@@ -238,7 +210,6 @@ namespace UnityEngine.UIElements
         private PanelSettings _settings;
         private Panel _panel;
         public VisualElement rootVisualElement { get; private set; }
-        public float sortingOrder { get; set; }
 
         public PanelSettings panelSettings
         {
@@ -267,12 +238,7 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
-        void Pause();
-        void Resume();
     }
 
     internal sealed class Scheduler : IVisualElementScheduler
@@ -312,9 +278,6 @@ namespace UnityEngine.UIElements
             public VisualElement element { get; set; }
             public bool isActive { get; set; }
             public IVisualElementScheduledItem Every(long intervalMs) { Interval = intervalMs; return this; }
-            public IVisualElementScheduledItem StartingIn(long delayMs) { Due = _now + delayMs / 1000f; return this; }
-            public void Pause() { isActive = false; }
-            public void Resume() { if (!Items.Contains(this)) Items.Add(this); isActive = true; }
         }
     }
 
@@ -334,8 +297,6 @@ namespace UnityEngine.UIElements
         private readonly ushort[] _indices;
         private int _v, _i;
         internal MeshWriteData(int v, int i) { _vertices = new Vertex[v]; _indices = new ushort[i]; }
-        public int vertexCount => _vertices.Length;
-        public int indexCount => _indices.Length;
         public Rect uvRegion => new Rect(0, 0, 1, 1);
 
         public void SetNextVertex(Vertex vertex)
@@ -353,8 +314,6 @@ namespace UnityEngine.UIElements
 
     public enum ArcDirection { Clockwise, CounterClockwise }
     public enum FillRule { NonZero, OddEven }
-    public enum LineJoin { Miter, Bevel, Round }
-    public enum LineCap { Butt, Round }
 
     public struct Angle
     {
@@ -368,25 +327,19 @@ namespace UnityEngine.UIElements
     {
         public readonly List<string> Path = new List<string>();
         public Color fillColor { get; set; } = Color.white;
-        public Color strokeColor { get; set; } = Color.black;
-        public float lineWidth { get; set; } = 1f;
-        public LineJoin lineJoin { get; set; }
-        public LineCap lineCap { get; set; }
         public void BeginPath() => Path.Clear();
         public void MoveTo(Vector2 p) => Path.Add("M " + p);
         public void LineTo(Vector2 p) => Path.Add("L " + p);
-        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) => Path.Add($"A {center} {radius} {startAngle.degrees} {endAngle.degrees} {direction}");
+        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction) => Path.Add($"A {center} {radius} {startAngle.degrees} {endAngle.degrees} {direction}");
         public void ClosePath() => Path.Add("Z");
-        public void Fill(FillRule fillRule = FillRule.NonZero) { }
-        public void Stroke() { }
+        public void Fill(FillRule fillRule) { }
     }
 
     public sealed class MeshGenerationContext
     {
         internal int vertexCount, indexCount;
         private Painter2D _painter;
-        public VisualElement visualElement { get; }
-        internal MeshGenerationContext(VisualElement ve) { visualElement = ve; }
+        internal MeshGenerationContext() { }
         public Painter2D painter2D => _painter ??= new Painter2D();
 
         public MeshWriteData Allocate(int vertexCount, int indexCount, Texture texture = null)
