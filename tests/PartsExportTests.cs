@@ -152,7 +152,7 @@ namespace GraveBuilder.Tests
             Game.Run("click \"STRUCTURES\"");
             string list = Game.Show();
             Assert.InRange(list.IndexOf("Label \"MY RING\""), list.IndexOf("YOUR EXPORTS"), list.IndexOf("GAME STRUCTURES"));
-            Game.Run("click \"CONTRACTS\"");
+            Game.Run("click CLOSE", "click \"CONTRACTS\"");
             Assert.Contains("Button \"MY RING\"", Game.Show());
         }
 

@@ -323,14 +323,31 @@ namespace GameHost
             var captured = PointerCaptureHelper.GetCapturingElement(0) as VisualElement;
             var target = captured ?? ve;
             if (captured == null && !ve.enabledInHierarchy) throw new HostError("that element is disabled");
+            Uncovered(ve);
             Hover(ve, pos);
             if (typeof(T) == typeof(PointerDownEvent)) _pressedButtons |= 1 << button;
-            if (typeof(T) == typeof(PointerDownEvent) && captured == null && ve.focusable) ve.Focus(); // a press focuses what it hits, so keys go there
+            if (typeof(T) == typeof(PointerDownEvent) && captured == null) Focus(ve); // a press focuses what it hits, so keys go there
             if (typeof(T) == typeof(PointerUpEvent)) _pressedButtons &= ~(1 << button);
             var evt = new T { pointerId = 0, button = button, pressedButtons = _pressedButtons, position = pos, localPosition = pos };
             // A captured pointer's events go to the capturing element alone (no trickle-down or bubble).
             if (captured != null) { evt.target = captured; captured.HandleEvent(evt); }
             else target.SendEvent(evt);
+        }
+
+        /// A press focuses the element it hits, or its nearest focusable ancestor; elsewhere it takes focus away.
+        private static void Focus(VisualElement ve)
+        {
+            for (var f = ve; f != null; f = f.parent)
+                if (f.focusable) { f.Focus(); return; }
+            ve.panel?.focusController.focusedElement?.Blur();
+        }
+
+        /// Every document covers the whole screen, so only the topmost one takes the pointer.
+        private static void Uncovered(VisualElement ve)
+        {
+            var top = Panel.Topmost().FirstOrDefault();
+            if (top != null && ve.panel != top)
+                throw new HostError($"that element is covered by the {(top.document ? top.document.gameObject.name : "top")} document");
         }
 
         private void Click(VisualElement ve, int count)
@@ -351,6 +368,7 @@ namespace GameHost
 
         private void Wheel(VisualElement ve, Vector2 pos, float delta)
         {
+            Uncovered(ve);
             Hover(ve, pos);
             ve.SendEvent(new WheelEvent { delta = new Vector3(0f, delta, 0f), mousePosition = pos });
         }
