@@ -191,12 +191,11 @@ namespace GameHost
 
         private void List(VisualElement ve, int depth, string word, StringBuilder sb)
         {
-            if ((ve.style.display.value == DisplayStyle.None && ve.style.display.keyword == StyleKeyword.Undefined) || ve is Scroller) return;
-            if (ve.style.visibility.value == Visibility.Hidden && ve.style.visibility.keyword == StyleKeyword.Undefined) return;
+            if (Hidden(ve) || ve is Scroller) return;
             string desc = Describe(ve);
             bool input = TakesInput(ve);
             // A row of plain labels (a stat and its value) reads as one line.
-            var kids = ve.HierarchyChildrenForHost().Where(c => !(c.style.display.value == DisplayStyle.None && c.style.display.keyword == StyleKeyword.Undefined)).ToList();
+            var kids = ve.HierarchyChildrenForHost().Where(c => !Hidden(c)).ToList();
             if (desc == null && !input && kids.Count >= 2 && kids.All(c => c.GetType() == typeof(Label) && c.childCount == 0 && !TakesInput(c)))
             {
                 string row = new string(' ', depth * 2) + "Labels " + string.Join(" ", kids.Select(c => "\"" + ((Label)c).text + "\""));
@@ -210,9 +209,13 @@ namespace GameHost
                 if (word == null || line.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0) sb.Append(line).Append('\n');
                 depth++;
             }
-            if (ve is TextField || ve is BaseSlider<int> || ve is BaseSlider<float> || ve is Scroller) return;
+            if (ve is TextField || ve is BaseSlider<int> || ve is BaseSlider<float>) return;
             foreach (var c in ve.HierarchyChildrenForHost()) List(c, depth, word, sb);
         }
+
+        /// display: none, or visibility: hidden (space kept, nothing seen).
+        private static bool Hidden(VisualElement ve) =>
+            ve.style.display.value == DisplayStyle.None || ve.style.visibility.value == Visibility.Hidden;
 
         private static string Kind(VisualElement ve) => ve.GetType().Name + (string.IsNullOrEmpty(ve.name) ? "" : " #" + ve.name);
 

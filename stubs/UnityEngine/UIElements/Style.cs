@@ -55,8 +55,8 @@ namespace UnityEngine.UIElements
 
     public struct StyleEnum<T> where T : struct
     {
-        public T value; public StyleKeyword keyword;
-        public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
+        public T value;
+        public StyleEnum(T v) { value = v; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
     }
 
