@@ -78,6 +78,22 @@ namespace GraveBuilder.Tests
 
         public static string Show(string word = null) => Host.Show(word);
 
+        /// The builder's map.
+        public static GraveyardOrbit.SandboxMap Map => HarmonyLib.Traverse.Create(typeof(MapBuilderScreen)).Field("_map").GetValue<GraveyardOrbit.SandboxMap>();
+
+        /// A stat readout's number, e.g. Stat("CELLS").
+        public static int Stat(string name) =>
+            int.Parse(System.Text.RegularExpressions.Regex.Match(Show(name), "Labels \"" + name + "\" \"(\\d+)\"").Groups[1].Value);
+
+        /// The screen point of a cell, from the open builder's canvas's own layout (the host has no layout).
+        public static string At(int q, int r)
+        {
+            var canvas = HarmonyLib.Traverse.Create(HarmonyLib.Traverse.Create(typeof(MapBuilderScreen)).Field("_instance").GetValue()).Field("_canvas");
+            canvas.Method("UpdateLayout").GetValue();
+            var p = canvas.Method("AxialToLocal", q, r).GetValue<UnityEngine.Vector2>();
+            return FormattableString.Invariant($"{p.x} {p.y}");
+        }
+
         /// Drops the loaded shortcut bindings, so the next use reads shortcuts.json again (as a restart does).
         public static void ReloadBindings() => HarmonyLib.Traverse.Create(typeof(ShortcutBindings)).Field("_keys").SetValue(null);
     }

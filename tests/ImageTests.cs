@@ -10,6 +10,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GraveBuilder.Tests.Game;
 
 namespace GraveBuilder.Tests
 {
@@ -48,7 +49,6 @@ namespace GraveBuilder.Tests
 
         private static byte[] BigEndian(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
-        private static SandboxMap Map => Traverse.Create<MapBuilderScreen>().Field<SandboxMap>("_map").Value;
 
         /// The IMAGE tab's text field under this label.
         private static int Field(string label) => Game.N<TextField>(t => t.parent.Children().OfType<Label>().Any(l => l.text == label));

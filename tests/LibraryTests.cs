@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GraveBuilder.Tests.Game;
 
 namespace GraveBuilder.Tests
 {
@@ -46,7 +47,6 @@ namespace GraveBuilder.Tests
             if (!Game.Show().Contains("SAVE AS SANDBOX OVERRIDE")) Game.Run("click MAP");
         }
 
-        private static int Cells() => int.Parse(Regex.Match(Game.Show("CELLS"), "Labels \"CELLS\" \"(\\d+)\"").Groups[1].Value);
 
         private static string[] Rows() => Root("MapBuilderScreen").Query<VisualElement>("map-builder-load-row").ToList()
             .Select(r => r.Q<Label>().text).ToArray();
@@ -106,16 +106,16 @@ namespace GraveBuilder.Tests
             Assert.Contains("No override file exists yet", Game.Show());
 
             Game.Run("click \"NEW (FILLED)\"");
-            int n = Cells();
+            int n = Stat("CELLS");
             Game.Run("click \"SAVE AS SANDBOX OVERRIDE\"");
             Assert.Equal(n, SandboxMap.Load(OverrideFile).cells.Count);
             Assert.Contains($"Saved {n} cells as the sandbox override", Game.Show());
 
             Game.Run("click \"NEW (EMPTY)\"", "click \"LOAD OVERRIDE\"");
-            Assert.Equal(n, Cells());
+            Assert.Equal(n, Stat("CELLS"));
             Assert.Contains($"Loaded the current override: {n} cells", Game.Show());
             Game.Run("key ctrl+z");
-            Assert.Equal(0, Cells());
+            Assert.Equal(0, Stat("CELLS"));
 
             Game.Run("click \"REMOVE OVERRIDE\"");
             Assert.False(File.Exists(OverrideFile));
@@ -177,16 +177,16 @@ namespace GraveBuilder.Tests
 
             Game.Run($"dclick {Row("MY RING")}");
             Assert.Null(Root("MapBuilderScreen").Q("map-builder-library-overlay"));
-            Assert.Equal(37, Cells());
+            Assert.Equal(37, Stat("CELLS"));
             OpenLibrary("EXPORT");
             Assert.Contains("TextField \"750\"", Game.Show());
             Assert.Contains("STAGE 2", Game.Show());
             Game.Run("click \"BACK TO MAP\"", "key ctrl+z");
-            Assert.Equal(0, Cells());
+            Assert.Equal(0, Stat("CELLS"));
 
             OpenLibrary("STRUCTURES");
             Game.Run($"click {Row("VAULT")}", "click \"LOAD SELECTED\"");
-            Assert.Equal(91, Cells());
+            Assert.Equal(91, Stat("CELLS"));
             OpenLibrary("EXPORT");
             Assert.Contains("TextField \"builder_map\"", Game.Show());
             Assert.DoesNotContain("STAGE 2", Game.Show());

@@ -8,6 +8,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GraveBuilder.Tests.Game;
 
 namespace GraveBuilder.Tests
 {
@@ -17,7 +18,6 @@ namespace GraveBuilder.Tests
         private static T S<T>(string field) => (T)AccessTools.Field(typeof(MapBuilderScreen), field).GetValue(null);
         private static void Set(string field, object value) => AccessTools.Field(typeof(MapBuilderScreen), field).SetValue(null, value);
         private static MapBuilderScreen Screen => S<MapBuilderScreen>("_instance");
-        private static SandboxMap Map => S<SandboxMap>("_map");
         private static Dictionary<int, int> Layers => Map.LayerCellCounts();
         private static int Canvas => Game.N<HexCanvas>();
 
@@ -33,15 +33,6 @@ namespace GraveBuilder.Tests
             open.Clear();
             foreach (var p in panels.Length > 0 ? panels : new[] { "palette", "tools" }) open[p] = true;
             return Game.OpenBuilder();
-        }
-
-        /// The screen point of a cell, from the canvas's own layout.
-        private static string At(int q, int r)
-        {
-            var canvas = Traverse.Create(Screen).Field("_canvas");
-            canvas.Method("UpdateLayout").GetValue();
-            var p = canvas.Method("AxialToLocal", q, r).GetValue<Vector2>();
-            return FormattableString.Invariant($"{p.x} {p.y}");
         }
 
         private static string Click(int q, int r, string button = "left") =>

@@ -10,6 +10,7 @@ using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using UnityEngine.UIElements;
 using Xunit;
+using static GraveBuilder.Tests.Game;
 
 namespace GraveBuilder.Tests
 {
@@ -39,9 +40,6 @@ namespace GraveBuilder.Tests
             foreach (var on in new[] { "FILL MODE: ON", "LINE: ON", "CIRCLE: ON", "MIRROR (180°): ON", "MIRROR (L-R): ON", "CANCEL PASTE", "SELECT: ON" })
                 if (Game.Show().Contains($"\"{on}\"")) Game.Run($"click \"{on}\"");
         }
-
-        private static int Stat(string name) =>
-            int.Parse(Regex.Match(Game.Show(), "Labels \"" + name + "\" \"(\\d+)\"").Groups[1].Value);
 
         private static object Call(string method, params object[] args)
         {

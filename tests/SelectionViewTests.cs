@@ -7,6 +7,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GraveBuilder.Tests.Game;
 
 namespace GraveBuilder.Tests
 {
@@ -20,21 +21,11 @@ namespace GraveBuilder.Tests
         private static HexCanvas Canvas => Root.Q<HexCanvas>();
         private static TextField RadiusField => Root.Query<TextField>().ToList().First(t => t.parent.Q<SliderInt>()?.highValue == 300);
         private static int Cv => Game.N<HexCanvas>();
-        private static SandboxMap Map => Traverse.Create(typeof(MapBuilderScreen)).Field("_map").GetValue<SandboxMap>();
         private static HashSet<Vector2Int> Selection => Traverse.Create(typeof(MapBuilderScreen)).Field("_selection").GetValue<HashSet<Vector2Int>>();
 
         private static string Run(params string[] lines) => Game.Run(lines);
         private static bool Has(string text) => Game.Host.Number(v => v is Button b && b.text == text) > 0;
         private static void Click(string text) => Run($"click {Game.Button(text)}");
-
-        /// The screen point of a cell, from the canvas's own layout (the host has no layout).
-        private static string At(int q, int r)
-        {
-            var t = Traverse.Create(Canvas);
-            t.Method("UpdateLayout").GetValue();
-            var p = t.Method("AxialToLocal", q, r).GetValue<Vector2>();
-            return FormattableString.Invariant($"{p.x} {p.y}");
-        }
 
         private static void Tap(int q, int r, string button = "left") => Run($"press {Cv} {At(q, r)} {button}", $"release {Cv} {At(q, r)} {button}");
         private static void Drag(int q1, int r1, int q2, int r2, string button = "left") => Run($"drag {Cv} {At(q1, r1)} {At(q2, r2)} {button}");

@@ -74,24 +74,24 @@ namespace GraveBuilder.Tests
             if (h.Number(v => v is Button b && b.text == "NEW (FILLED)") == 0) h.Run("click MAP");
             h.Run("click \"NEW (FILLED)\"");
             ShortcutBindings.Set("undo", KeyCode.K);
-            int full = ToggleTests.Cells();
+            int full = Game.Stat("CELLS");
             int canvas = Game.N<HexCanvas>();
             h.Run($"drag {canvas} 900 500 1000 500 right");
-            int erased = ToggleTests.Cells();
+            int erased = Game.Stat("CELLS");
             Assert.True(erased < full);
 
             h.Run("key ctrl+z"); // Z is no longer bound
-            Assert.Equal(erased, ToggleTests.Cells());
+            Assert.Equal(erased, Game.Stat("CELLS"));
             Game.Run($"click {Game.N<TextField>()}", "key ctrl+k");
-            Assert.Equal(erased, ToggleTests.Cells());
+            Assert.Equal(erased, Game.Stat("CELLS"));
             Game.Run("click \"STRUCTURES & PARTS\"", "key ctrl+k");
             h.Run("click \"BACK TO MAP\"");
-            Assert.Equal(erased, ToggleTests.Cells());
+            Assert.Equal(erased, Game.Stat("CELLS"));
 
             h.Run("key ctrl+k");
-            Assert.Equal(full, ToggleTests.Cells());
+            Assert.Equal(full, Game.Stat("CELLS"));
             h.Run("key ctrl+shift+k"); // Ctrl+Shift + the undo key redoes
-            Assert.Equal(erased, ToggleTests.Cells());
+            Assert.Equal(erased, Game.Stat("CELLS"));
         }
 
         [Theory]

@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GraveBuilder.Tests.Game;
 
 namespace GraveBuilder.Tests
 {
@@ -16,7 +17,6 @@ namespace GraveBuilder.Tests
                 HarmonyLib.Traverse.Create(typeof(MapBuilderScreen)).Field(f).SetValue(false);
         }
 
-        internal static int Cells() => int.Parse(System.Text.RegularExpressions.Regex.Match(Game.Show("CELLS"), "\"CELLS\" \"(\\d+)\"").Groups[1].Value);
 
         static bool BuilderOnScreen => Panel.Topmost().Any(p => p.document && p.document.gameObject.name == "MapBuilderScreen");
 
@@ -31,7 +31,7 @@ namespace GraveBuilder.Tests
             h.Run("click \"NEW (EMPTY)\"");
             int canvas = Game.N<HexCanvas>();
             Game.Run($"press {canvas} 900 500", $"move {canvas} 960 500"); // a stroke still open
-            int painted = Cells();
+            int painted = Stat("CELLS");
             Assert.True(painted > 0);
             h.Run("key ctrl+m");
             Assert.False(MapBuilderScreen.IsOpen);
@@ -39,10 +39,10 @@ namespace GraveBuilder.Tests
 
             h.Run("key ctrl+m"); // at once, well inside the old 3 s guard
             Assert.True(MapBuilderScreen.IsOpen);
-            Assert.Equal(painted, Cells());
+            Assert.Equal(painted, Stat("CELLS"));
             Assert.Contains("Label \"New empty map: 0 cells", Game.Show()); // the last status
             h.Run("key ctrl+z"); // the stroke was committed on close as one undo step
-            Assert.Equal(0, Cells());
+            Assert.Equal(0, Stat("CELLS"));
 
             h.Run("click CLOSE");
             Assert.False(MapBuilderScreen.IsOpen);
