@@ -96,7 +96,7 @@ namespace GraveBuilder
             }
             catch (Exception e)
             {
-                Plugin.Log?.LogWarning($"MapBuilder: couldn't read {FilePath} ({e.Message}); using the default shortcuts.");
+                Plugin.Log.LogWarning($"MapBuilder: couldn't read {FilePath} ({e.Message}); using the default shortcuts.");
                 foreach (ShortcutAction a in Actions) keys[a.Id] = a.Default;
             }
             return keys;
@@ -107,7 +107,7 @@ namespace GraveBuilder
             var saved = new Dictionary<string, string>();
             foreach (ShortcutAction a in Actions) saved[a.Id] = Get(a.Id).ToString();
             try { File.WriteAllText(FilePath, JsonConvert.SerializeObject(saved, Formatting.Indented)); }
-            catch (Exception e) { Plugin.Log?.LogWarning($"MapBuilder: couldn't save {FilePath}: {e.Message}"); }
+            catch (Exception e) { Plugin.Log.LogWarning($"MapBuilder: couldn't save {FilePath}: {e.Message}"); }
         }
     }
 }

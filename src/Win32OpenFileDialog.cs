@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
 
 namespace GraveBuilder
@@ -38,7 +37,7 @@ namespace GraveBuilder
         private const int OFN_FILEMUSTEXIST = 0x1000, OFN_PATHMUSTEXIST = 0x800, OFN_NOCHANGEDIR = 0x8;
         private const int MaxPath = 1024;
 
-        [DllImport("comdlg32", CharSet = CharSet.Unicode, SetLastError = true)]
+        [DllImport("comdlg32", CharSet = CharSet.Unicode)]
         private static extern bool GetOpenFileNameW(ref OpenFileName ofn);
 
         /// The chosen file's path, or null when the user cancels.
@@ -55,7 +54,7 @@ namespace GraveBuilder
                     nFilterIndex = 1,
                     lpstrFile = buffer,
                     nMaxFile = MaxPath,
-                    lpstrInitialDir = string.IsNullOrEmpty(initialDir) || !Directory.Exists(initialDir) ? null : initialDir,
+                    lpstrInitialDir = initialDir,
                     lpstrTitle = "Choose an image",
                     Flags = OFN_FILEMUSTEXIST | OFN_PATHMUSTEXIST | OFN_NOCHANGEDIR,
                 };

@@ -17,7 +17,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
@@ -42,11 +42,11 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class ManualLogSource
     {
-        /// Every line logged, for whoever listens (the host prints them).
+        /// Every line logged, for whoever listens (the tests record them; Log prints to the console).
         public static event Action<string> LogWritten;
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }

@@ -39,7 +39,7 @@ namespace GraveFramework
                     if (def == null) continue;
                     if (gameIds.Contains(def.id) || fresh.Any(d => d.id == def.id))
                     {
-                        Log?.LogWarning($"Structure '{def.id}' ({Path.GetFileName(path)}) skipped: a game structure already uses that id.");
+                        Log?.LogWarning($"Structure '{def.id}' ({Path.GetFileName(path)}) skipped: " + (gameIds.Contains(def.id) ? "a game structure already uses that id." : "an earlier manifest already took that id."));
                         continue;
                     }
                     fresh.Add(def);

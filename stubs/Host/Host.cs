@@ -271,7 +271,6 @@ namespace GameHost
             {
                 if (p.Equals("ctrl", StringComparison.OrdinalIgnoreCase)) { mods |= EventModifiers.Control; _held.Add(KeyCode.LeftControl); }
                 else if (p.Equals("shift", StringComparison.OrdinalIgnoreCase)) { mods |= EventModifiers.Shift; _held.Add(KeyCode.LeftShift); }
-                else if (p.Equals("alt", StringComparison.OrdinalIgnoreCase)) { mods |= EventModifiers.Alt; _held.Add(KeyCode.LeftAlt); }
                 else throw new HostError($"unknown modifier '{p}'");
             }
             string name = parts[parts.Length - 1];

@@ -17,8 +17,6 @@ namespace GraveyardOrbit.UI
         private VisualElement _list;
         private readonly List<(Button Row, StructureDef Def)> _rows = new List<(Button, StructureDef)>();
         private StructureDef _selected;
-        /// The last sortie flown: its map's cell count and what it came from.
-        public static string LastSortie;
 
         public static ModeSelectController Open() => new GameObject("ModeSelect").AddComponent<ModeSelectController>();
 
@@ -63,11 +61,12 @@ namespace GraveyardOrbit.UI
         private void Fly(StructureDef def)
         {
             SandboxMap map = SandboxMap.LoadActive();
+            string sortie;
             if (map != null)
-                LastSortie = $"Sortie on {def.id}: sandbox override map, {map.cells.Count} cells.";
+                sortie = $"Sortie on {def.id}: sandbox override map, {map.cells.Count} cells.";
             else
-                LastSortie = $"Sortie on {def.id}: structure {def.id}, {SandboxMap.FromMegastructure(MegastructureData.FromJson(def.cells?.text))?.cells.Count ?? 0} cells.";
-            Log.LogInfo(LastSortie);
+                sortie = $"Sortie on {def.id}: structure {def.id}, {SandboxMap.FromMegastructure(MegastructureData.FromJson(def.cells?.text))?.cells.Count ?? 0} cells.";
+            Log.LogInfo(sortie);
         }
     }
 

@@ -93,7 +93,7 @@ namespace UnityEngine.UIElements
         protected override string Coerce(string v) => v ?? "";
     }
 
-    public enum SliderDirection { Horizontal, Vertical }
+    public enum SliderDirection { Horizontal }
 
     public abstract class BaseSlider<TValueType> : BaseField<TValueType> where TValueType : IComparable<TValueType>
     {
@@ -140,7 +140,7 @@ namespace UnityEngine.UIElements
         public Slider(float start, float end) : base(start, end) { }
     }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical }
 
     public class Scroller : VisualElement { }
 

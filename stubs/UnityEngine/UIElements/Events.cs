@@ -6,19 +6,18 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, BubbleUp }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
+    public enum PropagationPhase { TrickleDown, AtTarget, BubbleUp }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public abstract class EventBase : IDisposable
+    public abstract class EventBase
     {
         public IEventHandler target { get; set; }
         public bool isPropagationStopped { get; private set; }
         public virtual bool bubbles => true;
         public virtual bool tricklesDown => true;
         public void StopPropagation() { isPropagationStopped = true; }
-        public void Dispose() { }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }

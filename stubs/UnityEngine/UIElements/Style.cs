@@ -4,22 +4,22 @@ using UnityEngine.TextCore.Text;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null, None }
     public enum LengthUnit { Pixel, Percent }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
-    public enum Position { Relative, Absolute }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Wrap { NoWrap, Wrap, WrapReverse }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum Overflow { Visible, Hidden }
+    public enum Position { Absolute }
+    public enum FlexDirection { Column, Row }
+    public enum Wrap { Wrap }
+    public enum Align { FlexStart, Center, FlexEnd, Stretch }
+    public enum Justify { Center, FlexEnd, SpaceBetween }
+    public enum Overflow { Hidden }
     public enum WhiteSpace { Normal, NoWrap }
-    public enum TextOverflow { Clip, Ellipsis }
+    public enum TextOverflow { Ellipsis }
     public enum PickingMode { Position, Ignore }
-    public enum BackgroundSizeType { Length, Cover, Contain }
-    public enum BackgroundPositionKeyword { Center, Top, Bottom, Left, Right }
-    public enum Repeat { NoRepeat, Space, Round, RepeatX }
+    public enum BackgroundSizeType { Contain }
+    public enum BackgroundPositionKeyword { Center }
+    public enum Repeat { NoRepeat }
 
     public struct Length
     {
@@ -120,5 +120,5 @@ namespace UnityEngine.UIElements
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
 }

@@ -312,8 +312,8 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum ArcDirection { Clockwise, CounterClockwise }
-    public enum FillRule { NonZero, OddEven }
+    public enum ArcDirection { CounterClockwise }
+    public enum FillRule { NonZero }
 
     public struct Angle
     {
@@ -322,16 +322,15 @@ namespace UnityEngine.UIElements
         public static implicit operator Angle(float degrees) => new Angle(degrees);
     }
 
-    /// Records the path it is given (plain: no tessellation).
+    /// Plain: takes the path and draws nothing (no tessellation).
     public sealed class Painter2D
     {
-        public readonly List<string> Path = new List<string>();
         public Color fillColor { get; set; } = Color.white;
-        public void BeginPath() => Path.Clear();
-        public void MoveTo(Vector2 p) => Path.Add("M " + p);
-        public void LineTo(Vector2 p) => Path.Add("L " + p);
-        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction) => Path.Add($"A {center} {radius} {startAngle.degrees} {endAngle.degrees} {direction}");
-        public void ClosePath() => Path.Add("Z");
+        public void BeginPath() { }
+        public void MoveTo(Vector2 p) { }
+        public void LineTo(Vector2 p) { }
+        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction) { }
+        public void ClosePath() { }
         public void Fill(FillRule fillRule) { }
     }
 
