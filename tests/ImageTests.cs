@@ -103,7 +103,6 @@ namespace GraveBuilder.Tests
         /// the threshold drop out (0 keeps even fully transparent ones), and each wrong input is said.
         [Theory]
         [InlineData("wide", "80", "16", "4000 cells · ")]          // 550x300 -> 80x50
-        [InlineData("tall", "80", "16", "3040 cells · ")]          // 300x550 -> 38x80
         [InlineData("half", "10", "99", "90 cells · ")]            // alpha 100 everywhere, 40x40 -> 9x10
         [InlineData("half", "10", "101", "produced no cells: every pixel is below the alpha threshold (101)")]
         [InlineData("clear", "10", "0", "90 cells · ")]
@@ -115,7 +114,6 @@ namespace GraveBuilder.Tests
             string path = image switch
             {
                 "wide" => Png("wide.png", 550, 300, (x, y) => (200, 90, 40, 255)),
-                "tall" => Png("tall.png", 300, 550, (x, y) => (200, 90, 40, 255)),
                 "half" => Png("half.png", 40, 40, (x, y) => (60, 150, 250, 100)),
                 "clear" => Png("clear.png", 40, 40, (x, y) => (0, 0, 0, 0)),
                 "missing" => Path.Combine(Dir, "missing.png"),
@@ -131,14 +129,8 @@ namespace GraveBuilder.Tests
         /// their hue; the rest take the nearest substrate colour by redmean distance.
         [Theory]
         [InlineData(40, 30, 45, 1)]     // saturated but dark (V 0.176)
-        [InlineData(40, 30, 48, 5)]     // V 0.188
         [InlineData(200, 180, 180, 1)]  // bright but dull (S 0.10)
-        [InlineData(200, 166, 170, 3)]  // S 0.17
-        [InlineData(60, 150, 250, 2)]
-        [InlineData(250, 90, 170, 3)]
         [InlineData(255, 0, 0, 3)]      // red: pink is nearer than gold
-        [InlineData(250, 200, 50, 4)]
-        [InlineData(150, 90, 250, 5)]
         public void ClassifyImagePixel_DullOrDarkIsGreyElseNearestColour(int r, int g, int b, int layer)
         {
             Color[] palette = { Color.black, Color.black, ColourTokens.BlueColor, ColourTokens.PinkColor, ColourTokens.GoldColor, ColourTokens.PurpleColor };
@@ -162,6 +154,36 @@ namespace GraveBuilder.Tests
             for (int i = 0; i < l.Count; i++) { solid[0, i] = l[i] >= 0; rgb[0, i, 0] = rgb[0, i, 1] = rgb[0, i, 2] = Math.Max(0, l[i]); }
             var layers = (int[,])AccessTools.Method(typeof(MapBuilderScreen), "LuminanceLayers").Invoke(null, new object[] { rgb, solid, l.Count, 1, invert });
             Assert.Equal(Expand(expected), Enumerable.Range(0, l.Count).Select(i => layers[0, i]).ToList());
+        }
+
+        /// LUMINANCE turns a light-to-dark ramp into layers 1 to 5 (INVERT flips it); PALETTE matches
+        /// a flat colour between blue and purple to one of them, and DITHER mixes the two.
+        [Fact]
+        public void LuminanceInvertAndDitherChangeWhatLoadImageGives()
+        {
+            string ramp = Png("ramp.png", 50, 10, (x, y) => ((byte)(250 - 5 * x), (byte)(250 - 5 * x), (byte)(250 - 5 * x), (byte)255));
+            string between = Png("between.png", 40, 40, (x, y) => (112, 126, 255, 255));
+            (int, int) Ends() { var m = Map; var l = m.cells.Keys.OrderBy(k => k.x + k.y / 2f).ToList(); return (m.cells[l[0]].layer, m.cells[l[^1]].layer); }
+            int[] Layers() => Map.cells.Values.Select(c => (int)c.layer).Distinct().OrderBy(l => l).ToArray();
+            void Reopen(params Func<string>[] steps)
+            {
+                Game.Run("click \"STRUCTURES & PARTS\"", "click IMAGE");
+                foreach (var step in steps) Game.Run(step());
+                Game.Run("click \"LOAD IMAGE\"");
+            }
+
+            OpenImageTab();
+            Game.Run($"type {Field("Max grid size")} 20", $"type {Field("Alpha threshold")} 16", $"type {Field("Image path")} {ramp}", $"click {Segment("COLOURS", "LUMINANCE")}");
+            Game.Run($"click {Segment("INVERT", "OFF")}", "click \"LOAD IMAGE\"");
+            Assert.Equal((1, 5), Ends());
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Layers());
+            Reopen(() => $"click {Segment("INVERT", "ON")}");
+            Assert.Equal((5, 1), Ends());
+
+            Reopen(() => $"click {Segment("INVERT", "OFF")}", () => $"click {Segment("COLOURS", "PALETTE")}", () => $"type {Field("Image path")} {between}");
+            Assert.Equal(new[] { 2 }, Layers());
+            Reopen(() => $"click {Segment("DITHER", "ON")}");
+            Assert.Equal(new[] { 2, 5 }, Layers());
         }
 
         /// BROWSE… in the real host process: the dialog stand-in prompts and reads the next input

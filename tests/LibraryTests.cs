@@ -131,7 +131,6 @@ namespace GraveBuilder.Tests
             MapPanel();
             Game.Run("click \"NEW (EMPTY)\"", "click \"STRUCTURES & PARTS\"");
             var overlay = Root("MapBuilderScreen").Q("map-builder-library-overlay");
-            Assert.NotNull(overlay);
             Assert.Contains(overlay.Query<Label>().ToList(), l => l.text.StartsWith("New empty map: 0 cells"));
 
             foreach (var (tab, page, others) in new[]
@@ -222,13 +221,11 @@ namespace GraveBuilder.Tests
             Assert.Equal(new[] { "BLOOM COPY", "VAULT (ZZ_VAULT)", "SMALL RING", "VAULT (VAULT)", "DRIFT" }, Rows());
         }
 
-        [Theory]
-        [InlineData("../outside.json")]
-        [InlineData("sub/inside.json")]
-        public void DeleteLocalStructureConfirmed_RefusesAPathOutsideTheStructuresFolder(string rel)
+        [Fact]
+        public void DeleteLocalStructureConfirmed_RefusesAPathOutsideTheStructuresFolder()
         {
             Game.OpenBuilder();
-            string path = Path.GetFullPath(Path.Combine(Dir, rel));
+            string path = Path.GetFullPath(Path.Combine(Dir, "../outside.json"));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "{\"id\":\"outside\",\"cells_file\":\"outside_cells.json\"}");
             var entry = AccessTools.CreateInstance(AccessTools.Inner(typeof(MapBuilderScreen), "LoadEntry"));

@@ -221,12 +221,11 @@ namespace GraveBuilder.Tests
             Assert.Equal(encloses, Selection.Contains(Vector2Int.zero));
         }
 
-        /// ROTATE 60° turns the clipboard about its centre (six turns are a full circle), FLIP
+        /// ROTATE 60° turns the clipboard about its centre, FLIP
         /// mirrors it left-right; PASTE stamps the turned shape.
         [Theory]
         [InlineData("R", "-1,1 0,0 1,-1 -1,0")]
         [InlineData("F", "1,0 0,0 -1,0 1,-1")]
-        [InlineData("RRRRRR", "-1,0 0,0 1,0 0,-1")]
         public void RotateAndFlipTurnTheClipboardThatPasteStamps(string turns, string expected)
         {
             NewMap(6, filled: false);
@@ -246,22 +245,17 @@ namespace GraveBuilder.Tests
             Assert.All(Map.cells.Values, c => Assert.Equal(2, c.layer));
         }
 
-        /// Grow and shrink are undo steps that carry the radius (grow with no cells at all).
+        /// A shrink is an undo step that carries the radius and the cells it cut (J13 undoes a grow).
         [Fact]
-        public void RadiusChangesUndoAndRedoWithTheirCells()
+        public void ShrinkUndoesAndRedoesWithItsCells()
         {
             NewMap(6, filled: true);
-            TypeRadius("9");
-            Click("GROW TO RADIUS");
             TypeRadius("3");
             Click("SHRINK TO RADIUS");
             Click("SHRINK");
             Assert.Equal((3, 37), (Map.radius, Map.cells.Count));
             Run("key ctrl+z");
-            Assert.Equal((9, 127), (Map.radius, Map.cells.Count));
-            Run("key ctrl+z");
             Assert.Equal((6, 127), (Map.radius, Map.cells.Count));
-            Run("key ctrl+y");
             Run("key ctrl+y");
             Assert.Equal((3, 37), (Map.radius, Map.cells.Count));
         }

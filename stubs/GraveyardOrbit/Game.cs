@@ -163,7 +163,7 @@ namespace GraveyardOrbit
                 _doc.panelSettings = new PanelSettings { sortingOrder = 0 };
             }
             var root = _doc.rootVisualElement;
-            root.Clear();
+            if (root.Q("Menu") != null) return; // a rebuild keeps the menu as it stands, with what was added to it
             root.Add(MetaUi.Text("GRAVEYARD ORBIT", MetaUi.Face.Display, 48f, MetaUi.Ink, 4f));
             var menu = new VisualElement { name = "Menu" };
             menu.Add(Item("ContractsBtn", "CONTRACTS", "FLY A SORTIE", () => ModeSelectController.Open()));
