@@ -159,7 +159,6 @@ namespace UnityEngine
         public static void LogException(Exception e) => Console.WriteLine(e);
     }
 
-    [Flags]
     public enum HideFlags { HideAndDontSave }
 
     /// Unity's object: Destroy is deferred to the end of the frame (the host calls
