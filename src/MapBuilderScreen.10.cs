@@ -30,6 +30,11 @@ namespace GraveBuilder
                 SetStatus(Loc.T("gravebuilder.export.status_id_invalid", "The ID must be lowercase letters, digits and underscores only."), true);
                 return;
             }
+            if (id.EndsWith("_cells", StringComparison.Ordinal))
+            {
+                SetStatus(Loc.T("gravebuilder.export.status_id_cells_suffix", "The ID can't end in _cells: that ending is kept for cells files."), true);
+                return;
+            }
             string displayName = (_nameText ?? "").Trim();
             // A blank display name falls back to the ID.
             if (displayName.Length == 0)
@@ -90,7 +95,9 @@ namespace GraveBuilder
                 try
                 {
                     GraveFramework.Plugin.ReloadAll();
-                    note = Loc.T("gravebuilder.export.reload_live", "It's already live in the Contracts list.");
+                    note = GraveFramework.StructuresInjectPatch.IsInjected(id)
+                        ? Loc.T("gravebuilder.export.reload_live", "It's already live in the Contracts list.")
+                        : Loc.T("gravebuilder.export.reload_skipped", "The framework skipped it (another structure already uses this ID), so it isn't in the Contracts list; export it under another ID.");
                 }
                 catch (Exception ex)
                 {

@@ -424,7 +424,7 @@ namespace GraveBuilder
                 // record it and tell the player.
                 bool inGameToo = false;
                 var cat = StructureCatalog.I;
-                if (cat != null && !string.IsNullOrEmpty(id))
+                if (cat != null && !string.IsNullOrEmpty(id) && GraveFramework.StructuresInjectPatch.IsInjected(id))
                 {
                     foreach (var pool in new[] {cat.ladder, cat.campaign, cat.chapters, cat.oneShipChapters, cat.demoCampaign, cat.demoTeasers, cat.testLevels})
                     {

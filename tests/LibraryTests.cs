@@ -212,13 +212,18 @@ namespace GraveBuilder.Tests
         }
 
         [Fact]
-        public void RefreshLoadList_ExportsComeFirstAShadowedGameIdHidesAndDuplicateLabelsGetTheirIds()
+        public void RefreshLoadList_ExportsComeFirstAShadowedGameIdHidesAndDuplicateLabelsGetTheirIds_DeletingTheShadowKeepsTheGameOne()
         {
             Game.OpenBuilder();
             Export("zz_vault", "vault", SandboxMap.NewFilled(1));   // same label as the game's Vault, other case
             Export("bloom", "Bloom Copy", SandboxMap.NewFilled(1)); // a local id hides the game's bloom
             OpenLibrary("STRUCTURES");
             Assert.Equal(new[] { "BLOOM COPY", "VAULT (ZZ_VAULT)", "SMALL RING", "VAULT (VAULT)", "DRIFT" }, Rows());
+
+            GraveFramework.Plugin.ReloadAll();   // skips the bloom export: the game's Bloom holds that id
+            Game.Run($"click {Row("BLOOM COPY")}", "click DELETE", "click map-builder-confirm-delete-ok");
+            Assert.Equal(new[] { "VAULT (ZZ_VAULT)", "SMALL RING", "VAULT (VAULT)", "DRIFT", "BLOOM" }, Rows());
+            Assert.DoesNotContain("still in the game's Contracts list", Game.Show());
         }
 
         [Fact]

@@ -156,6 +156,30 @@ namespace GraveBuilder.Tests
 
         // ---- the rules they rest on ----
 
+        [Fact]
+        public void ExportStructure_RefusesAnIdEndingInCellsAndSaysWhenTheFrameworkSkipsTheExport()
+        {
+            Game.OpenBuilder();
+            FreshMap();
+            var bands = (List<string[]>)AccessTools.Field(typeof(MapBuilderScreen), "_bands").GetValue(null);
+            bands.Clear();
+            bands.Add((string[])Call("DefaultBand"));
+            Game.Run("click \"STRUCTURES & PARTS\"", "click \"EXPORT\"");
+            Game.Run($"type {Field("Starting money")} 500");
+            int id = Field("Contract ID");
+            Game.Run($"type {id} ring", "click \"EXPORT AS STRUCTURE\"");
+            Assert.Contains("It's already live in the Contracts list.", Game.Show());
+            string cells = Path.Combine(Game.PluginDir, "content", "structures", "ring_cells.json"), before = File.ReadAllText(cells);
+
+            Game.Run($"type {id} ring_cells", "click \"EXPORT AS STRUCTURE\"");
+            Assert.Equal(before, File.ReadAllText(cells));
+            Assert.Contains("The ID can't end in _cells", Game.Show());
+
+            Game.Run($"type {id} bloom", "click \"EXPORT AS STRUCTURE\"");
+            Assert.Contains("Exported structure 'bloom'", Game.Show());
+            Assert.DoesNotContain("It's already live", Game.Show());
+        }
+
         [Theory]
         [InlineData("{\"cells\": []}", "no \"cells\" array")]
         [InlineData("{\"cells\": [3]}", "cells[0] is not an object")]
@@ -206,6 +230,7 @@ namespace GraveBuilder.Tests
         [InlineData(2, "2147483648", false)]
         [InlineData(3, "-1", false)]
         [InlineData(11, null, false)]
+        [InlineData(11, "6", false)]
         public void BandValueValid_KeepsEachFieldInItsRange(int field, string raw, bool valid)
         {
             Assert.Equal(valid, Call("BandValueValid", BandField(field), raw));
