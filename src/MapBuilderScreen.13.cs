@@ -63,6 +63,7 @@ private static void SetHint(Label hint,string text,Color colour){if(hint==null)r
 private void RefreshExportHints(){var idRaw=(_idText??"").Trim();var id=idRaw.ToLowerInvariant();
 if(idRaw.Length==0) SetHint(_idHint,GBL.T("gravebuilder.export.id_hint_required","Required: lowercase letters, digits and _ only (e.g. my_map_1)."),MetaUi.Crimson);
 else if(!IdPattern.IsMatch(id)) SetHint(_idHint,GBL.T("gravebuilder.export.id_hint_invalid","Only letters a-z, digits 0-9 and _ are allowed: no spaces, dashes or other symbols."),MetaUi.Crimson);
+else if(id.EndsWith("_cells",System.StringComparison.Ordinal)) SetHint(_idHint,GBL.T("gravebuilder.export.id_hint_cells_suffix","Can't end in _cells: that ending is kept for cells files."),MetaUi.Crimson);
 else{string fold=idRaw!=id?GBL.F("gravebuilder.export.id_hint_lowercase","Saved in lowercase as '{id}'. ",("id",id)):"";var clash=System.Linq.Enumerable.FirstOrDefault(_loadEntries,e=>!e.Local&&e.Id==id);bool overwrite=false;try{overwrite=File.Exists(Path.Combine(StructuresDir(),id+".json"));}catch{}
 // A clash with a non-local game structure takes priority over overwriting your own file. Any
 // failure while checking for the file counts as no overwrite.

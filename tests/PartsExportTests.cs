@@ -171,7 +171,9 @@ namespace GraveBuilder.Tests
             Assert.Contains("It's already live in the Contracts list.", Game.Show());
             string cells = Path.Combine(Game.PluginDir, "content", "structures", "ring_cells.json"), before = File.ReadAllText(cells);
 
-            Game.Run($"type {id} ring_cells", "click \"EXPORT AS STRUCTURE\"");
+            Game.Run($"type {id} ring_cells");
+            Assert.Contains("Label \"Can't end in _cells", Game.Show());
+            Game.Run("click \"EXPORT AS STRUCTURE\"");
             Assert.Equal(before, File.ReadAllText(cells));
             Assert.Contains("The ID can't end in _cells", Game.Show());
 
