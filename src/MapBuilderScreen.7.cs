@@ -457,10 +457,11 @@ namespace GraveBuilder
                             r += px.r * px.a; g += px.g * px.a; b += px.b * px.a; aSum += px.a;
                         }
                     }
-                    // The average alpha is compared on a 0-255 scale. A threshold of 0 keeps every
+                    // The average alpha is compared on a 0-255 scale, with 0.001 of slack for the
+                    // float sum, so an alpha equal to the threshold is kept. A threshold of 0 keeps every
                     // cell, including fully transparent ones. Skipped cells stay non-solid with
                     // zero colour.
-                    if (aSum / (n * n) * 255f < alphaThreshold) continue;
+                    if (aSum / (n * n) * 255f + 0.001f < alphaThreshold) continue;
                     solid[gy, gx] = true;
                     // r, g and b were summed as colour times alpha, so dividing by aSum gives an
                     // alpha-weighted average. A red sample with alpha 1 next to a transparent one

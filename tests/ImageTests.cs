@@ -103,8 +103,8 @@ namespace GraveBuilder.Tests
         /// the threshold drop out (0 keeps even fully transparent ones), and each wrong input is said.
         [Theory]
         [InlineData("wide", "80", "16", "4000 cells · ")]          // 550x300 -> 80x50
-        [InlineData("half", "10", "99", "90 cells · ")]            // alpha 100 everywhere, 40x40 -> 9x10
-        [InlineData("half", "10", "101", "produced no cells: every pixel is below the alpha threshold (101)")]
+        [InlineData("half", "10", "241", "90 cells · ")]           // alpha 241 everywhere, 40x40 -> 9x10: at the threshold is kept
+        [InlineData("half", "10", "242", "produced no cells: every pixel is below the alpha threshold (242)")]
         [InlineData("clear", "10", "0", "90 cells · ")]
         [InlineData("half", "abc", "16", "Enter a whole number for Max grid size and Alpha threshold")]
         [InlineData("missing", "10", "16", "No file at '")]
@@ -114,7 +114,7 @@ namespace GraveBuilder.Tests
             string path = image switch
             {
                 "wide" => Png("wide.png", 550, 300, (x, y) => (200, 90, 40, 255)),
-                "half" => Png("half.png", 40, 40, (x, y) => (60, 150, 250, 100)),
+                "half" => Png("half.png", 40, 40, (x, y) => (60, 150, 250, 241)),
                 "clear" => Png("clear.png", 40, 40, (x, y) => (0, 0, 0, 0)),
                 "missing" => Path.Combine(Dir, "missing.png"),
                 _ => Path.Combine(Dir, "text.png"),
