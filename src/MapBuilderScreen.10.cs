@@ -270,6 +270,14 @@ namespace GraveBuilder
                 Directory.CreateDirectory(dir);
                 string path = Path.Combine(dir, id + ".json");
                 bool overwriting = File.Exists(path);
+                // A part renamed since it was saved keeps its old file, and its name no longer
+                // folds to this id: saving here would overwrite a part of another name.
+                var held = _partEntries.FirstOrDefault(e => string.Equals(e.Path, path, StringComparison.OrdinalIgnoreCase));
+                if (overwriting && held != null && PartFileId(held.Name) != id)
+                {
+                    SetStatus(Loc.F("gravebuilder.parts.status_file_taken", "{file}.json holds the part '{other}' (renamed); saving '{name}' would overwrite it. Pick another name.", ("file", id), ("other", held.Name), ("name", name)), true);
+                    return;
+                }
                 // The file keeps the typed name, not the id, so the list shows the original
                 // spelling.
                 File.WriteAllText(path, PartToJson(name, _clipboard).ToString(Formatting.Indented));

@@ -81,6 +81,9 @@ namespace GraveBuilder.Tests
             Game.Run($"type {Field("NEW NAME")} Big Ring", "click \"SAVE NAME\"");
             Assert.Equal("Big Ring", (string)JObject.Parse(File.ReadAllText(file))["name"]);
             Assert.Contains("Label \"BIG RING\"", Game.Show());
+            Game.Run($"type {Field("Part name")} Little Ring", "click \"SAVE CLIPBOARD AS PART\"");   // the renamed part keeps its file
+            Assert.Equal("Big Ring", (string)JObject.Parse(File.ReadAllText(file))["name"]);
+            Assert.Contains("little_ring.json holds the part 'Big Ring' (renamed)", Game.Show());
 
             // An empty map, so a stamp in paste mode is seen as new cells.
             Game.Run("click \"BACK TO MAP\"");
