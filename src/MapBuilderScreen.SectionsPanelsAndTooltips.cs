@@ -1,10 +1,10 @@
-using System; using System.Collections.Generic; using System.IO; using System.Linq; using UnityEngine; using UnityEngine.UIElements; using GraveyardOrbit.UI; using GBL = GraveyardOrbit.Loc; namespace GraveBuilder{internal sealed partial class MapBuilderScreen: MonoBehaviour,IHexCanvasHost{
+using System; using System.Collections.Generic; using System.IO; using System.Linq; using UnityEngine; using UnityEngine.UIElements; using GraveyardOrbit.UI; using GraveyardOrbit; namespace GraveBuilder{internal sealed partial class MapBuilderScreen: MonoBehaviour,IHexCanvasHost{
 /// <summary>
 /// The segment whose value matches the current one gets the top border, coloured Accent only when
 /// the switch is enabled. A disabled switch registers no click or hover handlers. Clicking the
 /// segment that is already selected still calls set.
 /// </summary>
-private VisualElement SegmentSwitch(string caption,string left,string right,bool value,Action<bool> set,bool enabled,float width,string tooltip){VisualElement row=Row();row.style.alignItems=Align.Center;row.style.marginRight=LoadThumbSize;row.style.marginBottom=8f;if(!enabled) row.style.opacity=0.4f;Label lbl=MetaUi.Text(caption,MetaUi.Face.Mono,15f,BodyText,3f,false);lbl.pickingMode=PickingMode.Ignore;lbl.style.marginRight=PanelEdge;row.Add(lbl);VisualElement track=Row();track.style.width=width;track.style.height=42f;track.style.flexShrink=0;track.style.paddingLeft=5f;track.style.paddingRight=5f;track.style.paddingTop=5f;track.style.paddingBottom=5f;var outline=new SlabFrame{Notch=PanelGap,Stroke=2f,StrokeColor=MetaUi.Fade(Accent,0.45f),FillColor=SwitchControl}.Behind(track);track.Add(gg(left,false));track.Add(gg(right,true));if(enabled){track.RegisterCallback<PointerEnterEvent>(e=>outline.backgroundColor=MetaUi.Fade(Accent,0.12f));track.RegisterCallback<PointerLeaveEvent>(e=>outline.backgroundColor=Color.clear);}row.Add(track);return AttachTooltip(row,tooltip);VisualElement gg(string g,bool forValue){bool show=forValue==value;var e=MetaUi.Text(g,MetaUi.Face.Mono,17f,show?(enabled?MetaUi.Ink:MetaUi.Dim):MetaUi.Fade(MetaUi.Dim,0.5f),0.5f,false);e.style.flexGrow=1;e.style.paddingLeft=10f;e.style.paddingRight=10f;e.style.paddingTop=2f;e.style.paddingBottom=5f;e.style.borderTopWidth=show?3f:0f;e.style.borderTopColor=show&&enabled?Accent:Color.clear;if(enabled)e.RegisterCallback<ClickEvent>(_=>set(forValue));return e;}}
+private VisualElement SegmentSwitch(string caption,string left,string right,bool value,Action<bool> set,bool enabled,float width,string tooltip){VisualElement row=Row();row.style.alignItems=Align.Center;row.style.marginRight=LoadThumbSize;row.style.marginBottom=8f;if(!enabled) row.style.opacity=0.4f;Label lbl=MetaUi.Text(caption,MetaUi.Face.Mono,15f,BodyText,3f,false);lbl.pickingMode=PickingMode.Ignore;lbl.style.marginRight=PanelEdge;row.Add(lbl);VisualElement track=Row();track.style.width=width;track.style.height=42f;track.style.flexShrink=0;track.style.paddingLeft=5f;track.style.paddingRight=5f;track.style.paddingTop=5f;track.style.paddingBottom=5f;var outline=new SlabFrame{Notch=PanelGap,Stroke=2f,StrokeColor=MetaUi.Fade(Accent,0.45f),FillColor=SwitchControl}.Behind(track);track.Add(Segment(left,false));track.Add(Segment(right,true));if(enabled){track.RegisterCallback<PointerEnterEvent>(e=>outline.backgroundColor=MetaUi.Fade(Accent,0.12f));track.RegisterCallback<PointerLeaveEvent>(e=>outline.backgroundColor=Color.clear);}row.Add(track);return AttachTooltip(row,tooltip);VisualElement Segment(string g,bool forValue){bool show=forValue==value;var e=MetaUi.Text(g,MetaUi.Face.Mono,17f,show?(enabled?MetaUi.Ink:MetaUi.Dim):MetaUi.Fade(MetaUi.Dim,0.5f),0.5f,false);e.style.flexGrow=1;e.style.paddingLeft=10f;e.style.paddingRight=10f;e.style.paddingTop=2f;e.style.paddingBottom=5f;e.style.borderTopWidth=show?3f:0f;e.style.borderTopColor=show&&enabled?Accent:Color.clear;if(enabled)e.RegisterCallback<ClickEvent>(_=>set(forValue));return e;}}
 /// <summary>
 /// Options are refreshed before the preview.
 /// </summary>
@@ -15,14 +15,14 @@ private void SetImageLuminance(bool luminance){_imageLuminance=luminance;Refresh
 /// </summary>
 private void BrowseImage(){var typed=(_imagePathText??"").Trim().Trim('"').Trim();var picked=Win32OpenFileDialog.PickImage(typed.Length>0&&File.Exists(typed)?Path.GetDirectoryName(typed):null);if(picked==null)return;_imagePathText=picked;_imagePathField?.SetValueWithoutNotify(picked);RefreshImagePreview();}
 private void BuildLoadPartSection(VisualElement page){
-page.Add(BodyText_(GBL.T("gravebuilder.parts.intro","Saved clipboards (made with COPY/CUT in TOOLS), kept between sessions. Click a part to see it on the right; double-click puts it in the clipboard and takes you back to the map, ready to PASTE. Save the current clipboard as a new part under the list.")));
+page.Add(BodyText_(Loc.T("gravebuilder.parts.intro","Saved clipboards (made with COPY/CUT in TOOLS), kept between sessions. Click a part to see it on the right; double-click puts it in the clipboard and takes you back to the map, ready to PASTE. Save the current clipboard as a new part under the list.")));
 VisualElement listBody,detailBody;var split=ListDetailSplit(page,out listBody,out detailBody,out _partsSummary);_partsListHost=split.contentContainer;_partDetailHost=detailBody;
 // The skipped-file note is added only when at least one file was skipped. Both messages pick
 // singular or plural from the count.
-listBody.Add(CompactActionBtn(GBL.T("gravebuilder.parts.refresh_list","REFRESH LIST"),()=>{RefreshPartsList();string skippedNote=_partsSkipped>0?(_partsSkipped==1?GBL.F("gravebuilder.parts.status_found_skipped_one"," ({n} unreadable file skipped, see the log)",("n",_partsSkipped)):GBL.F("gravebuilder.parts.status_found_skipped_other"," ({n} unreadable files skipped, see the log)",("n",_partsSkipped))):"";SetStatus(_partEntries.Count==1?GBL.F("gravebuilder.parts.status_found_one","Found {n} saved part{skipped}.",("n",_partEntries.Count),("skipped",skippedNote)):GBL.F("gravebuilder.parts.status_found_other","Found {n} saved parts{skipped}.",("n",_partEntries.Count),("skipped",skippedNote)));}));
-listBody.Add(ListHeader(GBL.T("gravebuilder.parts.save_header","SAVE THE CLIPBOARD AS A PART")));
-VisualElement partField=Field(GBL.T("gravebuilder.parts.name_label","Part name"),_partNameText,v=>_partNameText=v,out _partNameField);
-AttachTooltip(partField,GBL.T("gravebuilder.parts.name_tooltip","Also becomes the file name (lowercased, other characters turned into _). Saving under a name that already exists overwrites that part."));
+listBody.Add(CompactActionBtn(Loc.T("gravebuilder.parts.refresh_list","REFRESH LIST"),()=>{RefreshPartsList();string skippedNote=_partsSkipped>0?(_partsSkipped==1?Loc.F("gravebuilder.parts.status_found_skipped_one"," ({n} unreadable file skipped, see the log)",("n",_partsSkipped)):Loc.F("gravebuilder.parts.status_found_skipped_other"," ({n} unreadable files skipped, see the log)",("n",_partsSkipped))):"";SetStatus(_partEntries.Count==1?Loc.F("gravebuilder.parts.status_found_one","Found {n} saved part{skipped}.",("n",_partEntries.Count),("skipped",skippedNote)):Loc.F("gravebuilder.parts.status_found_other","Found {n} saved parts{skipped}.",("n",_partEntries.Count),("skipped",skippedNote)));}));
+listBody.Add(ListHeader(Loc.T("gravebuilder.parts.save_header","SAVE THE CLIPBOARD AS A PART")));
+VisualElement partField=Field(Loc.T("gravebuilder.parts.name_label","Part name"),_partNameText,v=>_partNameText=v,out _partNameField);
+AttachTooltip(partField,Loc.T("gravebuilder.parts.name_tooltip","Also becomes the file name (lowercased, other characters turned into _). Saving under a name that already exists overwrites that part."));
 listBody.Add(partField);
 _partSaveHost=new VisualElement();
 listBody.Add(_partSaveHost);
@@ -30,25 +30,25 @@ listBody.Add(_partSaveHost);
 RefreshPartDetail();
 }
 private void BuildExportSection(VisualElement body){
-body.Add(BodyText_(GBL.T("gravebuilder.export.intro","Saves this map as a contract in content/structures/, live in the game's Contracts list straight away (no RELOAD MODS click needed) — unlike the quick, private test on the MAP panel's SAVE AS SANDBOX OVERRIDE, this publishes a real, selectable contract.")));
-body.Add(ListHeader(GBL.T("gravebuilder.export.details_header","CONTRACT DETAILS"),first:true));
+body.Add(BodyText_(Loc.T("gravebuilder.export.intro","Saves this map as a contract in content/structures/, live in the game's Contracts list straight away (no RELOAD MODS click needed) — unlike the quick, private test on the MAP panel's SAVE AS SANDBOX OVERRIDE, this publishes a real, selectable contract.")));
+body.Add(ListHeader(Loc.T("gravebuilder.export.details_header","CONTRACT DETAILS"),first:true));
 // Each edit to the ID, name or money field re-runs all three hints.
-VisualElement idField=Field(GBL.T("gravebuilder.export.id_label","Contract ID"),_idText,v=>{_idText=v;RefreshExportHints();},out _idField);
-AttachTooltip(idField,GBL.T("gravebuilder.export.id_tooltip","The contract's internal name, and its file name. Lowercase letters, digits and _ only. Exporting with one of your own export's IDs overwrites it."));_idHint=FieldHint();
+VisualElement idField=Field(Loc.T("gravebuilder.export.id_label","Contract ID"),_idText,v=>{_idText=v;RefreshExportHints();},out _idField);
+AttachTooltip(idField,Loc.T("gravebuilder.export.id_tooltip","The contract's internal name, and its file name. Lowercase letters, digits and _ only. Exporting with one of your own export's IDs overwrites it."));_idHint=FieldHint();
 var idStack=new VisualElement();idStack.Add(idField);idStack.Add(_idHint);
-VisualElement nameField=Field(GBL.T("gravebuilder.export.name_label","Display name"),_nameText,v=>{_nameText=v;RefreshExportHints();},out _nameField);
-AttachTooltip(nameField,GBL.T("gravebuilder.export.name_tooltip","The name shown in the game's Contracts list. Leave it blank to use the ID."));_nameHint=FieldHint();
+VisualElement nameField=Field(Loc.T("gravebuilder.export.name_label","Display name"),_nameText,v=>{_nameText=v;RefreshExportHints();},out _nameField);
+AttachTooltip(nameField,Loc.T("gravebuilder.export.name_tooltip","The name shown in the game's Contracts list. Leave it blank to use the ID."));_nameHint=FieldHint();
 var nameStack=new VisualElement();nameStack.Add(nameField);nameStack.Add(_nameHint);
 body.Add(FieldRow(idStack,nameStack));
-VisualElement moneyField=Field(GBL.T("gravebuilder.export.money_label","Starting money"),_moneyText,v=>{_moneyText=v;RefreshExportHints();},out _moneyField);moneyField.style.maxWidth=560f;
-AttachTooltip(moneyField,GBL.T("gravebuilder.export.money_tooltip","How much money the player starts this contract with. A whole number, 0 or more."));
+VisualElement moneyField=Field(Loc.T("gravebuilder.export.money_label","Starting money"),_moneyText,v=>{_moneyText=v;RefreshExportHints();},out _moneyField);moneyField.style.maxWidth=560f;
+AttachTooltip(moneyField,Loc.T("gravebuilder.export.money_tooltip","How much money the player starts this contract with. A whole number, 0 or more."));
 body.Add(moneyField);_moneyHint=FieldHint();body.Add(_moneyHint);
-body.Add(ListHeader(GBL.T("gravebuilder.export.stages_header","COLOUR PROGRESSION")));
-body.Add(BodyText_(GBL.T("gravebuilder.export.stages_intro","One stage per substrate colour — these are the colours you already painted in PALETTE. Each stage's tiles are every cell painted that colour; a colour with nothing painted yet will say so below. Stage 1 unlocks first; each later stage stays sealed until the one before it is cleared. Hover a field for what it does.")));
+body.Add(ListHeader(Loc.T("gravebuilder.export.stages_header","COLOUR PROGRESSION")));
+body.Add(BodyText_(Loc.T("gravebuilder.export.stages_intro","One stage per substrate colour — these are the colours you already painted in PALETTE. Each stage's tiles are every cell painted that colour; a colour with nothing painted yet will say so below. Stage 1 unlocks first; each later stage stays sealed until the one before it is cleared. Hover a field for what it does.")));
 _bandHost=new VisualElement();body.Add(_bandHost);
 // A new stage goes at the end, and the stage list is rebuilt to show it.
-body.Add(AttachTooltip(CompactActionBtn(GBL.T("gravebuilder.export.add_stage","ADD STAGE"),()=>{_bands.Add(DefaultBand());RebuildBands();}),GBL.T("gravebuilder.export.add_stage_tooltip","Adds another stage at the end (it unlocks after all the others).")));
-body.Add(CompactActionBtn(GBL.T("gravebuilder.export.export_button","EXPORT AS STRUCTURE"),ExportStructure,true,null,18f,44f));
+body.Add(AttachTooltip(CompactActionBtn(Loc.T("gravebuilder.export.add_stage","ADD STAGE"),()=>{_bands.Add(DefaultBand());RebuildBands();}),Loc.T("gravebuilder.export.add_stage_tooltip","Adds another stage at the end (it unlocks after all the others).")));
+body.Add(CompactActionBtn(Loc.T("gravebuilder.export.export_button","EXPORT AS STRUCTURE"),ExportStructure,true,null,18f,44f));
 }
 // The small line under a text field: requirement/validation first, the consequence second.
 private static Label FieldHint(){var l=MetaUi.Text("",MetaUi.Face.Serif,15f,DimText,0.5f,true);l.style.marginLeft=230f;l.style.marginTop=-4f;l.style.marginBottom=6f;PadWrappedTracking(l,0.5f);return l;}
@@ -61,26 +61,26 @@ private static void SetHint(Label hint,string text,Color colour){if(hint==null)r
 /// saved in lowercase.
 /// </summary>
 private void RefreshExportHints(){var idRaw=(_idText??"").Trim();var id=idRaw.ToLowerInvariant();
-if(idRaw.Length==0) SetHint(_idHint,GBL.T("gravebuilder.export.id_hint_required","Required: lowercase letters, digits and _ only (e.g. my_map_1)."),MetaUi.Crimson);
-else if(!IdPattern.IsMatch(id)) SetHint(_idHint,GBL.T("gravebuilder.export.id_hint_invalid","Only letters a-z, digits 0-9 and _ are allowed: no spaces, dashes or other symbols."),MetaUi.Crimson);
-else if(id.EndsWith("_cells",System.StringComparison.Ordinal)) SetHint(_idHint,GBL.T("gravebuilder.export.id_hint_cells_suffix","Can't end in _cells: that ending is kept for cells files."),MetaUi.Crimson);
-else{string fold=idRaw!=id?GBL.F("gravebuilder.export.id_hint_lowercase","Saved in lowercase as '{id}'. ",("id",id)):"";var clash=System.Linq.Enumerable.FirstOrDefault(_loadEntries,e=>!e.Local&&e.Id==id);bool overwrite=false;try{overwrite=File.Exists(Path.Combine(StructuresDir(),id+".json"));}catch{}
+if(idRaw.Length==0) SetHint(_idHint,Loc.T("gravebuilder.export.id_hint_required","Required: lowercase letters, digits and _ only (e.g. my_map_1)."),MetaUi.Crimson);
+else if(!IdPattern.IsMatch(id)) SetHint(_idHint,Loc.T("gravebuilder.export.id_hint_invalid","Only letters a-z, digits 0-9 and _ are allowed: no spaces, dashes or other symbols."),MetaUi.Crimson);
+else if(id.EndsWith("_cells",System.StringComparison.Ordinal)) SetHint(_idHint,Loc.T("gravebuilder.export.id_hint_cells_suffix","Can't end in _cells: that ending is kept for cells files."),MetaUi.Crimson);
+else{string fold=idRaw!=id?Loc.F("gravebuilder.export.id_hint_lowercase","Saved in lowercase as '{id}'. ",("id",id)):"";var clash=_loadEntries.FirstOrDefault(e=>!e.Local&&e.Id==id);bool overwrite=false;try{overwrite=File.Exists(Path.Combine(StructuresDir(),id+".json"));}catch{}
 // A clash with a non-local game structure takes priority over overwriting your own file. Any
 // failure while checking for the file counts as no overwrite.
-if(clash!=null) SetHint(_idHint,GBL.F("gravebuilder.export.id_hint_game_clash","{lower}The game structure '{label}' already uses this ID, so the framework will skip your export. Pick another ID.",("lower",fold),("label",clash.Label)),WarnText);
-else if(overwrite) SetHint(_idHint,GBL.F("gravebuilder.export.id_hint_overwrite","{lower}Exporting overwrites your existing export '{id}'.",("lower",fold),("id",id)),WarnText);
-else SetHint(_idHint,GBL.F("gravebuilder.export.id_hint_writes","{lower}Writes {id}.json and {id}_cells.json.",("lower",fold),("id",id)),DimText);}
+if(clash!=null) SetHint(_idHint,Loc.F("gravebuilder.export.id_hint_game_clash","{lower}The game structure '{label}' already uses this ID, so the framework will skip your export. Pick another ID.",("lower",fold),("label",clash.Label)),WarnText);
+else if(overwrite) SetHint(_idHint,Loc.F("gravebuilder.export.id_hint_overwrite","{lower}Exporting overwrites your existing export '{id}'.",("lower",fold),("id",id)),WarnText);
+else SetHint(_idHint,Loc.F("gravebuilder.export.id_hint_writes","{lower}Writes {id}.json and {id}_cells.json.",("lower",fold),("id",id)),DimText);}
 // The blank-name hint quotes the ID only when the ID is valid.
-var name=(_nameText??"").Trim();SetHint(_nameHint,name.Length==0?(IdPattern.IsMatch(id)?GBL.F("gravebuilder.export.name_hint_blank_id","Blank: the ID '{id}' is used as the name.",("id",id)):GBL.T("gravebuilder.export.name_hint_blank","Blank: the ID is used as the name.")):GBL.F("gravebuilder.export.name_hint_shown","Shown in the Contracts list as {name}.",("name",name.ToUpperInvariant())),DimText);
+var name=(_nameText??"").Trim();SetHint(_nameHint,name.Length==0?(IdPattern.IsMatch(id)?Loc.F("gravebuilder.export.name_hint_blank_id","Blank: the ID '{id}' is used as the name.",("id",id)):Loc.T("gravebuilder.export.name_hint_blank","Blank: the ID is used as the name.")):Loc.F("gravebuilder.export.name_hint_shown","Shown in the Contracts list as {name}.",("name",name.ToUpperInvariant())),DimText);
 // TryParse rejects commas, decimals and values outside the int range. Negative amounts are
 // rejected separately.
-if(!int.TryParse((_moneyText??"").Trim(),out var mv)||mv<0)SetHint(_moneyHint,GBL.T("gravebuilder.export.money_hint_invalid","Must be a whole number, 0 or more (digits only, no commas)."),MetaUi.Crimson);
-else SetHint(_moneyHint,GBL.F("gravebuilder.export.money_hint","The player starts with {money}.",("money",mv)),DimText);}
+if(!int.TryParse((_moneyText??"").Trim(),out var money)||money<0)SetHint(_moneyHint,Loc.T("gravebuilder.export.money_hint_invalid","Must be a whole number, 0 or more (digits only, no commas)."),MetaUi.Crimson);
+else SetHint(_moneyHint,Loc.F("gravebuilder.export.money_hint","The player starts with {money}.",("money",money)),DimText);}
 // ---- floating panels ----
 private List<PanelDef> Panels()=>new List<PanelDef>{
-new PanelDef{Id=PanelPalette,Label=GBL.T("gravebuilder.panels.palette","PALETTE"),Width=480f,Build=BuildPalette},
-new PanelDef{Id=PanelTools,Label=GBL.T("gravebuilder.panels.tools","TOOLS"),Width=620f,Build=BuildTools},
-new PanelDef{Id=PanelMap,Label=GBL.T("gravebuilder.panels.map","MAP"),Width=LibraryListWidth,AnchorRight=true,Build=BuildMap}};
+new PanelDef{Id=PanelPalette,Label=Loc.T("gravebuilder.panels.palette","PALETTE"),Width=480f,Build=BuildPalette},
+new PanelDef{Id=PanelTools,Label=Loc.T("gravebuilder.panels.tools","TOOLS"),Width=620f,Build=BuildTools},
+new PanelDef{Id=PanelMap,Label=Loc.T("gravebuilder.panels.map","MAP"),Width=LibraryListWidth,AnchorRight=true,Build=BuildMap}};
 /// <summary>
 /// An ID with no entry counts as closed.
 /// </summary>
@@ -141,21 +141,21 @@ target.RegisterCallback<DetachFromPanelEvent>(_=>HideTooltip(target));
 return target;}
 private void ShowTooltip(VisualElement owner,string text,Vector2 panelPos){if(_tooltip==null||_tipStage==null)return;_tooltipOwner=owner;_tooltipText.text=text;_tooltip.style.display=DisplayStyle.Flex;_tooltip.BringToFront();PlaceTooltip(panelPos);}
 /// <summary>
-/// Before the tooltip's first layout its height reads as 0, so 60 stands in for it. Despite its
-/// name, tw holds a height and drives only the vertical flip; the horizontal flip checks against
-/// TooltipMaxWidth, not the real width.
+/// Before the tooltip's first layout its height reads as 0, so 60 stands in for it. The height
+/// drives only the vertical flip; the horizontal flip checks against TooltipMaxWidth, not the
+/// real width.
 /// </summary>
-private void PlaceTooltip(Vector2 panelPos){if(_tooltip==null||_tipStage==null)return;var local=_tipStage.WorldToLocal(panelPos);float stageW=_tipStage.contentRect.width,stageH=_tipStage.contentRect.height;float tw=_tooltip.layout.height>1f?_tooltip.layout.height:60f;
+private void PlaceTooltip(Vector2 panelPos){if(_tooltip==null||_tipStage==null)return;var local=_tipStage.WorldToLocal(panelPos);float stageW=_tipStage.contentRect.width,stageH=_tipStage.contentRect.height;float tooltipHeight=_tooltip.layout.height>1f?_tooltip.layout.height:60f;
 // Only one of left/right is ever set. The other is cleared with StyleKeyword.Null, because setting
 // both would stretch the tooltip between them. When flipped, right = stageW - local.x + 9 puts the
 // tooltip's right edge 9 px left of the pointer. For example, stageW 1000 and pointer x 900 give
 // right 109, so the edge sits at 891.
 if(local.x+TooltipOffset+TooltipMaxWidth>stageW-PanelEdge){_tooltip.style.left=StyleKeyword.Null;_tooltip.style.right=Mathf.Max(PanelEdge,stageW-local.x+9f);}else{_tooltip.style.right=StyleKeyword.Null;_tooltip.style.left=Mathf.Max(PanelEdge,local.x+TooltipOffset);} 
-if(local.y+TooltipOffset+tw>stageH-PanelEdge){_tooltip.style.top=StyleKeyword.Null;_tooltip.style.bottom=Mathf.Max(PanelEdge,stageH-local.y+9f);}else{_tooltip.style.bottom=StyleKeyword.Null;_tooltip.style.top=Mathf.Max(PanelEdge,local.y+TooltipOffset);} }
+if(local.y+TooltipOffset+tooltipHeight>stageH-PanelEdge){_tooltip.style.top=StyleKeyword.Null;_tooltip.style.bottom=Mathf.Max(PanelEdge,stageH-local.y+9f);}else{_tooltip.style.bottom=StyleKeyword.Null;_tooltip.style.top=Mathf.Max(PanelEdge,local.y+TooltipOffset);} }
 /// <summary>
 /// Hides only if this element still owns the tooltip. A late leave or detach from an earlier target
 /// must not hide a tooltip that a newer target has taken over.
 /// </summary>
 private void HideTooltip(VisualElement owner){if(!ReferenceEquals(_tooltipOwner,owner))return;_tooltipOwner=null;if(_tooltip!=null)_tooltip.style.display=DisplayStyle.None;}
-private VisualElement ResetViewBtn()=>AttachTooltip(ActionBtn(GBL.T("gravebuilder.screen.reset_view","RESET VIEW"),delegate{_canvas.ResetView();SetStatus(GBL.T("gravebuilder.status.view_reset","View reset (zoom 1x, no pan)."));},true,null,false),GBL.T("gravebuilder.screen.reset_view_tooltip","Back to zoom 1x, centred. Mouse wheel zooms towards the cursor; middle-drag pans."));
+private VisualElement ResetViewBtn()=>AttachTooltip(ActionBtn(Loc.T("gravebuilder.screen.reset_view","RESET VIEW"),delegate{_canvas.ResetView();SetStatus(Loc.T("gravebuilder.status.view_reset","View reset (zoom 1x, no pan)."));},true,null,false),Loc.T("gravebuilder.screen.reset_view_tooltip","Back to zoom 1x, centred. Mouse wheel zooms towards the cursor; middle-drag pans."));
 }}
