@@ -267,7 +267,7 @@ namespace GraveBuilder
             }
             // Out-of-range values are clamped, not rejected. The field is rewritten without firing
             // its change event, so it shows the radius that will be used.
-            int clamped = Mathf.Clamp(radius, 1, MaxRadius);
+            int clamped = Mathf.Clamp(radius, MinRadius, MaxRadius);
             if (clamped != radius)
             {
                 radius = clamped;
@@ -502,7 +502,7 @@ namespace GraveBuilder
             }
             // A single cell at the origin has distance 0, so the radius is held at 1 or more. The
             // result is then clamped to MaxRadius.
-            map.radius = Mathf.Clamp(radius, 1, MaxRadius);
+            map.radius = Mathf.Clamp(radius, MinRadius, MaxRadius);
             return map;
         }
 

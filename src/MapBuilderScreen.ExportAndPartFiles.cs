@@ -145,8 +145,8 @@ namespace GraveBuilder
             // Names are capped at 48 characters. Trimming again after the cut keeps the cut from
             // ending on an underscore. Names that share their first 48 characters save to the same
             // file.
-            if (s.Length > 48)
-                s = s.Substring(0, 48).TrimEnd('_');      // keep file names tidy
+            if (s.Length > MaxPartFileNameLength)
+                s = s.Substring(0, MaxPartFileNameLength).TrimEnd('_');      // keep file names tidy
             return IdPattern.IsMatch(s) ? s : null;
         }
 

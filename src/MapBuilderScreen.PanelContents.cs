@@ -128,7 +128,7 @@ namespace GraveBuilder
         void BuildBrushControl(VisualElement content)
         {
             // MaxBrush is 0-based, so the 1-based upper bound shown to the user is MaxBrush + 1.
-            Label hint = MetaUi.Text(Loc.F("gravebuilder.tools.brush_caption", "Brush size (1-{max}): cells around the cursor, 1 = one cell", ("max", MaxBrush + 1)), MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
+            Label hint = MetaUi.Text(Loc.F("gravebuilder.tools.brush_caption", "Brush size (1-{max}): cells around the cursor, 1 = one cell", ("max", MaxBrush + BrushDisplayOffset)), MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
             hint.style.marginBottom = 4f;
             content.Add(hint);
             var row = Row();
@@ -138,7 +138,7 @@ namespace GraveBuilder
 
             // 11 steps, one per brush size.
             _brushSlider = new SliderInt(1, 11, SliderDirection.Horizontal, 0f);
-            _brushSlider.SetValueWithoutNotify(_brush + 1);
+            _brushSlider.SetValueWithoutNotify(_brush + BrushDisplayOffset);
             _brushSlider.style.flexGrow = 1f;
             _brushSlider.style.marginLeft = 0f;
             _brushSlider.style.marginRight = 12f;
@@ -148,8 +148,8 @@ namespace GraveBuilder
             {
                 // The slider is 1-based but _brush is 0-based: slider value 1 gives _brush 0, a
                 // single cell; slider 11 gives _brush 10, capped at MaxBrush.
-                _brush = Mathf.Clamp(e.newValue - 1, 0, MaxBrush);
-                _brushText = (_brush + 1).ToString();
+                _brush = Mathf.Clamp(e.newValue - BrushDisplayOffset, 0, MaxBrush);
+                _brushText = (_brush + BrushDisplayOffset).ToString();
                 // SetValueWithoutNotify keeps the slider and text field from re-firing each
                 // other's change callbacks.
                 _brushField?.SetValueWithoutNotify(_brushText);
@@ -171,20 +171,20 @@ namespace GraveBuilder
                 _brushText = e.newValue;
                 if (int.TryParse((e.newValue ?? "").Trim(), out int n))
                 {
-                    _brush = Mathf.Clamp(n - 1, 0, MaxBrush);
-                    _brushSlider?.SetValueWithoutNotify(_brush + 1);
+                    _brush = Mathf.Clamp(n - BrushDisplayOffset, 0, MaxBrush);
+                    _brushSlider?.SetValueWithoutNotify(_brush + BrushDisplayOffset);
                     _canvas?.Repaint();
                 }
             });
             // On focus loss, pass the field the last applied brush size (1-based) so that it can
             // be normalised against it.
-            _brushField.RegisterCallback<FocusOutEvent>(_ => NormaliseIntField(_brushField, ref _brushText, _brush + 1));
+            _brushField.RegisterCallback<FocusOutEvent>(_ => NormaliseIntField(_brushField, ref _brushText, _brush + BrushDisplayOffset));
             row.Add(_brushField);
         }
 
         void BuildRadiusControl(VisualElement content)
         {
-            Label hint = MetaUi.Text(Loc.F("gravebuilder.map.radius_caption", "Radius ({min}-{max}): size of a new map, or the target for GROW/SHRINK TO RADIUS", ("min", 1), ("max", MaxRadius)), MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
+            Label hint = MetaUi.Text(Loc.F("gravebuilder.map.radius_caption", "Radius ({min}-{max}): size of a new map, or the target for GROW/SHRINK TO RADIUS", ("min", MinRadius), ("max", MaxRadius)), MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
             hint.style.marginBottom = 4f;
             content.Add(hint);
             var row = Row();
@@ -195,8 +195,8 @@ namespace GraveBuilder
             // A failed parse leaves seed at 0, so empty text, junk and "0" all fall back to
             // DefaultRadius; negatives are raised to 1 by the clamp.
             int.TryParse((_radiusText ?? "").Trim(), out int seed);
-            int initial = Mathf.Clamp(seed == 0 ? DefaultRadius : seed, 1, MaxRadius);
-            _radiusSlider = new SliderInt(1, MaxRadius, SliderDirection.Horizontal, 0f);
+            int initial = Mathf.Clamp(seed == 0 ? DefaultRadius : seed, MinRadius, MaxRadius);
+            _radiusSlider = new SliderInt(MinRadius, MaxRadius, SliderDirection.Horizontal, 0f);
             _radiusSlider.SetValueWithoutNotify(initial);
             _radiusSlider.style.flexGrow = 1f;
             _radiusSlider.style.marginLeft = 0f;
@@ -205,7 +205,7 @@ namespace GraveBuilder
             StyleSlider(_radiusSlider);
             _radiusSlider.RegisterValueChangedCallback(e =>
             {
-                _radiusText = Mathf.Clamp(e.newValue, 1, MaxRadius).ToString();
+                _radiusText = Mathf.Clamp(e.newValue, MinRadius, MaxRadius).ToString();
                 _radiusField?.SetValueWithoutNotify(_radiusText);
             });
             row.Add(_radiusSlider);
@@ -225,7 +225,7 @@ namespace GraveBuilder
                 // visible in the field while the slider sits at the nearest bound.
                 _radiusText = e.newValue;
                 if (int.TryParse((e.newValue ?? "").Trim(), out int n))
-                    _radiusSlider?.SetValueWithoutNotify(Mathf.Clamp(n, 1, MaxRadius));
+                    _radiusSlider?.SetValueWithoutNotify(Mathf.Clamp(n, MinRadius, MaxRadius));
             });
             _radiusField.RegisterCallback<FocusOutEvent>(_ =>
             {

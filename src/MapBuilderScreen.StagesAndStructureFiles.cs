@@ -103,9 +103,9 @@ namespace GraveBuilder
 
             // The stage's picker colour, drawn as a flat swatch (matching the brush
             // row below) so it can't be mistaken for a button.
-            panel.Add(AttachTooltip(GroupLabel(Loc.T("gravebuilder.export.stage_colour_header", "SUBSTRATE COLOUR")), BandFields[0].Tooltip));
+            panel.Add(AttachTooltip(GroupLabel(Loc.T("gravebuilder.export.stage_colour_header", "SUBSTRATE COLOUR")), BandFields[BandLayer].Tooltip));
             // An empty or non-numeric value leaves claimed at 0, so no swatch is selected.
-            int claimed; int.TryParse((values[0] ?? "").Trim(), out claimed);
+            int claimed; int.TryParse((values[BandLayer] ?? "").Trim(), out claimed);
             var colour = Row();
             colour.style.flexWrap = Wrap.Wrap;
             for (int l = 1; l <= 5; l++)
@@ -116,7 +116,7 @@ namespace GraveBuilder
                 var c = StructureSilhouette.LayerColour(l);
                 // values is the same array as _bands[index], so this edits the stage directly. The
                 // rebuild then updates the selection and every later stage's colour note.
-                var btn = Ui.Key(LayerColourName(l), () => { values[0] = pick.ToString(); RebuildBands(); }, 120f, c);
+                var btn = Ui.Key(LayerColourName(l), () => { values[BandLayer] = pick.ToString(); RebuildBands(); }, 120f, c);
                 colour.Add(SwatchHolder(btn, c, l == claimed));
             }
             panel.Add(colour);
@@ -127,16 +127,16 @@ namespace GraveBuilder
 
             // Which colours the finished map actually wears, so a stage can't ship
             // claiming nothing.
-            BandColourNote(panel, index, claimed, values[0], counts);
+            BandColourNote(panel, index, claimed, values[BandLayer], counts);
 
             var values_ = Row();
             values_.style.flexWrap = Wrap.Wrap;
             values_.style.alignItems = Align.FlexStart;
             values_.style.marginTop = 4f;
             panel.Add(values_);
-            var health = BandGroup(values_, Loc.T("gravebuilder.export.stage_health_header", "TILE HEALTH"), BandFields[2].Tooltip);
+            var health = BandGroup(values_, Loc.T("gravebuilder.export.stage_health_header", "TILE HEALTH"), BandFields[BandHpSealed].Tooltip);
             // Every field but 0 is a text field here; field 0 is set through the swatches above.
-            health.Add(CompactField(values, 2, null, 190f));
+            health.Add(CompactField(values, BandHpSealed, null, 190f));
             var shards = BandGroup(values_, Loc.T("gravebuilder.export.stage_shards_header", "SHARDS"), null);
             for (int f = 3; f <= 6; f++) shards.Add(CompactField(values, f, MarkerColour(BandFields[f].Key)));
             var hostiles = BandGroup(values_, Loc.T("gravebuilder.export.stage_hostiles_header", "HOSTILES"), null);
@@ -256,7 +256,7 @@ namespace GraveBuilder
                 for (int i = 0; i < index; i++)
                 {
                     int l;
-                    if (int.TryParse((_bands[i][0] ?? "").Trim(), out l) && l == layer) { claimed = i; break; }
+                    if (int.TryParse((_bands[i][BandLayer] ?? "").Trim(), out l) && l == layer) { claimed = i; break; }
                 }
                 int count;
                 // A colour missing from counts means no painted cells.
@@ -360,7 +360,7 @@ namespace GraveBuilder
             if (spec.IsFloat) return Loc.F("gravebuilder.export.rule_decimal", "a number from {min} to {max} (use a '.' for decimals)", ("min", spec.Min), ("max", spec.Max));
             // A Max of int.MaxValue (as a float it rounds to 2^31) means no upper limit, so the
             // wording leaves the maximum out.
-            if (spec.Max >= 2147483647f) return Loc.F("gravebuilder.export.rule_whole_min", "a whole number of {min} or more", ("min", spec.Min));
+            if (spec.Max >= int.MaxValue) return Loc.F("gravebuilder.export.rule_whole_min", "a whole number of {min} or more", ("min", spec.Min));
             return Loc.F("gravebuilder.export.rule_whole_range", "a whole number from {min} to {max}", ("min", spec.Min), ("max", spec.Max));
         }
 

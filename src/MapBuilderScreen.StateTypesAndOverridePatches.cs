@@ -102,7 +102,7 @@ namespace GraveBuilder
 
         private static readonly Dictionary<string, bool> _panelOpen = new Dictionary<string, bool>
         {
-            ["palette"] = true,
+            [PanelPalette] = true,
         };
 
         private enum LibraryTab { Structures, Parts, Image, Export }
@@ -129,19 +129,19 @@ namespace GraveBuilder
         /// </summary>
         private static readonly List<Edit> _redo = new List<Edit>();
 
-        private static string _radiusText = 24.ToString();
+        private static string _radiusText = DefaultRadius.ToString();
         private static string _brushText = "1";
-        private static string _idText = "builder_map";
-        private static string _nameText = "Builder Map";
-        private static string _moneyText = 500.ToString();
+        private static string _idText = DefaultId;
+        private static string _nameText = DefaultName;
+        private static string _moneyText = DefaultStartingMoney.ToString();
 
         // PARTS tab
         private static string _partNameText = "";
 
         // IMAGE tab
         private static string _imagePathText = "";
-        private static string _imageSizeText = 140.ToString();
-        private static string _imageAlphaText = 16.ToString();
+        private static string _imageSizeText = DefaultImageSize.ToString();
+        private static string _imageAlphaText = DefaultImageAlpha.ToString();
         private static bool _imageDither = true;
 
         /// <summary>
