@@ -346,7 +346,7 @@ internal sealed class HexCanvas : VisualElement
                     {
                         Centre = c,
                         Shrink = CellShrink,
-                        Colour = StructureSilhouette.LayerColour((int)cell.layer),
+                        Colour = StructureSilhouette.LayerColour(cell.layer),
                     });
                     // A null tile counts as substrate. Only other tiles get the smaller marker hex
                     // drawn over the cell fill.
@@ -409,7 +409,7 @@ internal sealed class HexCanvas : VisualElement
                     {
                         Centre = c,
                         Shrink = CellShrink,
-                        Colour = Translucent(StructureSilhouette.LayerColour((int)cell.layer)),
+                        Colour = Translucent(StructureSilhouette.LayerColour(cell.layer)),
                     });
                     var tile = cell.tile ?? "substrate";
                     if (tile != "substrate")

@@ -322,7 +322,7 @@ namespace GraveBuilder
                                 // both.
                                 if (!c.Cell.HasValue) continue;
                                 var cell = c.Cell.Value;
-                                layers[(int)cell.layer] = layers.TryGetValue((int)cell.layer, out int lc) ? lc + 1 : 1;
+                                layers[cell.layer] = layers.TryGetValue(cell.layer, out int lc) ? lc + 1 : 1;
                                 if (!string.IsNullOrEmpty(cell.tile) && cell.tile != Substrate)
                                     tiles[cell.tile] = tiles.TryGetValue(cell.tile, out int tc) ? tc + 1 : 1;
                             }

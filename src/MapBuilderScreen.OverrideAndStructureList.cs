@@ -30,11 +30,11 @@ namespace GraveBuilder
                 // picks up an empty override from this screen.
                 _map.Save(Plugin.OverrideFilePath);
                 SetStatus(Loc.F("gravebuilder.map.status_override_saved", "Saved {n} cells as the sandbox override ({path}). The next time you fly out and mine, it'll be used.",
-                    ("n", (object)_map.cells.Count), ("path", (object)Plugin.OverrideFilePath)));
+                    ("n", _map.cells.Count), ("path", Plugin.OverrideFilePath)));
             }
             catch (Exception e)
             {
-                SetStatus(Loc.F("gravebuilder.map.status_override_save_failed", "Saving the override failed: {error}", ("error", (object)e.Message)), error: true);
+                SetStatus(Loc.F("gravebuilder.map.status_override_save_failed", "Saving the override failed: {error}", ("error", e.Message)), error: true);
             }
         }
 
@@ -42,7 +42,7 @@ namespace GraveBuilder
         {
             if (!File.Exists(Plugin.OverrideFilePath))
             {
-                SetStatus(Loc.F("gravebuilder.map.status_override_missing", "No override file exists yet ({path}).", ("path", (object)Plugin.OverrideFilePath)), error: true);
+                SetStatus(Loc.F("gravebuilder.map.status_override_missing", "No override file exists yet ({path}).", ("path", Plugin.OverrideFilePath)), error: true);
                 return;
             }
             try
@@ -58,7 +58,7 @@ namespace GraveBuilder
             }
             catch (Exception e)
             {
-                SetStatus(Loc.F("gravebuilder.map.status_override_load_failed", "Loading the override failed: {error}", ("error", (object)e.Message)), error: true);
+                SetStatus(Loc.F("gravebuilder.map.status_override_load_failed", "Loading the override failed: {error}", ("error", e.Message)), error: true);
             }
         }
 
@@ -78,7 +78,7 @@ namespace GraveBuilder
             }
             catch (Exception e)
             {
-                SetStatus(Loc.F("gravebuilder.map.status_override_remove_failed", "Removing the override failed: {error}", ("error", (object)e.Message)), error: true);
+                SetStatus(Loc.F("gravebuilder.map.status_override_remove_failed", "Removing the override failed: {error}", ("error", e.Message)), error: true);
             }
         }
 
@@ -177,7 +177,7 @@ namespace GraveBuilder
             if (_loadSummary != null)
             {
                 var mine = _loadEntries.Count(e => e.Local);
-                _loadSummary.text = Loc.F("gravebuilder.structures.list_summary", "{mine} YOURS · {game} GAME", ("mine", (object)mine), ("game", (object)(_loadEntries.Count - mine)));
+                _loadSummary.text = Loc.F("gravebuilder.structures.list_summary", "{mine} YOURS · {game} GAME", ("mine", mine), ("game", _loadEntries.Count - mine));
             }
 
             var anyLocal = _loadEntries.Any(e => e.Local);
@@ -514,7 +514,7 @@ namespace GraveBuilder
             // always show YOUR EXPORT.
             var hasCells = !entry.Local && entry.Def != null && entry.Def.cellCount > 0;
             var tagText = entry.Local ? Loc.T("gravebuilder.structures.row_tag_yours", "YOUR EXPORT")
-                : hasCells ? Loc.F("gravebuilder.structures.row_tag_cells", "{n} CELLS", ("n", (object)entry.Def.cellCount))
+                : hasCells ? Loc.F("gravebuilder.structures.row_tag_cells", "{n} CELLS", ("n", entry.Def.cellCount))
                 : Loc.T("gravebuilder.structures.row_tag_game", "GAME");
             var tag = hasCells ? MetaUi.Text(tagText, MetaUi.Face.Mono, 17f, MetaUi.Green)
                 : MetaUi.Text(tagText, MetaUi.Face.Body, 13f, DimText);
@@ -563,7 +563,7 @@ namespace GraveBuilder
             _structRenaming = false;
             PaintLoadRows();
             RefreshLoadDetail();
-            SetStatus(Loc.F("gravebuilder.structures.status_selected", "Selected '{name}'.", ("name", (object)_loadEntries[index].Label)));
+            SetStatus(Loc.F("gravebuilder.structures.status_selected", "Selected '{name}'.", ("name", _loadEntries[index].Label)));
         }
 
         private void LoadSelected()
@@ -583,7 +583,7 @@ namespace GraveBuilder
             }
             catch (Exception e)
             {
-                SetStatus(Loc.F("gravebuilder.structures.status_load_failed", "Loading '{name}' failed: {error}", ("name", (object)entry.Label), ("error", (object)e.Message)), error: true);
+                SetStatus(Loc.F("gravebuilder.structures.status_load_failed", "Loading '{name}' failed: {error}", ("name", entry.Label), ("error", e.Message)), error: true);
             }
         }
 

@@ -449,7 +449,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (any)
         {
             UpdateStatsNow();
-            SetStatus(erase ? GraveyardOrbit.Loc.F("gravebuilder.status.flood_erased", "Flood-erased a region of {n} cells{mirrored}.", ("n", (object)region.Count), ("mirrored", (object)(MirrorActive || AxisMirrorActive ? GraveyardOrbit.Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : ""))) : GraveyardOrbit.Loc.F("gravebuilder.status.flood_filled", "Flood-filled a region of {n} cells{mirrored}.", ("n", (object)region.Count), ("mirrored", (object)(MirrorActive || AxisMirrorActive ? GraveyardOrbit.Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : ""))));
+            SetStatus(erase ? GraveyardOrbit.Loc.F("gravebuilder.status.flood_erased", "Flood-erased a region of {n} cells{mirrored}.", ("n", region.Count), ("mirrored", MirrorActive || AxisMirrorActive ? GraveyardOrbit.Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : "")) : GraveyardOrbit.Loc.F("gravebuilder.status.flood_filled", "Flood-filled a region of {n} cells{mirrored}.", ("n", region.Count), ("mirrored", MirrorActive || AxisMirrorActive ? GraveyardOrbit.Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : "")));
         }
         return any;
     }

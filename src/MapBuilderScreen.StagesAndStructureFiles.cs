@@ -330,27 +330,24 @@ namespace GraveBuilder
             var error = Ui.Text(Loc.F("gravebuilder.export.field_error", "Must be {rule}.", ("rule", BandValueRule(spec))), Ui.Face.Body, 13f, Ui.Crimson, 0f, true);
             error.style.marginTop = 2f;
             col.Add(error);
-            BandField bf = spec;
-            TextField f = tf;
-            Label e = error;
             tf.RegisterValueChangedCallback(ev =>
             {
                 // Edits go straight into the stage's array, so BandsToJson sees them. RebuildBands
                 // isn't called, because it would replace the field being typed in.
                 values[fieldIndex] = ev.newValue;
-                bool ok = BandValueValid(bf, ev.newValue);
+                bool ok = BandValueValid(spec, ev.newValue);
                 // Hidden keeps the error line's space in the layout, so rows don't jump while
                 // typing.
-                e.style.visibility = ok ? Visibility.Hidden : Visibility.Visible;
-                f.style.borderLeftColor = f.style.borderRightColor = f.style.borderTopColor = f.style.borderBottomColor = ok ? Ui.Ink : Ui.Crimson;
+                error.style.visibility = ok ? Visibility.Hidden : Visibility.Visible;
+                tf.style.borderLeftColor = tf.style.borderRightColor = tf.style.borderTopColor = tf.style.borderBottomColor = ok ? Ui.Ink : Ui.Crimson;
                 RefreshExportHints();
             });
             // Set the initial state from the stored value, so a loaded invalid value shows red at
             // once.
             bool valid = BandValueValid(spec, values[fieldIndex]);
-            e.style.visibility = valid ? Visibility.Hidden : Visibility.Visible;
+            error.style.visibility = valid ? Visibility.Hidden : Visibility.Visible;
             tf.style.borderLeftColor = tf.style.borderRightColor = tf.style.borderTopColor = tf.style.borderBottomColor = valid ? Ui.Ink : Ui.Crimson;
-            return AttachTooltip(col, bf.Tooltip);
+            return AttachTooltip(col, spec.Tooltip);
         }
 
         /// <summary>The plain-language form of a stage field's exact rule, used to

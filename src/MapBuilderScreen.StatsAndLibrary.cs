@@ -417,9 +417,8 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost {
         _libraryTabRow.Clear();
         foreach ((LibraryTab tab, string nav) in LibraryTabKeys) {
             // Active tab in the accent, the others neutral.
-            LibraryTab t = tab;
-            VisualElement button = CompactActionBtn(nav, () => ShowLibraryTab(t), true,
-                t == _libraryTab ? Accent : Neutral, 17f, 36f);
+            VisualElement button = CompactActionBtn(nav, () => ShowLibraryTab(tab), true,
+                tab == _libraryTab ? Accent : Neutral, 17f, 36f);
             button.style.marginRight = PanelGap;
             // Space above the list rows.
             button.style.marginBottom = 12f;

@@ -390,7 +390,7 @@ namespace GraveBuilder
             foreach (var kv in map.cells)
             {
                 var k = kv.Key;
-                var c = (Color32)GraveyardOrbit.UI.StructureSilhouette.LayerColour((int)kv.Value.layer);
+                var c = (Color32)GraveyardOrbit.UI.StructureSilhouette.LayerColour(kv.Value.layer);
                 int x = Mathf.RoundToInt((Mathf.Sqrt(3f) * (k.x + k.y / 2f) - minX) * perPixel) + 1;
                 int y = h - 2 - Mathf.RoundToInt((1.5f * k.y - minY) * perPixel);   // flip: texture row 0 is the bottom edge
                 // The bounds check drops any dot pixel that rounding pushes outside the texture.

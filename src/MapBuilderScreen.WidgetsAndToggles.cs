@@ -16,7 +16,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     private static VisualElement ActionBtn(string text, Action onClick, bool enabled = true,
                              Color? family = null, bool pulse = false)
     {
-        var b = MetaUi.Primary(text, onClick, enabled, TooltipOffset, pulse, (Color)(family ?? Accent), 20f);
+        var b = MetaUi.Primary(text, onClick, enabled, TooltipOffset, pulse, family ?? Accent, 20f);
         b.style.alignSelf = Align.Stretch;
         b.style.marginBottom = PanelGap;
         return b;
@@ -28,7 +28,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
                                                   Color? family = null, float size = 15f, float padX = 28f)
     {
         var b = MetaUi.Primary(text, onClick, enabled, size, pulse: false,
-                               (Color)(family ?? Accent), padX: padX);
+                               family ?? Accent, padX: padX);
         // FlexStart keeps the button at its content width instead of stretching it across the row.
         b.style.alignSelf = Align.FlexStart;
         b.style.marginBottom = PanelGap;
