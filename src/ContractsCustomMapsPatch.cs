@@ -42,12 +42,12 @@ namespace GraveBuilder
                 }
                 if (!(ListField.GetValue(__instance) is VisualElement list)) return;
 
-                StructureDef[] fell = StructureCatalog.I?.Contracts;
-                if (fell == null) return;
+                StructureDef[] contracts = StructureCatalog.I?.Contracts;
+                if (contracts == null) return;
 
                 List<StructureDef> injected = new List<StructureDef>();
                 // null entries are skipped, and rows keep catalog order.
-                foreach (StructureDef d in fell)
+                foreach (StructureDef d in contracts)
                     if (d != null && StructuresInjectPatch.IsInjected(d.id)) injected.Add(d);
                 // with no injected contracts, no header is added, so there is never an empty
                 // section.

@@ -332,15 +332,15 @@ internal sealed class HexCanvas : VisualElement
 
         // The loops cover the whole axial square. The distance test keeps only the hex of radius
         // _extent.
-        for (var q = -_extent; q <= _extent; q++)
+        for (var r = -_extent; r <= _extent; r++)
         {
-            for (var r = -_extent; r <= _extent; r++)
+            for (var q = -_extent; q <= _extent; q++)
             {
-                if (HexLayout.Distance(0, 0, r, q) > _extent) continue;
-                var c = AxialToLocal(r, q);
+                if (HexLayout.Distance(0, 0, q, r) > _extent) continue;
+                var c = AxialToLocal(q, r);
                 if (c.x < minX || c.x > maxX || c.y < minY || c.y > maxY) continue;
 
-                if (map.cells.TryGetValue(new Vector2Int(r, q), out var cell))
+                if (map.cells.TryGetValue(new Vector2Int(q, r), out var cell))
                 {
                     _hexes.Add(new Hex
                     {

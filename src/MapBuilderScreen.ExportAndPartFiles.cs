@@ -367,7 +367,7 @@ namespace GraveBuilder
             _partsListHost.Add(ListHeader(Loc.T("gravebuilder.parts.list_header", "SAVED PARTS"), true));
             if (_partEntries.Count == 0)
             {
-                _partsListHost.Add(BodyText_(Loc.T("gravebuilder.parts.list_empty", "No saved parts yet. Select some cells on the map, COPY them, then save them below.")));
+                _partsListHost.Add(Paragraph(Loc.T("gravebuilder.parts.list_empty", "No saved parts yet. Select some cells on the map, COPY them, then save them below.")));
                 // With no rows there is nothing to paint, so PaintPartRows is skipped.
                 return;
             }

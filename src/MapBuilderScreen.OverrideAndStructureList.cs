@@ -183,7 +183,7 @@ namespace GraveBuilder
             var anyLocal = _loadEntries.Any(e => e.Local);
             _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_yours", "YOUR EXPORTS"), first: true));
             if (!anyLocal)
-                _loadListHost.Add(BodyText_(Loc.T("gravebuilder.structures.list_yours_empty", "Nothing exported yet. Use the EXPORT tab.")));
+                _loadListHost.Add(Paragraph(Loc.T("gravebuilder.structures.list_yours_empty", "Nothing exported yet. Use the EXPORT tab.")));
 
             var wroteGameHeader = false;
             // Each entry adds exactly one row, so indices in _loadHolders and _loadRowPaint match
@@ -207,7 +207,7 @@ namespace GraveBuilder
             if (!wroteGameHeader)
             {
                 _loadListHost.Add(ListHeader(Loc.T("gravebuilder.structures.list_header_game", "GAME STRUCTURES"), first: false));
-                _loadListHost.Add(BodyText_(Loc.T("gravebuilder.structures.list_game_empty", "No game structures found.")));
+                _loadListHost.Add(Paragraph(Loc.T("gravebuilder.structures.list_game_empty", "No game structures found.")));
             }
 
             PaintLoadRows();
@@ -301,14 +301,14 @@ namespace GraveBuilder
             var stamp = File.GetLastWriteTimeUtc(path);
             if (_localThumbs.TryGetValue(path, out var hit))
             {
-                if (hit.Item1 == stamp && hit.Item2 != null)
+                if (hit.modified == stamp && hit.tex != null)
                 {
-                    cellCount = hit.Item3;
-                    return hit.Item2;
+                    cellCount = hit.cellCount;
+                    return hit.tex;
                 }
                 // A stale cached texture is destroyed before being replaced; otherwise it would
                 // leak, since it is HideAndDontSave.
-                if (hit.Item2 != null) UnityEngine.Object.Destroy(hit.Item2);
+                if (hit.tex != null) UnityEngine.Object.Destroy(hit.tex);
                 _localThumbs.Remove(path);
             }
             var data = MegastructureData.FromJson(File.ReadAllText(path));
@@ -406,14 +406,14 @@ namespace GraveBuilder
             var stamp = File.GetLastWriteTimeUtc(path);
             if (_partThumbs.TryGetValue(path, out var hit))
             {
-                if (hit.Item1 == stamp && hit.Item2 != null)
+                if (hit.modified == stamp && hit.tex != null)
                 {
-                    cellCount = hit.Item3;
-                    return hit.Item2;
+                    cellCount = hit.cellCount;
+                    return hit.tex;
                 }
                 // Same ownership rule as the local-structure cache: a replaced texture is
                 // destroyed here.
-                if (hit.Item2 != null) UnityEngine.Object.Destroy(hit.Item2);
+                if (hit.tex != null) UnityEngine.Object.Destroy(hit.tex);
                 _partThumbs.Remove(path);
             }
             var clip = ReadPart(path, out _);

@@ -17,7 +17,7 @@ namespace GraveBuilder
         {
             content.Add(Head(Loc.T("gravebuilder.palette.head", "PALETTE"), true));
             content.Add(SubHead(Loc.T("gravebuilder.palette.substrate_header", "SUBSTRATE LAYERS")));
-            content.Add(BodyText_(Loc.T("gravebuilder.palette.substrate_body",
+            content.Add(Paragraph(Loc.T("gravebuilder.palette.substrate_body",
                 "Each layer resists every weapon type except the one named on its swatch, which still does full damage; Layer 1 has no resistance at all.")));
             var sub = Row();
             sub.style.flexWrap = Wrap.Wrap;
@@ -33,11 +33,11 @@ namespace GraveBuilder
             }
             content.Add(sub);
             // A single legend line, for example "Grey: No resistance — …  ·  Blue: …".
-            content.Add(BodyText_(string.Join("  ·  ", Enumerable.Range(1, 5).Select(l => Loc.F("gravebuilder.palette.layer_legend_item", "{colour}: {caption}", ("colour", LayerColourName(l)), ("caption", LayerCaption(l)))))));
+            content.Add(Paragraph(string.Join("  ·  ", Enumerable.Range(1, 5).Select(l => Loc.F("gravebuilder.palette.layer_legend_item", "{colour}: {caption}", ("colour", LayerColourName(l)), ("caption", LayerCaption(l)))))));
 
             content.Add(SubHead(Loc.T("gravebuilder.palette.special_header", "SPECIAL TILES")));
             content.Add(GroupLabel(Loc.T("gravebuilder.palette.enemy_header", "ENEMY ENCOUNTERS")));
-            content.Add(BodyText_(Loc.T("gravebuilder.palette.enemy_body",
+            content.Add(Paragraph(Loc.T("gravebuilder.palette.enemy_body",
                 "Paints a hidden enemy marker. Destroying this tile (or mining close to it) wakes the enemy it hides.")));
             List<SpecialTileEntry> specials = ResolveSpecialTiles();
             LogSpecialTiles(specials);
@@ -55,7 +55,7 @@ namespace GraveBuilder
             }
             content.Add(enemyRow);
             content.Add(GroupLabel(Loc.T("gravebuilder.palette.resource_header", "RESOURCE PICKUPS")));
-            content.Add(BodyText_(Loc.T("gravebuilder.palette.resource_body", "Seeds an extra resource pickup into this tile to mine.")));
+            content.Add(Paragraph(Loc.T("gravebuilder.palette.resource_body", "Seeds an extra resource pickup into this tile to mine.")));
             var matRow = Row();
             matRow.style.flexWrap = Wrap.Wrap;
             foreach (SpecialTileEntry entry in specials.Where(e => e.Material))
@@ -67,14 +67,14 @@ namespace GraveBuilder
             // Erase is appended last to the resource row, after the material tiles.
             matRow.Add(ToolHolder(Erase, MetaUi.Key(Loc.T("gravebuilder.palette.erase", "ERASE"), () => SelectTool(Erase, _layer), 196f, MetaUi.Crimson), MetaUi.Crimson, null));
             content.Add(matRow);
-            content.Add(BodyText_(Loc.T("gravebuilder.palette.paint_help", "Left-drag paints the selected tool. Right-drag erases. Special tiles keep the cell's existing layer colour.")));
+            content.Add(Paragraph(Loc.T("gravebuilder.palette.paint_help", "Left-drag paints the selected tool. Right-drag erases. Special tiles keep the cell's existing layer colour.")));
         }
 
         void BuildTools(VisualElement content)
         {
             content.Add(Head(Loc.T("gravebuilder.tools.head", "TOOLS"), true));
             BuildBrushControl(content);
-            content.Add(BodyText_(Loc.T("gravebuilder.tools.intro", "These change how your next paint stroke behaves — hover any button for exactly what it does.")));
+            content.Add(Paragraph(Loc.T("gravebuilder.tools.intro", "These change how your next paint stroke behaves — hover any button for exactly what it does.")));
             // These rows are created empty and kept in fields; this method adds nothing to them.
             _toggleRow = new VisualElement();
             content.Add(_toggleRow);
@@ -83,7 +83,7 @@ namespace GraveBuilder
             content.Add(ResetViewBtn());
 
             content.Add(SubHead(Loc.T("gravebuilder.tools.selection_header", "SELECTION & CLIPBOARD")));
-            content.Add(BodyText_(Loc.T("gravebuilder.tools.selection_body", "Select cells, then copy/cut/paste them elsewhere on the map.")));
+            content.Add(Paragraph(Loc.T("gravebuilder.tools.selection_body", "Select cells, then copy/cut/paste them elsewhere on the map.")));
             _selectRow = Row();
             content.Add(_selectRow);
             _loopRow = new VisualElement();
@@ -102,7 +102,7 @@ namespace GraveBuilder
             content.Add(PairRow(
                 AttachTooltip(ActionBtn(Loc.T("gravebuilder.map.grow_to_radius", "GROW TO RADIUS"), GrowToRadius), Loc.T("gravebuilder.map.grow_to_radius_tooltip", "Extends the map to the radius field above. Never touches cells.")),
                 AttachTooltip(ActionBtn(Loc.T("gravebuilder.map.shrink_to_radius", "SHRINK TO RADIUS"), ShrinkToRadius), Loc.T("gravebuilder.map.shrink_to_radius_tooltip", "Trims the map down to the radius field above, deleting any painted cells outside it (asks first if that would delete anything). Can be undone."))));
-            content.Add(BodyText_(Loc.T("gravebuilder.map.override_intro",
+            content.Add(Paragraph(Loc.T("gravebuilder.map.override_intro",
                 "Quick, private test: your next real mining sortie uses this map, but it never appears in the Contracts list. Use the EXPORT tab (STRUCTURES & PARTS, bottom bar) to publish a map properly instead.")));
             content.Add(AttachTooltip(ActionBtn(Loc.T("gravebuilder.map.save_override", "SAVE AS SANDBOX OVERRIDE"), SaveOverride), Loc.T("gravebuilder.map.save_override_tooltip", "Writes this map as a one-off override: the next time you fly a real mining sortie, it uses this instead of its normal structure. Doesn't touch the Contracts list.")));
             content.Add(PairRow(
@@ -381,7 +381,7 @@ namespace GraveBuilder
             }
         }
 
-        static Label BodyText_(string text)
+        static Label Paragraph(string text)
         {
             Label l = MetaUi.Text(text, MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
             l.style.marginTop = 4f;

@@ -22,9 +22,9 @@ namespace GraveBuilder
         readonly Dictionary<string, Label> _statValues = new();
         readonly List<LoadEntry> _loadEntries = new();
         readonly List<VisualElement> _loadHolders = new();
-        readonly List<(SlabFrame Frame, Label Prefix, Color Base)> _loadRowPaint = new();
+        readonly List<(SlabFrame Frame, Label Name, Color Base)> _loadRowPaint = new();
         readonly List<PartEntry> _partEntries = new();
-        readonly List<(SlabFrame Frame, Label Prefix, Color Base)> _partRowPaint = new();
+        readonly List<(SlabFrame Frame, Label Name, Color Base)> _partRowPaint = new();
         readonly List<Vector2Int> _lineCells = new();
         int _loadSelected = -1, _loadHover = -1;
         int _partSelected = -1, _partHover = -1;
@@ -48,7 +48,7 @@ namespace GraveBuilder
                 empty.style.flexGrow = 1f;
                 empty.style.justifyContent = Justify.Center;
                 empty.style.alignItems = Align.Center;
-                empty.Add(BodyText_(Loc.T("gravebuilder.parts.detail_empty",
+                empty.Add(Paragraph(Loc.T("gravebuilder.parts.detail_empty",
                     "Select a part from the list to see it here.")));
                 _partDetailHost.Add(empty);
                 return;
@@ -170,11 +170,11 @@ namespace GraveBuilder
             if (entry.LayerCounts != null)
             {
                 // Layers are listed in ascending order, and each one also adds a note.
-                foreach (int L in entry.LayerCounts.Keys.OrderBy(k => k))
+                foreach (int layer in entry.LayerCounts.Keys.OrderBy(k => k))
                 {
-                    MetaUi.TableRow(data, LayerColourName(L),
-                        entry.LayerCounts[L].ToString("n0", Loc.Culture), StructureSilhouette.LayerColour(L));
-                    notes.Add(LayerColourName(L) + " — " + LayerCaption(L));
+                    MetaUi.TableRow(data, LayerColourName(layer),
+                        entry.LayerCounts[layer].ToString("n0", Loc.Culture), StructureSilhouette.LayerColour(layer));
+                    notes.Add(LayerColourName(layer) + " — " + LayerCaption(layer));
                 }
             }
             if (entry.TileCounts != null)

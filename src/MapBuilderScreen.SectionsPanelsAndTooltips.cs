@@ -15,7 +15,7 @@ private void SetImageLuminance(bool luminance){_imageLuminance=luminance;Refresh
 /// </summary>
 private void BrowseImage(){var typed=(_imagePathText??"").Trim().Trim('"').Trim();var picked=Win32OpenFileDialog.PickImage(typed.Length>0&&File.Exists(typed)?Path.GetDirectoryName(typed):null);if(picked==null)return;_imagePathText=picked;_imagePathField?.SetValueWithoutNotify(picked);RefreshImagePreview();}
 private void BuildLoadPartSection(VisualElement page){
-page.Add(BodyText_(Loc.T("gravebuilder.parts.intro","Saved clipboards (made with COPY/CUT in TOOLS), kept between sessions. Click a part to see it on the right; double-click puts it in the clipboard and takes you back to the map, ready to PASTE. Save the current clipboard as a new part under the list.")));
+page.Add(Paragraph(Loc.T("gravebuilder.parts.intro","Saved clipboards (made with COPY/CUT in TOOLS), kept between sessions. Click a part to see it on the right; double-click puts it in the clipboard and takes you back to the map, ready to PASTE. Save the current clipboard as a new part under the list.")));
 VisualElement listBody,detailBody;var split=ListDetailSplit(page,out listBody,out detailBody,out _partsSummary);_partsListHost=split.contentContainer;_partDetailHost=detailBody;
 // The skipped-file note is added only when at least one file was skipped. Both messages pick
 // singular or plural from the count.
@@ -30,7 +30,7 @@ listBody.Add(_partSaveHost);
 RefreshPartDetail();
 }
 private void BuildExportSection(VisualElement body){
-body.Add(BodyText_(Loc.T("gravebuilder.export.intro","Saves this map as a contract in content/structures/, live in the game's Contracts list straight away (no RELOAD MODS click needed) — unlike the quick, private test on the MAP panel's SAVE AS SANDBOX OVERRIDE, this publishes a real, selectable contract.")));
+body.Add(Paragraph(Loc.T("gravebuilder.export.intro","Saves this map as a contract in content/structures/, live in the game's Contracts list straight away (no RELOAD MODS click needed) — unlike the quick, private test on the MAP panel's SAVE AS SANDBOX OVERRIDE, this publishes a real, selectable contract.")));
 body.Add(ListHeader(Loc.T("gravebuilder.export.details_header","CONTRACT DETAILS"),first:true));
 // Each edit to the ID, name or money field re-runs all three hints.
 VisualElement idField=Field(Loc.T("gravebuilder.export.id_label","Contract ID"),_idText,v=>{_idText=v;RefreshExportHints();},out _idField);
@@ -44,7 +44,7 @@ VisualElement moneyField=Field(Loc.T("gravebuilder.export.money_label","Starting
 AttachTooltip(moneyField,Loc.T("gravebuilder.export.money_tooltip","How much money the player starts this contract with. A whole number, 0 or more."));
 body.Add(moneyField);_moneyHint=FieldHint();body.Add(_moneyHint);
 body.Add(ListHeader(Loc.T("gravebuilder.export.stages_header","COLOUR PROGRESSION")));
-body.Add(BodyText_(Loc.T("gravebuilder.export.stages_intro","One stage per substrate colour — these are the colours you already painted in PALETTE. Each stage's tiles are every cell painted that colour; a colour with nothing painted yet will say so below. Stage 1 unlocks first; each later stage stays sealed until the one before it is cleared. Hover a field for what it does.")));
+body.Add(Paragraph(Loc.T("gravebuilder.export.stages_intro","One stage per substrate colour — these are the colours you already painted in PALETTE. Each stage's tiles are every cell painted that colour; a colour with nothing painted yet will say so below. Stage 1 unlocks first; each later stage stays sealed until the one before it is cleared. Hover a field for what it does.")));
 _bandHost=new VisualElement();body.Add(_bandHost);
 // A new stage goes at the end, and the stage list is rebuilt to show it.
 body.Add(AttachTooltip(CompactActionBtn(Loc.T("gravebuilder.export.add_stage","ADD STAGE"),()=>{_bands.Add(DefaultBand());RebuildBands();}),Loc.T("gravebuilder.export.add_stage_tooltip","Adds another stage at the end (it unlocks after all the others).")));

@@ -120,7 +120,7 @@ namespace GraveBuilder
                 colour.Add(SwatchHolder(btn, c, l == claimed));
             }
             panel.Add(colour);
-            var legend = BodyText_(string.Join("  ·  ", Enumerable.Range(1, 5)
+            var legend = Paragraph(string.Join("  ·  ", Enumerable.Range(1, 5)
                     .Select(l => Loc.F("gravebuilder.export.layer_legend_item", "{colour}: {caption}", ("colour", LayerColourName(l)), ("caption", LayerCaption(l))))));
             legend.style.marginBottom = 4f;
             panel.Add(legend);
@@ -129,19 +129,19 @@ namespace GraveBuilder
             // claiming nothing.
             BandColourNote(panel, index, claimed, values[BandLayer], counts);
 
-            var values_ = Row();
-            values_.style.flexWrap = Wrap.Wrap;
-            values_.style.alignItems = Align.FlexStart;
-            values_.style.marginTop = 4f;
-            panel.Add(values_);
-            var health = BandGroup(values_, Loc.T("gravebuilder.export.stage_health_header", "TILE HEALTH"), BandFields[BandHpSealed].Tooltip);
+            var fieldGroups = Row();
+            fieldGroups.style.flexWrap = Wrap.Wrap;
+            fieldGroups.style.alignItems = Align.FlexStart;
+            fieldGroups.style.marginTop = 4f;
+            panel.Add(fieldGroups);
+            var health = BandGroup(fieldGroups, Loc.T("gravebuilder.export.stage_health_header", "TILE HEALTH"), BandFields[BandHpSealed].Tooltip);
             // Every field but 0 is a text field here; field 0 is set through the swatches above.
             health.Add(CompactField(values, BandHpSealed, null, 190f));
-            var shards = BandGroup(values_, Loc.T("gravebuilder.export.stage_shards_header", "SHARDS"), null);
+            var shards = BandGroup(fieldGroups, Loc.T("gravebuilder.export.stage_shards_header", "SHARDS"), null);
             for (int f = 3; f <= 6; f++) shards.Add(CompactField(values, f, MarkerColour(BandFields[f].Key)));
-            var hostiles = BandGroup(values_, Loc.T("gravebuilder.export.stage_hostiles_header", "HOSTILES"), null);
+            var hostiles = BandGroup(fieldGroups, Loc.T("gravebuilder.export.stage_hostiles_header", "HOSTILES"), null);
             for (int f = 7; f <= 10; f++) hostiles.Add(CompactField(values, f, MarkerColour(BandFields[f].Key)));
-            var cosmetic = BandGroup(values_, Loc.T("gravebuilder.export.stage_cosmetic_header", "COSMETIC"), null);
+            var cosmetic = BandGroup(fieldGroups, Loc.T("gravebuilder.export.stage_cosmetic_header", "COSMETIC"), null);
             cosmetic.Add(CompactField(values, 1, null, 190f));
             cosmetic.Add(CompactField(values, 11, null, 190f));
 

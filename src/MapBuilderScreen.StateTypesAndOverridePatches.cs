@@ -163,11 +163,11 @@ namespace GraveBuilder
 
         /// <summary>
         /// Keys compare case-insensitively, so paths that differ only in case share one entry. Each
-        /// entry keeps the file time and pixel size it was built from.
+        /// entry keeps the file time it was built from, its texture and its cell count.
         /// </summary>
-        private static readonly Dictionary<string, (DateTime modified, Texture2D tex, int px)> _localThumbs
+        private static readonly Dictionary<string, (DateTime modified, Texture2D tex, int cellCount)> _localThumbs
             = new Dictionary<string, (DateTime, Texture2D, int)>(StringComparer.OrdinalIgnoreCase);
-        private static readonly Dictionary<string, (DateTime modified, Texture2D tex, int px)> _partThumbs
+        private static readonly Dictionary<string, (DateTime modified, Texture2D tex, int cellCount)> _partThumbs
             = new Dictionary<string, (DateTime, Texture2D, int)>(StringComparer.OrdinalIgnoreCase);
 
         private static int _clipboardThumbVersion = -1;
@@ -176,8 +176,8 @@ namespace GraveBuilder
         {
             public string Label;
             public bool Local;          // user file; else game map
-            public string Id;           // game map id
-            public string DefPath;      // game map def path
+            public string Id;           // structure id
+            public string DefPath;      // user file's def path
             public StructureDef Def;
         }
 

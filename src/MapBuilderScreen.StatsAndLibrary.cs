@@ -569,7 +569,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost {
     ///     and a refresh button under the list.
     /// </summary>
     private void BuildLoadStructureSection(VisualElement page) {
-        page.Add(BodyText_(Loc.T("gravebuilder.structures.intro",
+        page.Add(Paragraph(Loc.T("gravebuilder.structures.intro",
             "Click a structure to preview it on the right; double-click loads it straight away, replacing the current map (can be undone). Your own exports (orange) also fill in the EXPORT tab's form; game structures (grey) reset it.")));
 
         // _loadDetailHost and _loadSummary are assigned here by out parameters. RefreshLoadDetail

@@ -28,7 +28,7 @@ namespace GraveBuilder
                 empty.style.flexGrow = 1;
                 empty.style.justifyContent = Justify.Center;
                 empty.style.alignItems = Align.Center;
-                empty.Add(BodyText_(Loc.T("gravebuilder.structures.detail_empty",
+                empty.Add(Paragraph(Loc.T("gravebuilder.structures.detail_empty",
                     "Select a structure from the list to preview it here.")));
                 _loadDetailHost.Add(empty);
                 return;
@@ -254,7 +254,7 @@ namespace GraveBuilder
             form.style.flexShrink = 0;   // never yield its own share to the preview column's
             form.style.marginRight = 28;
             split.Add(form);
-            form.Add(BodyText_(Loc.T("gravebuilder.image.intro",
+            form.Add(Paragraph(Loc.T("gravebuilder.image.intro",
                 "Turns a PNG or JPEG into a map in the substrate colours: one cell per sampled pixel, transparent pixels become gaps. PALETTE matches each pixel to the nearest substrate colour; LUMINANCE picks it by brightness alone. Loading replaces the map and can be undone, so try the options and compare.")));
 
             // Each edit reruns the full preview, which rereads and decodes the file.
@@ -309,12 +309,12 @@ namespace GraveBuilder
             // Whitespace is trimmed, then quotes, then whitespace again, so `  "C:\a b.png" `
             // becomes `C:\a b.png`.
             string raw = (_imagePathText ?? "").Trim().Trim('"').Trim();
-            if (raw.Length == 0) { panel.Add(BodyText_(Loc.T("gravebuilder.image.preview_prompt", "Pick a PNG or JPEG to preview the converted map here."))); return; }
-            if (!System.IO.File.Exists(raw)) { panel.Add(BodyText_(Loc.F("gravebuilder.image.preview_no_file", "No file at '{path}'.", ("path", raw)))); return; }
+            if (raw.Length == 0) { panel.Add(Paragraph(Loc.T("gravebuilder.image.preview_prompt", "Pick a PNG or JPEG to preview the converted map here."))); return; }
+            if (!System.IO.File.Exists(raw)) { panel.Add(Paragraph(Loc.F("gravebuilder.image.preview_no_file", "No file at '{path}'.", ("path", raw)))); return; }
             // Both numbers must parse before anything is read. An empty or non-numeric field gets
             // a prompt, not an error.
             if (!int.TryParse((_imageSizeText ?? "").Trim(), out int size) || !int.TryParse((_imageAlphaText ?? "").Trim(), out int alpha))
-            { panel.Add(BodyText_(Loc.T("gravebuilder.image.preview_bad_number", "Enter a whole number for Max grid size and Alpha threshold to preview the converted map."))); return; }
+            { panel.Add(Paragraph(Loc.T("gravebuilder.image.preview_bad_number", "Enter a whole number for Max grid size and Alpha threshold to preview the converted map."))); return; }
             // Out-of-range numbers are clamped rather than rejected. Size 9999 previews at
             // MaxImageSize, and alpha -5 previews as 0.
             size = Mathf.Clamp(size, 1, MaxImageSize);
@@ -327,12 +327,12 @@ namespace GraveBuilder
                 // The 2x2 size is only a placeholder, since LoadImage resizes the texture to the
                 // decoded image.
                 source = new Texture2D(2, 2);
-                if (!source.LoadImage(bytes)) { panel.Add(BodyText_(Loc.F("gravebuilder.image.preview_unreadable", "'{file}' couldn't be read as an image. PNG and JPEG are supported.", ("file", System.IO.Path.GetFileName(raw))))); return; }
+                if (!source.LoadImage(bytes)) { panel.Add(Paragraph(Loc.F("gravebuilder.image.preview_unreadable", "'{file}' couldn't be read as an image. PNG and JPEG are supported.", ("file", System.IO.Path.GetFileName(raw))))); return; }
                 var map = ImageToMap(source, size, alpha, _imageLuminance, _imageInvert, _imageDither);
-                if (map == null) { panel.Add(BodyText_(Loc.F("gravebuilder.image.preview_no_cells", "'{file}' produced no cells: every pixel is below the alpha threshold ({threshold}). Lower it to keep more.", ("file", System.IO.Path.GetFileName(raw)), ("threshold", alpha)))); return; }
+                if (map == null) { panel.Add(Paragraph(Loc.F("gravebuilder.image.preview_no_cells", "'{file}' produced no cells: every pixel is below the alpha threshold ({threshold}). Lower it to keep more.", ("file", System.IO.Path.GetFileName(raw)), ("threshold", alpha)))); return; }
 
                 Texture2D prev = RenderMapPreview(map);
-                if (prev == null) { panel.Add(BodyText_(Loc.T("gravebuilder.image.preview_render_failed", "Couldn't render a preview."))); return; }
+                if (prev == null) { panel.Add(Paragraph(Loc.T("gravebuilder.image.preview_render_failed", "Couldn't render a preview."))); return; }
                 // The preview is stored only once rendering has succeeded. The next call destroys
                 // it, while the source texture is destroyed in the finally block on every path,
                 // early returns included.
@@ -353,7 +353,7 @@ namespace GraveBuilder
                 caption.style.marginTop = PanelEdge;
                 panel.Add(caption);
             }
-            catch (System.Exception ex) { panel.Add(BodyText_(Loc.F("gravebuilder.image.preview_read_failed", "Couldn't read '{file}': {error}", ("file", System.IO.Path.GetFileName(raw)), ("error", ex.Message)))); }
+            catch (System.Exception ex) { panel.Add(Paragraph(Loc.F("gravebuilder.image.preview_read_failed", "Couldn't read '{file}': {error}", ("file", System.IO.Path.GetFileName(raw)), ("error", ex.Message)))); }
             finally { if (source != null) UnityEngine.Object.Destroy(source); }
         }
 

@@ -64,7 +64,7 @@ namespace GraveBuilder
                 // Falls back to 1 when _k is missing, not a float, or not above zero. With k =
                 // 1.5, P(24) = 36.
                 float k = (ScaleField?.GetValue(null) is float kk && kk > 0f) ? kk : 1f;
-                var S = new ShortcutsSection(k, modal);
+                var section = new ShortcutsSection(k, modal);
 
                 // Read before the rows are moved. Afterwards page[0] would be the ScrollView, and
                 // the query would also reach the rows' buttons.
@@ -73,7 +73,7 @@ namespace GraveBuilder
                 // Wrap the page's rows in a vertical ScrollView, together with the MAP BUILDER SHORTCUTS section.
                 var scroll = new ScrollView(ScrollViewMode.Vertical) { name = "gravebuilder-controls-scroll" };
                 MetaUi.AccentScroll(scroll, MetaUi.Fade(White, 0.06f), MetaUi.Fade(Orange, 0.6f), Orange,
-                    null, S.P(4f));
+                    null, section.P(4f));
                 // A zero basis and zero minHeight let the ScrollView shrink below its content's
                 // height, so it scrolls instead of growing the page.
                 scroll.style.flexGrow = 1f;
@@ -82,14 +82,14 @@ namespace GraveBuilder
                 scroll.style.minHeight = 0f;
                 // The negative margin widens the ScrollView past the page's right edge by P(24).
                 // The equal padding keeps the content width where it was.
-                scroll.style.marginRight = -S.P(24f);
-                scroll.contentContainer.style.paddingRight = S.P(24f);
+                scroll.style.marginRight = -section.P(24f);
+                scroll.contentContainer.style.paddingRight = section.P(24f);
 
                 // Snapshot first: adding `page`'s own children to `scroll` while still iterating Children()
                 // would re-parent the very list being walked.
                 var existing = new List<VisualElement>(page.Children());
                 foreach (var child in existing) scroll.Add(child);
-                scroll.Add(S.Root);
+                scroll.Add(section.Root);
                 page.Add(scroll);
 
                 // The page gets the same flex settings so it, too, can shrink to the space it is
@@ -103,13 +103,13 @@ namespace GraveBuilder
                 // never changes after that.
                 if (tabs.Count >= 2)
                 {
-                    tabs[0].clicked += () => S.SetVisible(true);
-                    tabs[1].clicked += () => S.SetVisible(false);
+                    tabs[0].clicked += () => section.SetVisible(true);
+                    tabs[1].clicked += () => section.SetVisible(false);
                 }
                 // A missing or non-bool _controlsPad counts as false, which leaves the section
                 // shown.
                 bool onControls = ControlsPadField?.GetValue(null) is bool onCtrl && onCtrl;
-                S.SetVisible(!onControls);
+                section.SetVisible(!onControls);
             }
             catch (Exception e)
             {
@@ -277,30 +277,30 @@ namespace GraveBuilder
             public bool Listening;
             public bool Cleared;
 
-            private readonly ShortcutsSection _s;
-            private readonly SlabFrame _f;
+            private readonly ShortcutsSection _section;
+            private readonly SlabFrame _frame;
             private readonly VisualElement _combo, _keyCap, _dash;
             private readonly Label _word;
             private bool _hot;
 
-            public KeyCell(ShortcutsSection s, string id)
+            public KeyCell(ShortcutsSection section, string id)
             {
-                _s = s;
+                _section = section;
                 Id = id;
                 Button = (Button)BareMethod.Invoke(null, new object[] { CellW, CellH });
 
-                _f = new SlabFrame { Notch = s.P(10f), TintColor = MetaUi.Fade(Orange, 0f) }.Behind(Button);
+                _frame = new SlabFrame { Notch = section.P(10f), TintColor = MetaUi.Fade(Orange, 0f) }.Behind(Button);
 
                 _combo = new VisualElement { pickingMode = PickingMode.Ignore };
                 _combo.style.flexDirection = FlexDirection.Row;
                 _combo.style.alignItems = Align.Center;
 
                 var ctrl = new VisualElement { pickingMode = PickingMode.Ignore };
-                BindingGlyph.Apply(ctrl, null, Loc.T("gravebuilder.shortcuts.ctrl_cap", "CTRL"), s.P(28f), 2f, 1f);
+                BindingGlyph.Apply(ctrl, null, Loc.T("gravebuilder.shortcuts.ctrl_cap", "CTRL"), section.P(28f), 2f, 1f);
                 _combo.Add(ctrl);
-                Label plus = s.Text("+", MetaUi.Face.Rubik, 15f, MetaUi.Fade(Color.white, 0.6f));
-                plus.style.marginLeft = s.P(7f);
-                plus.style.marginRight = s.P(7f);
+                Label plus = section.Text("+", MetaUi.Face.Rubik, 15f, MetaUi.Fade(Color.white, 0.6f));
+                plus.style.marginLeft = section.P(7f);
+                plus.style.marginRight = section.P(7f);
                 _combo.Add(plus);
 
                 _keyCap = new VisualElement { pickingMode = PickingMode.Ignore };
@@ -310,14 +310,14 @@ namespace GraveBuilder
 
                 // The "no shortcut" placeholder: a plain dash.
                 _dash = new VisualElement { pickingMode = PickingMode.Ignore };
-                _dash.style.width = s.P(18f);
+                _dash.style.width = section.P(18f);
                 // Clamped to 1 px so the dash stays visible at small scales. With k = 0.4, P(2) =
                 // 0.8, which becomes 1.
-                _dash.style.height = Mathf.Max(1f, s.P(2f));
+                _dash.style.height = Mathf.Max(1f, section.P(2f));
                 _dash.style.backgroundColor = MetaUi.Fade(Color.white, 0.35f);
                 Button.Add(_dash);
 
-                _word = MetaUi.Center(s.Text(Loc.T("gravebuilder.shortcuts.press_a_key", "PRESS A KEY"), MetaUi.Face.Rubik, 13f, Color.white, 0.2f));
+                _word = MetaUi.Center(section.Text(Loc.T("gravebuilder.shortcuts.press_a_key", "PRESS A KEY"), MetaUi.Face.Rubik, 13f, Color.white, 0.2f));
                 Button.Add(_word);
 
                 Button.RegisterCallback<PointerEnterEvent>(_ => { _hot = true; Draw(); });
@@ -346,14 +346,14 @@ namespace GraveBuilder
 
                 // The key-cap glyph is rebuilt only when the combo is shown.
                 if (!Listening && bound)
-                    BindingGlyph.Apply(_keyCap, null, ShortcutBindings.KeyText(key), _s.P(28f), 2f, 1f);
+                    BindingGlyph.Apply(_keyCap, null, ShortcutBindings.KeyText(key), _section.P(28f), 2f, 1f);
             }
 
             private void Paint(float stroke, Color edge, Color fill)
             {
-                _f.Stroke = _s.P(stroke);
-                _f.StrokeColor = edge;
-                _f.FillColor = fill;
+                _frame.Stroke = _section.P(stroke);
+                _frame.StrokeColor = edge;
+                _frame.FillColor = fill;
             }
         }
     }
