@@ -127,7 +127,7 @@ namespace GraveBuilder
             }
         }
 
-        // ---- Parts side quest (save a selected cell area, place it elsewhere) ----
+        // ---- Parts (save a selected cell area, place it elsewhere) ----
 
         /// <summary>Where saved parts live — next to the plugin DLL, mirroring the structures folder.</summary>
         private static string PartsDir() =>

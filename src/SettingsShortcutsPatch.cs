@@ -32,7 +32,7 @@ namespace GraveBuilder
         private static readonly MethodInfo BareMethod = AccessTools.Method(typeof(SettingsModal), "Bare",
             new[] { typeof(float), typeof(float) });
 
-        // Manifest palette — SettingsModal's own colours are private, the game values are there to copy.
+        // The game's palette — SettingsModal's own colours are private, so the game values are copied here.
         private static readonly Color Orange = new Color32(255, 157, 46, 255);
         private static readonly Color OrangeLt = new Color32(255, 196, 112, 255);
         private static readonly Color PanelCol = new Color32(10, 10, 16, 255);
@@ -200,8 +200,8 @@ namespace GraveBuilder
                 // A cell not yet on a panel cannot receive keys. Stop has already run, so nothing
                 // is left listening.
                 if (host == null) return;
-                // Already reset before any early return below? No: the early return above leaves
-                // markers as they were; only a rebind that actually starts clears them.
+                // The early return above leaves the markers as they were; only a rebind that
+                // actually starts clears them.
                 foreach (KeyCell c in _cells) c.Cleared = false; // at most one "key cleared" marker, and it always reflects the last unresolved steal
                 _listening = cell;
                 cell.Listening = true;
@@ -268,7 +268,7 @@ namespace GraveBuilder
             }
         }
 
-        /// One row's editable key cell: the manifest's bracket slab, coloured by state (hover / listening-for-a-key /
+        /// One row's editable key cell: the game's bracket slab, coloured by state (hover / listening-for-a-key /
         /// this binding was cleared to free a key for its neighbour), showing `CTRL + <key>` or a placeholder dash.
         private sealed class KeyCell
         {
