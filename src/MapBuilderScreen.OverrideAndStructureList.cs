@@ -492,8 +492,8 @@ namespace GraveBuilder
             var row = new VisualElement { name = "map-builder-load-row" };
             row.style.flexDirection = FlexDirection.Row;
             row.style.alignItems = Align.Center;
-            row.style.paddingLeft = TooltipOffset;
-            row.style.paddingRight = TooltipOffset;
+            row.style.paddingLeft = 18f;
+            row.style.paddingRight = 18f;
             row.style.paddingTop = 9f;
             row.style.paddingBottom = 9f;
             row.style.marginBottom = 8f;

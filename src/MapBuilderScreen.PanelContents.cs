@@ -128,7 +128,7 @@ namespace GraveBuilder
         void BuildBrushControl(VisualElement content)
         {
             // MaxBrush is 0-based, so the 1-based upper bound shown to the user is MaxBrush + 1.
-            Label hint = MetaUi.Text(Loc.F("gravebuilder.tools.brush_caption", "Brush size (1-{max}): cells around the cursor, 1 = one cell", ("max", MaxBrush + BrushDisplayOffset)), MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
+            Label hint = MetaUi.Text(Loc.F("gravebuilder.tools.brush_caption", "Brush size (1-{max}): cells around the cursor, 1 = one cell", ("max", MaxBrush + BrushDisplayOffset)), MetaUi.Face.Ui, 18f, BodyText, wrap: true);
             hint.style.marginBottom = 4f;
             content.Add(hint);
             var row = Row();
@@ -184,7 +184,7 @@ namespace GraveBuilder
 
         void BuildRadiusControl(VisualElement content)
         {
-            Label hint = MetaUi.Text(Loc.F("gravebuilder.map.radius_caption", "Radius ({min}-{max}): size of a new map, or the target for GROW/SHRINK TO RADIUS", ("min", MinRadius), ("max", MaxRadius)), MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
+            Label hint = MetaUi.Text(Loc.F("gravebuilder.map.radius_caption", "Radius ({min}-{max}): size of a new map, or the target for GROW/SHRINK TO RADIUS", ("min", MinRadius), ("max", MaxRadius)), MetaUi.Face.Ui, 18f, BodyText, wrap: true);
             hint.style.marginBottom = 4f;
             content.Add(hint);
             var row = Row();
@@ -383,7 +383,7 @@ namespace GraveBuilder
 
         static Label Paragraph(string text)
         {
-            Label l = MetaUi.Text(text, MetaUi.Face.Ui, TooltipOffset, BodyText, wrap: true);
+            Label l = MetaUi.Text(text, MetaUi.Face.Ui, 18f, BodyText, wrap: true);
             l.style.marginTop = 4f;
             l.style.marginBottom = 8f;
             return l;

@@ -84,7 +84,7 @@ namespace GraveBuilder
             var role = Ui.Text(index == 0
                     ? Loc.T("gravebuilder.export.stage_unlocks_first", "UNLOCKS FIRST")
                     : Loc.F("gravebuilder.export.stage_unlocks_after", "UNLOCKS AFTER STAGE {stage}", ("stage", index)),
-                Ui.Face.Body, PanelEdge, DimText, 2f, false);
+                Ui.Face.Body, 14f, DimText, 2f, false);
             role.style.marginLeft = 16f;
             ident.Add(role);
             head.Add(ident);

@@ -67,7 +67,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost {
         item.style.marginLeft = itemEdge;
         item.pickingMode = PickingMode.Ignore;
         if (caption != null) {
-            Label cap = MetaUi.Text(caption, MetaUi.Face.Mono, PanelEdge, DimText, 2f, false);
+            Label cap = MetaUi.Text(caption, MetaUi.Face.Mono, 14f, DimText, 2f, false);
             cap.style.marginRight = 6f;
             item.Add(cap);
         }
@@ -484,7 +484,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost {
     /// <summary>One primary accent button, left-aligned in its host.</summary>
     private static VisualElement ChipBtn(string text, Action onClick, bool enabled = true,
         Color? family = null, bool pulse = false) {
-        VisualElement b = MetaUi.Primary(text, onClick, enabled, PanelEdge, pulse,
+        VisualElement b = MetaUi.Primary(text, onClick, enabled, 14f, pulse,
             family ?? Accent, 20f);
         b.style.alignSelf = Align.FlexStart;
         b.style.marginBottom = 8f;

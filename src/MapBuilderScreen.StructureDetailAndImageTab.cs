@@ -83,7 +83,7 @@ namespace GraveBuilder
                                      : Loc.T("gravebuilder.structures.detail_tag_game", "GAME STRUCTURE");
             var tagLabel = MetaUi.Text(
                 cellCount > 0 ? Loc.F("gravebuilder.structures.detail_tag_cells", "{tag} · {n} cells", ("tag", tag), ("n", cellCount)) : tag,
-                MetaUi.Face.Small, PanelEdge, DimText, 1.5f);
+                MetaUi.Face.Small, 14f, DimText, 1.5f);
             tagLabel.style.marginTop = 6;
             tagLabel.style.marginBottom = 16;
             MetaUi.Center(tagLabel);
@@ -349,7 +349,7 @@ namespace GraveBuilder
                 canvas.style.backgroundPositionY = new StyleBackgroundPosition(new BackgroundPosition(BackgroundPositionKeyword.Center));
                 panel.Add(canvas);
 
-                var caption = MetaUi.Text(Loc.F("gravebuilder.image.preview_caption", "{n} cells · {file}", ("n", map.cells.Count), ("file", System.IO.Path.GetFileName(raw))), MetaUi.Face.Small, PanelEdge, DimText, 1f);
+                var caption = MetaUi.Text(Loc.F("gravebuilder.image.preview_caption", "{n} cells · {file}", ("n", map.cells.Count), ("file", System.IO.Path.GetFileName(raw))), MetaUi.Face.Small, 14f, DimText, 1f);
                 caption.style.marginTop = PanelEdge;
                 panel.Add(caption);
             }

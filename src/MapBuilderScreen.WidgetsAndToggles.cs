@@ -16,7 +16,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     private static VisualElement ActionBtn(string text, Action onClick, bool enabled = true,
                              Color? family = null, bool pulse = false)
     {
-        var b = MetaUi.Primary(text, onClick, enabled, TooltipOffset, pulse, family ?? Accent, 20f);
+        var b = MetaUi.Primary(text, onClick, enabled, 18f, pulse, family ?? Accent, 20f);
         b.style.alignSelf = Align.Stretch;
         b.style.marginBottom = PanelGap;
         return b;
@@ -86,7 +86,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
                                        out TextField field)
     {
         var wrap = new VisualElement { style = { marginBottom = PanelGap } };
-        var lbl = MetaUi.Text(label, MetaUi.Face.Label, TooltipOffset, BodyText);
+        var lbl = MetaUi.Text(label, MetaUi.Face.Label, 18f, BodyText);
         lbl.style.marginBottom = 4;
         wrap.Add(lbl);
         // The start value is set before onChange is registered, so it never echoes back.
