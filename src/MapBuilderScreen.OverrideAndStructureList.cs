@@ -113,7 +113,7 @@ namespace GraveBuilder
                             // Local entries are all added before any catalogue entry.
                             // RebuildLoadList depends on that order to place its GAME header.
                             localIds.Add(id);
-                            _loadEntries.Add(new MapBuilderScreen.LoadEntry { Label = (string)o["display_name"] ?? id, Local = true, Id = id, DefPath = defPath });
+                            _loadEntries.Add(new LoadEntry { Label = (string)o["display_name"] ?? id, Local = true, Id = id, DefPath = defPath });
                         }
                         catch (Exception e) { Plugin.Log.LogWarning("MapBuilder: skipping unreadable struct-def '" + defPath + "': " + e.Message); }
                     }
@@ -140,7 +140,7 @@ namespace GraveBuilder
                         // A disk export with the same id wins over the catalogue copy.
                         if (d.id != null && localIds.Contains(d.id)) continue;   // already listed from disk
                         if (_deletedInjected.Contains(d)) continue;               // the builder deleted it
-                        _loadEntries.Add(new MapBuilderScreen.LoadEntry { Label = !string.IsNullOrEmpty(d.displayName) ? d.displayName : (d.id ?? d.name), Local = false, Id = d.id, Def = d });
+                        _loadEntries.Add(new LoadEntry { Label = !string.IsNullOrEmpty(d.displayName) ? d.displayName : (d.id ?? d.name), Local = false, Id = d.id, Def = d });
                     }
                 }
             }
@@ -215,7 +215,7 @@ namespace GraveBuilder
 
         // --------- thumbnails for the structure rows (and structure-typed parts pages) ---------
 
-        private static UnityEngine.UIElements.VisualElement LoadThumb(LoadEntry entry)
+        private static VisualElement LoadThumb(LoadEntry entry)
         {
             var box = EntryPreview(entry, LoadThumbSize, out _);
             box.style.marginRight = PanelEdge;
@@ -426,7 +426,7 @@ namespace GraveBuilder
 
         /// <summary>A square silhouette thumbnail for a structure-typed parts page; an empty
         /// square when the file can't be read.</summary>
-        private static UnityEngine.UIElements.VisualElement PartThumb(PartEntry entry, float size)
+        private static VisualElement PartThumb(PartEntry entry, float size)
         {
             var box = new VisualElement { pickingMode = PickingMode.Ignore };
             box.style.width = size;

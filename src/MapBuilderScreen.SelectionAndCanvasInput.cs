@@ -19,8 +19,8 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         {
             _selectRow.Clear();
             var selectPair = PairRow(
-                AttachTooltip(ActionBtn(_selectMode ? GraveyardOrbit.Loc.T("gravebuilder.tools.select_on", "SELECT: ON") : GraveyardOrbit.Loc.T("gravebuilder.tools.select_off", "SELECT: OFF"), ToggleSelect, enabled: true, family: _selectMode ? Accent : Neutral, pulse: _selectMode), GraveyardOrbit.Loc.T("gravebuilder.tools.select_tooltip", "When on, left-drag adds cells to the selection and right-drag removes them (brush size applies). Painting is paused while it's on.")),
-                AttachTooltip(ActionBtn(_selection.Count > 0 ? GraveyardOrbit.Loc.F("gravebuilder.tools.clear_selection_count", "CLEAR SELECTION ({n})", ("n", _selection.Count)) : GraveyardOrbit.Loc.T("gravebuilder.tools.clear_selection", "CLEAR SELECTION"), ClearSelection, enabled: _selection.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.clear_selection_tooltip", "Deselects every cell. The map itself isn't changed.")));
+                AttachTooltip(ActionBtn(_selectMode ? Loc.T("gravebuilder.tools.select_on", "SELECT: ON") : Loc.T("gravebuilder.tools.select_off", "SELECT: OFF"), ToggleSelect, enabled: true, family: _selectMode ? Accent : Neutral, pulse: _selectMode), Loc.T("gravebuilder.tools.select_tooltip", "When on, left-drag adds cells to the selection and right-drag removes them (brush size applies). Painting is paused while it's on.")),
+                AttachTooltip(ActionBtn(_selection.Count > 0 ? Loc.F("gravebuilder.tools.clear_selection_count", "CLEAR SELECTION ({n})", ("n", _selection.Count)) : Loc.T("gravebuilder.tools.clear_selection", "CLEAR SELECTION"), ClearSelection, enabled: _selection.Count > 0), Loc.T("gravebuilder.tools.clear_selection_tooltip", "Deselects every cell. The map itself isn't changed.")));
             selectPair.style.flexGrow = 1f;
             _selectRow.Add(selectPair);
         }
@@ -28,7 +28,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (_loopRow != null)
         {
             _loopRow.Clear();
-            _loopRow.Add(AttachTooltip(ActionBtn(_autoFillLoops ? GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_on", "AUTO-FILL LOOPS: ON") : GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_off", "AUTO-FILL LOOPS: OFF"), ToggleAutoFillLoops, enabled: true, family: _autoFillLoops ? Accent : Neutral, pulse: _autoFillLoops), GraveyardOrbit.Loc.T("gravebuilder.tools.auto_fill_loops_tooltip", "When on, each time you finish a SELECT left-drag, any cells the selection completely surrounds are selected too, so drawing a closed outline selects its inside. Right-drags (removing) never auto-fill.")));
+            _loopRow.Add(AttachTooltip(ActionBtn(_autoFillLoops ? Loc.T("gravebuilder.tools.auto_fill_loops_on", "AUTO-FILL LOOPS: ON") : Loc.T("gravebuilder.tools.auto_fill_loops_off", "AUTO-FILL LOOPS: OFF"), ToggleAutoFillLoops, enabled: true, family: _autoFillLoops ? Accent : Neutral, pulse: _autoFillLoops), Loc.T("gravebuilder.tools.auto_fill_loops_tooltip", "When on, each time you finish a SELECT left-drag, any cells the selection completely surrounds are selected too, so drawing a closed outline selects its inside. Right-drags (removing) never auto-fill.")));
         }
 
         if (_clipRow != null)
@@ -43,22 +43,22 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
                 var clipThumb = ClipboardThumb(40f);
                 clipThumb.style.marginRight = PanelGap;
                 info.Add(clipThumb);
-                info.Add(MetaUi.Text(GraveyardOrbit.Loc.F("gravebuilder.tools.clipboard_count", "{n} CELLS ON CLIPBOARD", ("n", _clipboard.Count)), MetaUi.Face.Pixel, 15f, MetaUi.Green, letterSpacing: 1.2f));
+                info.Add(MetaUi.Text(Loc.F("gravebuilder.tools.clipboard_count", "{n} CELLS ON CLIPBOARD", ("n", _clipboard.Count)), MetaUi.Face.Pixel, 15f, MetaUi.Green, letterSpacing: 1.2f));
                 _clipRow.Add(info);
             }
 
             bool have = _selection.Count > 0;
             _clipRow.Add(PairRow(
-                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.copy", "COPY"), Copy, enabled: have), GraveyardOrbit.Loc.F("gravebuilder.tools.copy_tooltip", "Copies every selected cell to the clipboard, empty ones included (those erase when pasted). The map isn't changed. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("copy") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))),
-                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.cut", "CUT"), Cut, enabled: have), GraveyardOrbit.Loc.F("gravebuilder.tools.cut_tooltip", "Copies every selected cell to the clipboard, empty ones included, then erases them from the map (one undo step). Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("cut") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound"))))));
+                AttachTooltip(ActionBtn(Loc.T("gravebuilder.tools.copy", "COPY"), Copy, enabled: have), Loc.F("gravebuilder.tools.copy_tooltip", "Copies every selected cell to the clipboard, empty ones included (those erase when pasted). The map isn't changed. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("copy") ?? Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))),
+                AttachTooltip(ActionBtn(Loc.T("gravebuilder.tools.cut", "CUT"), Cut, enabled: have), Loc.F("gravebuilder.tools.cut_tooltip", "Copies every selected cell to the clipboard, empty ones included, then erases them from the map (one undo step). Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("cut") ?? Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound"))))));
             _clipRow.Add(PairRow(
-                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.rotate", "ROTATE 60°"), RotateClipboard, _clipboard.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.rotate_tooltip", "Rotates the clipboard 60° about its own centre. Click again for 120°, 180°, and so on. PASTE stamps it in the new orientation; the map isn't changed until you do.")),
-                AttachTooltip(ActionBtn(GraveyardOrbit.Loc.T("gravebuilder.tools.flip", "FLIP"), FlipClipboard, _clipboard.Count > 0), GraveyardOrbit.Loc.T("gravebuilder.tools.flip_tooltip", "Flips the clipboard left-right about its own centre. PASTE stamps it in the new orientation; the map isn't changed until you do."))));
+                AttachTooltip(ActionBtn(Loc.T("gravebuilder.tools.rotate", "ROTATE 60°"), RotateClipboard, _clipboard.Count > 0), Loc.T("gravebuilder.tools.rotate_tooltip", "Rotates the clipboard 60° about its own centre. Click again for 120°, 180°, and so on. PASTE stamps it in the new orientation; the map isn't changed until you do.")),
+                AttachTooltip(ActionBtn(Loc.T("gravebuilder.tools.flip", "FLIP"), FlipClipboard, _clipboard.Count > 0), Loc.T("gravebuilder.tools.flip_tooltip", "Flips the clipboard left-right about its own centre. PASTE stamps it in the new orientation; the map isn't changed until you do."))));
             bool pasting = PasteModeActive;
-            string pasteLabel = pasting ? GraveyardOrbit.Loc.T("gravebuilder.tools.cancel_paste", "CANCEL PASTE") : _clipboard.Count > 0 ? GraveyardOrbit.Loc.F("gravebuilder.tools.paste_count", "PASTE ({n} CELLS)", ("n", _clipboard.Count)) : GraveyardOrbit.Loc.T("gravebuilder.tools.paste", "PASTE");
+            string pasteLabel = pasting ? Loc.T("gravebuilder.tools.cancel_paste", "CANCEL PASTE") : _clipboard.Count > 0 ? Loc.F("gravebuilder.tools.paste_count", "PASTE ({n} CELLS)", ("n", _clipboard.Count)) : Loc.T("gravebuilder.tools.paste", "PASTE");
             // While pasting, the button stays enabled even if the clipboard is empty, so placement
             // can always be cancelled.
-            _clipRow.Add(AttachTooltip(ActionBtn(pasteLabel, TogglePaste, (pasting || _clipboard.Count > 0), family: pasting ? Accent : (Color?)null, pulse: pasting), GraveyardOrbit.Loc.F("gravebuilder.tools.paste_tooltip", "Each left click on the map stamps the clipboard centred on the cursor (empty cells erase) and stays ready for another. Right-click or CANCEL PASTE stops. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("paste") ?? GraveyardOrbit.Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))));
+            _clipRow.Add(AttachTooltip(ActionBtn(pasteLabel, TogglePaste, (pasting || _clipboard.Count > 0), family: pasting ? Accent : (Color?)null, pulse: pasting), Loc.F("gravebuilder.tools.paste_tooltip", "Each left click on the map stamps the clipboard centred on the cursor (empty cells erase) and stays ready for another. Right-click or CANCEL PASTE stops. Shortcut: {combo}.", ("combo", ShortcutBindings.ComboText("paste") ?? Loc.T("gravebuilder.shortcuts.unbound_note", "not currently bound")))));
         }
 
         RefreshPartSaveButton();
@@ -77,8 +77,8 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         _canvas?.Repaint();
         RefreshClipboardButtons();
         SetStatus(_selectMode
-            ? GraveyardOrbit.Loc.F("gravebuilder.status.select_on", "Select on: left-drag adds cells to the selection, right-drag removes them; painting is paused.{combo}{cancelled}{note}", ("combo", _fillMode ? GraveyardOrbit.Loc.T("gravebuilder.status.select_fill_combo", " FILL MODE is also on, so a click flood-selects the connected region instead of a drag.") : ""), ("cancelled", cancelledPaste ? GraveyardOrbit.Loc.T("gravebuilder.status.select_on_paste_cancelled", " Paste placement cancelled.") : ""), ("note", Suffix(turnedOff)))
-            : GraveyardOrbit.Loc.T("gravebuilder.status.select_off", "Select off: brush painting. The selection is kept for COPY/CUT."));
+            ? Loc.F("gravebuilder.status.select_on", "Select on: left-drag adds cells to the selection, right-drag removes them; painting is paused.{combo}{cancelled}{note}", ("combo", _fillMode ? Loc.T("gravebuilder.status.select_fill_combo", " FILL MODE is also on, so a click flood-selects the connected region instead of a drag.") : ""), ("cancelled", cancelledPaste ? Loc.T("gravebuilder.status.select_on_paste_cancelled", " Paste placement cancelled.") : ""), ("note", Suffix(turnedOff)))
+            : Loc.T("gravebuilder.status.select_off", "Select off: brush painting. The selection is kept for COPY/CUT."));
     }
 
     void ClearSelection()
@@ -87,7 +87,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         _selection.Clear();
         _canvas?.Repaint();
         RefreshClipboardButtons();
-        SetStatus(removed > 0 ? GraveyardOrbit.Loc.F("gravebuilder.status.selection_cleared", "Cleared the selection ({n} cells).", ("n", removed)) : GraveyardOrbit.Loc.T("gravebuilder.status.selection_clear_nothing", "Nothing is selected."));
+        SetStatus(removed > 0 ? Loc.F("gravebuilder.status.selection_cleared", "Cleared the selection ({n} cells).", ("n", removed)) : Loc.T("gravebuilder.status.selection_clear_nothing", "Nothing is selected."));
     }
 
     /// <summary>Copy the selection (empty cells included) to the clipboard. It's relative to the selection's centroid, so PASTE stamps the shape around the cursor. Returns the number copied.</summary>
@@ -118,10 +118,10 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (_map == null || _canvas == null) return;
         CommitAction();
         int n = CopySelection();
-        if (n == 0) { SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.copy_nothing", "Nothing selected to copy. Turn SELECT on and drag over the cells first."), error: true); return; }
+        if (n == 0) { SetStatus(Loc.T("gravebuilder.status.copy_nothing", "Nothing selected to copy. Turn SELECT on and drag over the cells first."), error: true); return; }
         int empties = _clipboard.Count(c => c.Cell == null);
         RefreshClipboardButtons();
-        SetStatus(GraveyardOrbit.Loc.F("gravebuilder.status.copied", "Copied {n} cells{empty_note}. Press PASTE to stamp them.", ("n", n), ("empty_note", empties > 0 ? GraveyardOrbit.Loc.F("gravebuilder.status.copied_empty_note", " ({empty} empty, which erase when pasted)", ("empty", empties)) : "")));
+        SetStatus(Loc.F("gravebuilder.status.copied", "Copied {n} cells{empty_note}. Press PASTE to stamp them.", ("n", n), ("empty_note", empties > 0 ? Loc.F("gravebuilder.status.copied_empty_note", " ({empty} empty, which erase when pasted)", ("empty", empties)) : "")));
     }
 
     void Cut()
@@ -130,8 +130,8 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         // Committing first keeps any still-open action out of the cut's single undo step.
         CommitAction();
         int n = CopySelection();
-        if (n == 0) { SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.cut_nothing", "Nothing selected to cut. Turn SELECT on and drag over the cells first."), error: true); return; }
-        BeginAction(GraveyardOrbit.Loc.T("gravebuilder.history.cut", "Cut"));
+        if (n == 0) { SetStatus(Loc.T("gravebuilder.status.cut_nothing", "Nothing selected to cut. Turn SELECT on and drag over the cells first."), error: true); return; }
+        BeginAction(Loc.T("gravebuilder.history.cut", "Cut"));
         // This walks the selection with the same extent filter that CopySelection used, so exactly
         // the copied cells get erased.
         foreach (var c in _selection)
@@ -148,7 +148,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         _canvas.Refresh();
         UpdateStatsNow();
         RefreshClipboardButtons();
-        SetStatus(GraveyardOrbit.Loc.F("gravebuilder.status.cut", "Cut {n} cells to the clipboard (one undo step). Press PASTE to stamp them.", ("n", n)));
+        SetStatus(Loc.F("gravebuilder.status.cut", "Cut {n} cells to the clipboard (one undo step). Press PASTE to stamp them.", ("n", n)));
     }
 
     void TogglePaste()
@@ -158,13 +158,13 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (PasteModeActive) { CancelPaste(); return; }
         if (_clipboard.Count == 0)
         {
-            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.paste_clipboard_empty", "The clipboard is empty. Select some cells and press COPY or CUT first."), error: true);
+            SetStatus(Loc.T("gravebuilder.status.paste_clipboard_empty", "The clipboard is empty. Select some cells and press COPY or CUT first."), error: true);
             return;
         }
         _pasteMode = true;
         _canvas?.Repaint();
         RefreshClipboardButtons();
-        SetStatus(GraveyardOrbit.Loc.F("gravebuilder.status.paste_ready", "Paste: left-click stamps the {n}-cell clipboard centred on the cursor (each stamp is its own undo step). Right-click or CANCEL PASTE stops.", ("n", _clipboard.Count)));
+        SetStatus(Loc.F("gravebuilder.status.paste_ready", "Paste: left-click stamps the {n}-cell clipboard centred on the cursor (each stamp is its own undo step). Right-click or CANCEL PASTE stops.", ("n", _clipboard.Count)));
     }
 
     /// <summary>Turn the clipboard 60° about its own (0,0) — the centroid it was copied at, so the result's pivot is unambiguous — and stay ready for the next PASTE. Each rotation steps one extra 60° on top of the orientation left by the last one.</summary>
@@ -172,7 +172,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     {
         if (_clipboard.Count == 0)
         {
-            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), error: true);
+            SetStatus(Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), error: true);
             return;
         }
         for (int i = 0; i < _clipboard.Count; i++)
@@ -188,7 +188,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         _clipboardVersion++;
         RefreshClipboardButtons();
         _canvas?.Repaint();
-        SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_rotated", "Rotated the clipboard 60° about its own centre. PASTE stamps it in the new orientation."));
+        SetStatus(Loc.T("gravebuilder.status.clip_rotated", "Rotated the clipboard 60° about its own centre. PASTE stamps it in the new orientation."));
     }
 
     /// <summary>Mirror the clipboard left–right, about its own (0,0). Together with 60° rotations, PASTE can reach every one of the twelve orientations.</summary>
@@ -196,7 +196,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     {
         if (_clipboard.Count == 0)
         {
-            SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), error: true);
+            SetStatus(Loc.T("gravebuilder.status.clip_transform_empty", "The clipboard is empty. Select some cells and press COPY or CUT first, or LOAD a part."), error: true);
             return;
         }
         for (int i = 0; i < _clipboard.Count; i++)
@@ -211,7 +211,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         _clipboardVersion++;
         RefreshClipboardButtons();
         _canvas?.Repaint();
-        SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.clip_flipped", "Flipped the clipboard left-right about its own centre. PASTE stamps it in the new orientation."));
+        SetStatus(Loc.T("gravebuilder.status.clip_flipped", "Flipped the clipboard left-right about its own centre. PASTE stamps it in the new orientation."));
     }
 
     static string SubstrateKey(int layer) => Substrate + "_" + layer; // the key _toolHolders uses, e.g. "substrate_2"
@@ -286,15 +286,15 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (filled > 0) _canvas?.Repaint();
         RefreshClipboardButtons();
         SetStatus(_selection.Count > 0
-            ? GraveyardOrbit.Loc.F("gravebuilder.status.selection_count", "{n} cells selected{filled_note}. COPY or CUT them, or keep dragging to adjust.", ("n", _selection.Count), ("filled_note", filled > 0 ? GraveyardOrbit.Loc.F("gravebuilder.status.selection_filled_note", " ({filled} enclosed cells auto-filled)", ("filled", filled)) : ""))
-            : GraveyardOrbit.Loc.T("gravebuilder.status.selection_none", "Nothing selected."));
+            ? Loc.F("gravebuilder.status.selection_count", "{n} cells selected{filled_note}. COPY or CUT them, or keep dragging to adjust.", ("n", _selection.Count), ("filled_note", filled > 0 ? Loc.F("gravebuilder.status.selection_filled_note", " ({filled} enclosed cells auto-filled)", ("filled", filled)) : ""))
+            : Loc.T("gravebuilder.status.selection_none", "Nothing selected."));
     }
 
     void ToggleAutoFillLoops()
     {
         _autoFillLoops = !_autoFillLoops;
         RefreshClipboardButtons();
-        SetStatus(_autoFillLoops ? GraveyardOrbit.Loc.T("gravebuilder.status.auto_fill_loops_on", "Auto-fill loops on: finishing a SELECT left-drag also selects every cell the selection encloses.") : GraveyardOrbit.Loc.T("gravebuilder.status.auto_fill_loops_off", "Auto-fill loops off: SELECT selects exactly what you drag over."));
+        SetStatus(_autoFillLoops ? Loc.T("gravebuilder.status.auto_fill_loops_on", "Auto-fill loops on: finishing a SELECT left-drag also selects every cell the selection encloses.") : Loc.T("gravebuilder.status.auto_fill_loops_off", "Auto-fill loops off: SELECT selects exactly what you drag over."));
     }
 
     /// <summary>Select every cell enclosed by the current selection that isn't itself selected, where "enclosed" means it can't reach the ring of distance <see cref="HexCanvas.Extent"/>.</summary>
@@ -350,7 +350,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
     {
         // Outside paste mode this returns before an action is opened.
         if (_map == null || _canvas == null || !PasteModeActive) return false;
-        BeginAction(GraveyardOrbit.Loc.T("gravebuilder.history.paste", "Paste"));
+        BeginAction(Loc.T("gravebuilder.history.paste", "Paste"));
         bool changed = false;
         foreach (var c in _clipboard)
         {
@@ -367,11 +367,11 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (changed)
         {
             UpdateStatsNow();
-            SetStatus(GraveyardOrbit.Loc.F("gravebuilder.status.pasted", "Pasted at Q {q} R {r} (one undo step). Click again for another copy; right-click or CANCEL PASTE stops.", ("q", q), ("r", r)));
+            SetStatus(Loc.F("gravebuilder.status.pasted", "Pasted at Q {q} R {r} (one undo step). Click again for another copy; right-click or CANCEL PASTE stops.", ("q", q), ("r", r)));
         }
         else
         {
-            SetStatus(GraveyardOrbit.Loc.F("gravebuilder.status.paste_unchanged", "Nothing changed at Q {q} R {r}: the area already matches the clipboard.", ("q", q), ("r", r)));
+            SetStatus(Loc.F("gravebuilder.status.paste_unchanged", "Nothing changed at Q {q} R {r}: the area already matches the clipboard.", ("q", q), ("r", r)));
         }
         return changed;
     }
@@ -383,12 +383,12 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         _pasteMode = false;
         _canvas?.Repaint();
         RefreshClipboardButtons();
-        if (was) SetStatus(GraveyardOrbit.Loc.T("gravebuilder.status.paste_cancelled", "Paste placement cancelled. The clipboard is kept."));
+        if (was) SetStatus(Loc.T("gravebuilder.status.paste_cancelled", "Paste placement cancelled. The clipboard is kept."));
     }
 
     public void StrokeBegin()
     {
-        BeginAction(GraveyardOrbit.Loc.T("gravebuilder.history.brush_stroke", "Brush stroke"));
+        BeginAction(Loc.T("gravebuilder.history.brush_stroke", "Brush stroke"));
     }
 
     public bool StrokePaint(int q, int r, bool erase)
@@ -396,7 +396,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (_map == null || _canvas == null) return false;
         // This opens an action when none is pending, so painting from a drag without StrokeBegin
         // still lands in an undo step.
-        if (_pending == null) BeginAction(GraveyardOrbit.Loc.T("gravebuilder.history.brush_stroke", "Brush stroke"));   // never let a stray drag go unrecorded
+        if (_pending == null) BeginAction(Loc.T("gravebuilder.history.brush_stroke", "Brush stroke"));   // never let a stray drag go unrecorded
         bool any = false;
         int b = _brush;
         for (int dr = -b; dr <= b; dr++)
@@ -440,7 +440,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
             }
         }
 
-        BeginAction(erase ? GraveyardOrbit.Loc.T("gravebuilder.history.flood_erase", "Flood erase") : GraveyardOrbit.Loc.T("gravebuilder.history.flood_fill", "Flood fill"));
+        BeginAction(erase ? Loc.T("gravebuilder.history.flood_erase", "Flood erase") : Loc.T("gravebuilder.history.flood_fill", "Flood fill"));
         bool any = false;
         // PaintWithMirror may also paint mirrored positions outside the region. The count reported
         // in the status is the unmirrored region size.
@@ -449,7 +449,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (any)
         {
             UpdateStatsNow();
-            SetStatus(erase ? GraveyardOrbit.Loc.F("gravebuilder.status.flood_erased", "Flood-erased a region of {n} cells{mirrored}.", ("n", region.Count), ("mirrored", MirrorActive || AxisMirrorActive ? GraveyardOrbit.Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : "")) : GraveyardOrbit.Loc.F("gravebuilder.status.flood_filled", "Flood-filled a region of {n} cells{mirrored}.", ("n", region.Count), ("mirrored", MirrorActive || AxisMirrorActive ? GraveyardOrbit.Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : "")));
+            SetStatus(erase ? Loc.F("gravebuilder.status.flood_erased", "Flood-erased a region of {n} cells{mirrored}.", ("n", region.Count), ("mirrored", MirrorActive || AxisMirrorActive ? Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : "")) : Loc.F("gravebuilder.status.flood_filled", "Flood-filled a region of {n} cells{mirrored}.", ("n", region.Count), ("mirrored", MirrorActive || AxisMirrorActive ? Loc.T("gravebuilder.status.flood_mirrored_note", " (mirrored)") : "")));
         }
         return any;
     }
@@ -488,7 +488,7 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
             int filled = !remove && AutoFillLoopsActive ? FillEnclosedSelection() : 0;
             RefreshClipboardButtons();
             _canvas?.Repaint();
-            SetStatus(remove ? GraveyardOrbit.Loc.F("gravebuilder.status.flood_deselected", "Flood-deselected a region of {n} cells; {total} cell(s) selected.", ("n", region.Count), ("total", _selection.Count)) : GraveyardOrbit.Loc.F("gravebuilder.status.flood_selected", "Flood-selected a region of {n} cells{filled_note}; {total} cell(s) selected. COPY or CUT them, or keep clicking.", ("n", region.Count), ("total", _selection.Count), ("filled_note", filled > 0 ? GraveyardOrbit.Loc.F("gravebuilder.status.selection_filled_note", " ({filled} enclosed cells auto-filled)", ("filled", filled)) : "")));
+            SetStatus(remove ? Loc.F("gravebuilder.status.flood_deselected", "Flood-deselected a region of {n} cells; {total} cell(s) selected.", ("n", region.Count), ("total", _selection.Count)) : Loc.F("gravebuilder.status.flood_selected", "Flood-selected a region of {n} cells{filled_note}; {total} cell(s) selected. COPY or CUT them, or keep clicking.", ("n", region.Count), ("total", _selection.Count), ("filled_note", filled > 0 ? Loc.F("gravebuilder.status.selection_filled_note", " ({filled} enclosed cells auto-filled)", ("filled", filled)) : "")));
         }
         return any;
     }
@@ -498,15 +498,15 @@ internal sealed partial class MapBuilderScreen : MonoBehaviour, IHexCanvasHost
         if (_hoverLabel == null || _map == null) return;
         // Hover reads the map directly, so any coordinate without a stored cell, inside the extent
         // or not, shows as empty.
-        string what = _map.cells.TryGetValue(new Vector2Int(q, r), out var c) ? GraveyardOrbit.Loc.F("gravebuilder.screen.hover_cell_contents", "{colour} · {tile}", ("colour", LayerColourName(c.layer).ToUpperInvariant()), ("tile", TileLabel(c.tile).ToUpperInvariant())) : GraveyardOrbit.Loc.T("gravebuilder.screen.hover_cell_empty", "EMPTY");
-        RetextTracked(_hoverLabel, GraveyardOrbit.Loc.F("gravebuilder.screen.hover_cell", "CELL  Q {q}  R {r}  ·  {what}", ("q", q), ("r", r), ("what", what)), 2f);
+        string what = _map.cells.TryGetValue(new Vector2Int(q, r), out var c) ? Loc.F("gravebuilder.screen.hover_cell_contents", "{colour} · {tile}", ("colour", LayerColourName(c.layer).ToUpperInvariant()), ("tile", TileLabel(c.tile).ToUpperInvariant())) : Loc.T("gravebuilder.screen.hover_cell_empty", "EMPTY");
+        RetextTracked(_hoverLabel, Loc.F("gravebuilder.screen.hover_cell", "CELL  Q {q}  R {r}  ·  {what}", ("q", q), ("r", r), ("what", what)), 2f);
     }
 
     static string TileLabel(string tile)
     {
         // A null tile is labelled as substrate, matching how PasteAt paints it.
         var t = tile ?? Substrate;
-        return t == Substrate ? GraveyardOrbit.Loc.T("gravebuilder.tiles.substrate", "Substrate")
+        return t == Substrate ? Loc.T("gravebuilder.tiles.substrate", "Substrate")
             : SpecialTileLabel.TryGetValue(t, out var label) ? label
             : FallbackTileLabel(t);
     }

@@ -69,7 +69,7 @@ namespace GraveBuilder
         public static string KeyText(KeyCode key)
         {
             if (key == KeyCode.None) return "—";
-            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) return ((int)(key - KeyCode.Alpha0)).ToString();
+            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) return (key - KeyCode.Alpha0).ToString();
             return key.ToString();
         }
 
