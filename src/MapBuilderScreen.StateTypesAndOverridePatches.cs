@@ -309,7 +309,7 @@ namespace GraveBuilder
     /// override counts as active exactly when the file exists, checked on every call, so deleting
     /// the file takes effect without a restart.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(GraveyardOrbit.SandboxMap), "get_ActiveOverride")]
+    [HarmonyLib.HarmonyPatch(typeof(SandboxMap), "get_ActiveOverride")]
     internal static class ActiveOverridePatch
     {
         private static bool Prefix(ref bool __result)
@@ -319,7 +319,7 @@ namespace GraveBuilder
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(GraveyardOrbit.SandboxMap), "get_ActivePath")]
+    [HarmonyLib.HarmonyPatch(typeof(SandboxMap), "get_ActivePath")]
     internal static class ActivePathPatch
     {
         /// <summary>
@@ -333,14 +333,14 @@ namespace GraveBuilder
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(GraveyardOrbit.SandboxMap), nameof(GraveyardOrbit.SandboxMap.LoadActive))]
+    [HarmonyLib.HarmonyPatch(typeof(SandboxMap), nameof(SandboxMap.LoadActive))]
     internal static class LoadActivePatch
     {
         /// <summary>
         /// Logs only and leaves the result untouched. A null result means the game falls back to
         /// its built-in structure.
         /// </summary>
-        private static void Postfix(GraveyardOrbit.SandboxMap __result)
+        private static void Postfix(SandboxMap __result)
         {
             if (__result != null)
                 Plugin.Log.LogInfo($"LoadActive() -> override map loaded: {__result.cells.Count} cells, radius {__result.radius}.");

@@ -184,7 +184,7 @@ namespace GraveBuilder
                     foreach (int l in counts.Keys.OrderBy(l => l))
                     {
                         MetaUi.TableRow(stats, LayerColourName(l), counts[l].ToString("n0", Loc.Culture),
-                            GraveyardOrbit.UI.StructureSilhouette.LayerColour(l));
+                            StructureSilhouette.LayerColour(l));
                         notes.Add(LayerColourName(l) + " — " + LayerCaption(l));
                     }
                 }
@@ -360,7 +360,7 @@ namespace GraveBuilder
         /// <summary>Renders a map's cells as a tightly-cropped image, a 2x2 dot per hex cell in its
         /// layer colour (only the ratio matters, since the caller scales the panel to fit anyway).
         /// Used for the IMAGE tab's conversion preview.</summary>
-        private static Texture2D RenderMapPreview(GraveyardOrbit.SandboxMap map)
+        private static Texture2D RenderMapPreview(SandboxMap map)
         {
             // An empty map must stop here, because otherwise the bounds stay at ±float.MaxValue
             // and the width and height calculation overflows. A null return makes the caller show
@@ -390,7 +390,7 @@ namespace GraveBuilder
             foreach (var kv in map.cells)
             {
                 var k = kv.Key;
-                var c = (Color32)GraveyardOrbit.UI.StructureSilhouette.LayerColour(kv.Value.layer);
+                var c = (Color32)StructureSilhouette.LayerColour(kv.Value.layer);
                 int x = Mathf.RoundToInt((Mathf.Sqrt(3f) * (k.x + k.y / 2f) - minX) * perPixel) + 1;
                 int y = h - 2 - Mathf.RoundToInt((1.5f * k.y - minY) * perPixel);   // flip: texture row 0 is the bottom edge
                 // The bounds check drops any dot pixel that rounding pushes outside the texture.

@@ -377,7 +377,7 @@ namespace GraveBuilder
         private Label _tooltipText;
         private VisualElement _tooltipOwner;
 
-        private Dictionary<Vector2Int, GraveyardOrbit.SandboxMap.Cell?> _pending;
+        private Dictionary<Vector2Int, SandboxMap.Cell?> _pending;
         private string _pendingLabel;
         private int _pendingRadius;
         private VisualElement _paintTooltip;
